@@ -1,0 +1,415 @@
+using System;
+using System.Xml;
+using System.Data;
+using System.DirectoryServices;
+using System.Collections.Specialized;
+using Sitecore;
+using Sitecore.IO;
+using Sitecore.IO.Demographics;
+using Sitecore.Configuration;
+using Sitecore.Data;
+using Sitecore.Text;
+using Sitecore.Web;
+using Sitecore.Web.UI.Pages;
+using Sitecore.Web.UI.Controls;
+using Sitecore.Web.UI.HtmlControls;
+using Sitecore.Web.UI.Sheer;
+using Sitecore.Publishing;
+using Sitecore.Jobs;
+using Sitecore.Diagnostics;
+// Define the right exception class depending on the sitecore_version
+#if SC_PRE_48
+using ApplicationException = System.ApplicationException;
+#else
+using ApplicationException = Sitecore.Exceptions.ApplicationException;
+#endif
+
+namespace Sitecore.Modules.LDAP{
+	// This SettingsData object contains the form settings of both Client and External users
+
+	public class SettingsData {
+		static string sitecore_Path = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPsettings.xml";
+		static XmlDocument xmlDoc = null;
+		static XmlNode xml_root = null;
+		static DataTable dt = null;
+		static DataRow dr = null;
+		static DataColumn[] pKey = new DataColumn[1];
+		static DataColumn groupColumn = null;
+		static string userName = null;
+		static string groupName = null;
+
+		string sMode;
+		string sLDAPServer;
+		string sAdminUID;
+		string sAdminPWD;
+		bool sRememberPwd;
+		string encryptedAdminPassword;
+		int intSizeLimit;
+		bool sLDAPDirectory;
+		string sUsers;
+		string sGroups;
+		string sSecurityType;
+		string sCategoriseAfter;
+		string sFullName;
+		string sShow;
+		bool bSubItems;
+		string sAuthorization;
+		NameValueCollection colFields = new NameValueCollection();
+
+    DataTable colUsers = new DataTable();
+    DataTable colGroups = new DataTable();
+    DataTable colMemberships = new DataTable();
+    public SettingsData() { Initialize(); }
+ 
+    void Initialize()
+    {
+      //Create a tables for users and groups with 1 text column and a primary key
+      DataColumn column = new DataColumn("Users");
+      colUsers.Columns.Add(column);
+      pKey[0] = column;
+      colUsers.PrimaryKey = pKey;
+      //Do the same for groups
+      DataColumn column2 = new DataColumn("Groups");
+      colGroups.Columns.Add(column2);
+      pKey[0] = column2;
+      colGroups.PrimaryKey = pKey;
+      //Create a table for relations between users and groups (User can have several groups and vice versa)
+      //no primary key just 2 text columns
+      colMemberships.Columns.Add("Users");
+      colMemberships.Columns.Add("Groups");
+      
+      //Get the maximum amount of records to be returned from search for users from the Config file
+      intSizeLimit = int.Parse(Sitecore.Settings.GetSetting("LDAP.SizeLimit"));
+    }
+    
+    public DataTable Users { get { return colUsers; } set { colUsers = value; } }
+    public DataTable Groups { get { return colGroups; } set { colGroups = value; } }
+    public DataTable Memberships { get { return colMemberships; } set { colMemberships = value; } }
+    
+    public void AddUser(string user)
+    {
+      DataRow newRow = colUsers.NewRow();
+      newRow["Users"] = user;
+      colUsers.Rows.Add(newRow);
+    }    
+    public void DeleteUser(string user)
+    {
+     DataRow findRow = colUsers.Rows.Find(user);
+     colUsers.Rows.Remove(findRow);
+    }   
+    public bool UserExist(string user)
+    {
+      DataRow findRow = colUsers.Rows.Find(user);
+      if (findRow != null)
+	return true;
+      else return false;
+    }
+    
+    public void AddGroup(string group)
+    {
+      DataRow newRow = colGroups.NewRow();
+      newRow["Groups"] = group;
+      colGroups.Rows.Add(newRow);
+    }    
+    public void DeleteGroup(string group)
+    {
+     DataRow findRow = colGroups.Rows.Find(group);
+     colGroups.Rows.Remove(findRow);
+    }   
+    public bool GroupExist(string group)
+    {
+      DataRow findRow = colGroups.Rows.Find(group);
+      if (findRow != null)
+	return true;
+      else return false;
+    }
+    
+    public void AddRelation(string user, string group)
+    {
+      DataRow newRow = colMemberships.NewRow();
+      newRow["Users"] = user;
+      newRow["Groups"] = group;
+      colMemberships.Rows.Add(newRow);
+    }    
+    public void DeleteRelation(string user, string group)
+    {
+      string selectString = "Users='" + EscapeFilterValue(user) + "' AND Groups='" + EscapeFilterValue(group) + "'";    
+      DataRow[] rowsToDelete = colMemberships.Select(selectString);
+      colMemberships.Rows.Remove(rowsToDelete[0]);
+    }
+    public bool RelationExist(string user, string group)
+    {
+      string selectString = "Users='" + EscapeFilterValue(user) + "' AND Groups='" + EscapeFilterValue(group) + "'";    
+      DataRow[] rowsToFind = colMemberships.Select(selectString);
+      if (rowsToFind.Length == 0)
+	return false;
+      else
+	return true;
+    }
+    
+    public DataRow[] GetUserRelations(string user)
+    {
+      string selectString = "Users='" + EscapeFilterValue(user) + "'";    
+      DataRow[] selectedRows = colMemberships.Select(selectString);
+      return selectedRows;
+    }     
+    public DataRow[] GetGroupRelations(string group)
+    {
+      string selectString = "Groups='" + EscapeFilterValue(group) + "'";    
+      DataRow[] selectedRows = colMemberships.Select(selectString);
+      return selectedRows;
+    }     
+    
+    static string EscapeFilterValue(string value)
+    {
+      //Double the quotes so the value can be used inside a quoted filter expression
+      if (value == null)
+        return value;
+      return value.Replace("'", "''");
+    }
+    
+    public string SecurityType { get {return sSecurityType;} set { sSecurityType = value; } }    
+    public bool IsActiveDirectory { get {return sLDAPDirectory;} set { sLDAPDirectory = value; } }
+    public string FindUsers { get { return sUsers;} set { sUsers = value; } }    
+    public string FindGroups { get { return sGroups;} set { sGroups = value; } }    
+    public string LDAPServer { get {return sLDAPServer; } set {sLDAPServer = value; } }
+    public string AdminUserId { get {return sAdminUID;} set { sAdminUID = value; } }
+    public string AdminPassword { get {return sAdminPWD;} set { sAdminPWD = value; } }
+    public bool RememberPassword { get {return sRememberPwd;} set { sRememberPwd = value; } }
+    public string Mode { get {return sMode;} set { sMode = value; } }	
+    public string Authorization { get {return sAuthorization; } set { sAuthorization = value; } }
+    public NameValueCollection Fields { get { return colFields; } set { colFields = value; } }
+    public string CategoriseAfter { get { return sCategoriseAfter; } set { sCategoriseAfter = value; } }
+    public string Show { get { return sShow; } set { sShow = value; } }
+    public bool SubItems { get { return bSubItems; } set { bSubItems = value; } }
+    public string FullName { get { return sFullName; } set { sFullName = value; } }
+    public int SizeLimit { get { return intSizeLimit; } set { intSizeLimit = value; } }
+    
+    public static SettingsData loadXml(string type)
+    {
+      SettingsData objData = new SettingsData();
+      //Generate a new settings file if none exist
+      if(!System.IO.File.Exists(MainUtil.MapPath(sitecore_Path)))
+        GenerateLDAPsettings();
+      //Get the xmlfile
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));    
+      //Get the node to be loaded depending on type thus client/external user
+      if(type == "Client")
+      {
+        objData.SecurityType = "Client";
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Client");        
+      }
+      else
+      {
+        objData.SecurityType = "Extranet";
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Extranet");
+      }
+
+      //Add NameValuePairs corresponding to active directory or open ldap directory
+      if(XmlUtil.GetChildValue("LDAPDirectory",xml_root) == "True")
+      {
+        objData.IsActiveDirectory = true;
+        objData.Fields.Add("UserID", Sitecore.Settings.GetSetting("LDAP.UserField"));
+        objData.Fields.Add("GroupID", Sitecore.Settings.GetSetting("LDAP.GroupField"));
+        objData.Fields.Add("AlternativeUserID", Sitecore.Settings.GetSetting("LDAP.AlternativeUserField"));
+        objData.Fields.Add("AlternativeGroupID", Sitecore.Settings.GetSetting("LDAP.AlternativeGroupField"));
+        objData.Fields.Add("Membership", "memberof");
+        objData.Fields.Add("Members", "member");
+
+        objData.FindUsers = "(objectCategory=User)(!(userAccountControl:1.2.840.113556.1.4.803:=2))";
+        objData.FindGroups = "(objectCategory=Group)";
+      }
+      else
+      {
+        objData.IsActiveDirectory = false;
+        objData.Fields.Add("Adspath", "adspath");
+        objData.Fields.Add("UserID", Sitecore.Settings.GetSetting("LDAP.UserField"));
+        objData.Fields.Add("GroupID", Sitecore.Settings.GetSetting("LDAP.GroupField"));
+        objData.Fields.Add("AlternativeUserID", Sitecore.Settings.GetSetting("LDAP.AlternativeUserField"));
+        objData.Fields.Add("AlternativeGroupID", Sitecore.Settings.GetSetting("LDAP.AlternativeGroupField"));
+        objData.Fields.Add("Membership", "GroupMembership");
+        objData.Fields.Add("Members", "uniqueMember");
+        
+        objData.FindUsers = "(objectClass=inetOrgPerson)";
+        objData.FindGroups = "(objectClass=groupOfNames)";
+      }
+      //Load the settings from xml to object
+      objData.LDAPServer = XmlUtil.GetChildValue("LDAPServer",xml_root);
+      objData.AdminUserId = XmlUtil.GetChildValue("AdminUID",xml_root);
+      objData.encryptedAdminPassword = XmlUtil.GetChildValue("AdminPw",xml_root); 
+      objData.AdminPassword = PasswordProtection.DecryptPassword(objData.encryptedAdminPassword);
+      if(XmlUtil.GetChildValue("RememberPw",xml_root) == "True")
+        objData.RememberPassword = true;
+      else
+        objData.RememberPassword = false;
+      objData.Mode = XmlUtil.GetChildValue("Mode",xml_root);  
+      objData.Authorization = XmlUtil.GetChildValue("Authorization",xml_root);  
+      objData.FullName = XmlUtil.GetChildValue("FullName",xml_root);  
+      objData.CategoriseAfter = XmlUtil.GetChildValue("CategoriseAfter",xml_root);  
+      objData.Show = XmlUtil.GetChildValue("Show",xml_root);  
+      if(XmlUtil.GetChildValue("SubItems",xml_root) == "True")
+        objData.SubItems = true;
+      else
+        objData.SubItems = false;
+      XmlNode nList = xml_root.SelectSingleNode("Fields");
+      for (XmlNode itemNode = nList.FirstChild; itemNode != null; itemNode = itemNode.NextSibling)
+      {
+        objData.Fields.Add(itemNode.Attributes.GetNamedItem("sc_Name").Value, itemNode.Attributes.GetNamedItem("ldap_Value").Value);
+      }
+      XmlNode userList = xml_root.SelectSingleNode("Users");
+       for (XmlNode userNode = userList.FirstChild; userNode != null; userNode = userNode.NextSibling)
+      {
+        userName = userNode.Attributes.GetNamedItem("user_name").Value;
+        objData.AddUser(userName);
+      }      
+      XmlNode membershipList = xml_root.SelectSingleNode("Memberships");
+       for (XmlNode membershipNode = membershipList.FirstChild; membershipNode != null; membershipNode = membershipNode.NextSibling)
+      {
+        userName = membershipNode.Attributes.GetNamedItem("user_name").Value;
+        groupName = membershipNode.Attributes.GetNamedItem("group_name").Value;
+        objData.AddRelation(userName, groupName);
+      }     
+      XmlNode groupList = xml_root.SelectSingleNode("Groups");
+       for (XmlNode groupNode = groupList.FirstChild; groupNode != null; groupNode = groupNode.NextSibling)
+      {
+        groupName = groupNode.Attributes.GetNamedItem("group_name").Value;
+        objData.AddGroup(groupName);
+      }     
+
+      return objData; 
+    }
+    
+    public static void GenerateLDAPsettings()
+    {
+      //there is no settings file matching the settings store in the config so generate a new blank file
+      xmlDoc = new XmlDocument();
+      XmlElement document = xmlDoc.CreateElement("Settings");
+      //Create Child elements
+      XmlElement ClientSettings = xmlDoc.CreateElement("Client");
+      XmlElement ExtranetSettings = xmlDoc.CreateElement("Extranet");
+      XmlElement node = xmlDoc.CreateElement("LDAPDirectory");node.InnerText = "True";ClientSettings.AppendChild(node);
+      XmlElement node1 = xmlDoc.CreateElement("LDAPDirectory");node1.InnerText = "True";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("LDAPServer");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("LDAPServer");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("AdminUID");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("AdminUID");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("AdminPw");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("AdminPw");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("RememberPw");node.InnerText = "False";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("RememberPw");node1.InnerText = "False";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Mode");node.InnerText = "Replicate";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Mode");node1.InnerText = "Replicate";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Authorization");node.InnerText = "Mail";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Authorization");node1.InnerText = "Mail";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Fields");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Fields");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Users");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Users");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Groups");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Groups");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Memberships");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Memberships");ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("Show");node.InnerText = "users";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("Show");node1.InnerText = "users";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("CategoriseAfter");node.InnerText = "Full name";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("CategoriseAfter");node1.InnerText = "Full name";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("SubItems");node.InnerText = "True";ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("SubItems");node1.InnerText = "True";ExtranetSettings.AppendChild(node1);
+
+      document.AppendChild(ClientSettings);
+      document.AppendChild(ExtranetSettings);
+      
+      xmlDoc.AppendChild(document);
+      
+      xmlDoc.Save(MainUtil.MapPath(sitecore_Path));
+    }
+    public void saveUserGroupLists(string type)
+    {
+      //Load the xmlfile
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));  
+      
+      //Get the node to be save data to depending on type thus client/external user
+      if(type == "Client")
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Client");
+      else
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Extranet");  
+
+      //First save users Delete the current nodes
+      XmlNode userNode = xml_root.SelectSingleNode("Users");      
+      userNode.RemoveAll();
+      //Now add nodes corresponding to the entries in the datatables    
+      foreach(DataRow user in Users.Rows) 
+      {
+        XmlElement userChild_node = xmlDoc.CreateElement("User");
+        userChild_node.SetAttribute("user_name", user["Users"].ToString());  
+        userNode.AppendChild(userChild_node);     
+      }
+
+      //Same for Memberships
+      XmlNode membershipNode = xml_root.SelectSingleNode("Memberships");      
+      membershipNode.RemoveAll();
+      foreach(DataRow relation in Memberships.Rows) 
+      {
+        XmlElement membershipChild_node = xmlDoc.CreateElement("Membership");
+        membershipChild_node.SetAttribute("group_name", relation["Groups"].ToString());
+        membershipChild_node.SetAttribute("user_name", relation["Users"].ToString());
+        membershipNode.AppendChild(membershipChild_node);       
+      }
+
+      //Same for Groups
+      XmlNode groupNode = xml_root.SelectSingleNode("Groups");      
+      groupNode.RemoveAll();
+      foreach(DataRow group in Groups.Rows) 
+      {
+        XmlElement groupChild_node = xmlDoc.CreateElement("Group");
+        groupChild_node.SetAttribute("group_name", group["Groups"].ToString());
+        groupNode.AppendChild(groupChild_node);       
+      }      
+      //Save the rest of the elements in the datastructure corresponding to the xmlfile
+      XmlUtil.SetValue(CategoriseAfter, xml_root.SelectSingleNode("CategoriseAfter"));            
+      XmlUtil.SetValue(Show,  xml_root.SelectSingleNode("Show"));          
+      XmlUtil.SetValue(SubItems.ToString(), xml_root.SelectSingleNode("SubItems"));                  
+      //Save the file    
+      xmlDoc.Save(MainUtil.MapPath(sitecore_Path));     
+    }
+    
+    public void saveXml(string type)
+    {
+      //Load the xmlfile
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));    
+      //Get the node to be save data to depending on type thus client/external user
+      if(type == "Client")
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Client");
+      else
+        xml_root = xmlDoc.SelectSingleNode("//Settings/Extranet");  
+      
+      //Save the elements in the datastructure corresponding to the xmlfile
+      XmlUtil.SetValue(IsActiveDirectory.ToString(), xml_root.SelectSingleNode("LDAPDirectory"));            
+      XmlUtil.SetValue(LDAPServer,  xml_root.SelectSingleNode("LDAPServer"));          
+      XmlUtil.SetValue(AdminUserId, xml_root.SelectSingleNode("AdminUID"));
+      encryptedAdminPassword = PasswordProtection.EncryptPassword(AdminUserId,AdminPassword);
+      XmlUtil.SetValue(encryptedAdminPassword, xml_root.SelectSingleNode("AdminPw"));
+      AdminPassword = PasswordProtection.DecryptPassword(encryptedAdminPassword);
+      XmlUtil.SetValue(RememberPassword.ToString(), xml_root.SelectSingleNode("RememberPw"));       
+      XmlUtil.SetValue(Mode, xml_root.SelectSingleNode("Mode"));      
+      if (Mode == "Replicate")
+        XmlUtil.SetValue(Authorization, xml_root.SelectSingleNode("Authorization"));      
+      //First delete all the Fields before saving the current from the datastructure
+      XmlNode fieldNode = xml_root.SelectSingleNode("Fields");
+      fieldNode.RemoveAll();
+      for(int i=0;i< Fields.Count;i++) {
+        XmlElement child_node = (XmlElement)xmlDoc.CreateElement("Field");
+        child_node.SetAttribute("sc_Name", Fields.Keys[i].ToString());
+        child_node.SetAttribute("ldap_Value", Fields[i].ToString());
+        fieldNode.AppendChild(child_node);
+        if(Fields.Keys[i].ToString() == "Full name")
+        {
+          FullName = Fields[i].ToString();
+          XmlUtil.SetValue(FullName, xml_root.SelectSingleNode("FullName"));    
+        }
+      }
+      //Save the file    
+      xmlDoc.Save(MainUtil.MapPath(sitecore_Path)); 
+    }
+  }
+}

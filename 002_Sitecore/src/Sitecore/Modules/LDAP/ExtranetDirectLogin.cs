@@ -1,0 +1,38 @@
+using Sitecore;
+using Sitecore.Configuration;
+using Sitecore.SecurityModel;
+using System.DirectoryServices;
+
+namespace Sitecore.Modules.LDAP
+{
+	public class ExtranetDirectLogin
+	{
+        public ExtranetDirectLogin() { }
+
+		public DomainAccessResult Login(string sUser)
+		{
+			DomainAccessResult result = new DomainAccessResult(false, "Could not get usercredentials");
+			
+			if (((sUser != null) && (sUser != "")))
+			{
+				BaseSecurity oSecurity = new BaseSecurity();
+				
+				// Get creditials 
+				SettingsData sd = AbstractSecurity.ldapSettings.ExtranetSettings;
+                DirectoryEntry objADAM = oSecurity.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+				
+				// Login to directory
+				LdapAuthentication Authentication = oSecurity.LoginUser(sUser, objADAM, false);
+				
+				if ((Authentication.result))
+				{
+					Domain domain = new LDAPDomain("extranet", "extranet");
+					UserItem user = domain.GetUser(sd.User.ID);
+					result = domain.Login(user);
+				}
+			}
+			
+			return result;
+		}
+	}
+}

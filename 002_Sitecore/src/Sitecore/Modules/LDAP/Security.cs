@@ -1,0 +1,13 @@
+using System.DirectoryServices;
+using Sitecore.Configuration;
+using Sitecore.Data.Items;
+using Sitecore.Data;
+using Sitecore.Workflows;
+
+namespace Sitecore.Modules.LDAP
+{
+	public class Security : BaseSecurity
+	{
+        public Security() { }
+    }
+}
