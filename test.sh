@@ -3,7 +3,6 @@
 # with xunit's console runner, stops the site and prints "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 dotnet build Security.slnx -nologo -v q -nodeReuse:false || exit 1
 NO_BUILD=1 web/start || { web/stop; exit 1; }
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe

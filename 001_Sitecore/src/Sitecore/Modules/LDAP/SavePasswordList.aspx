@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Sitecore.Modules.LDAP.SavePasswordList, Sitecore.LDAP" AutoEventWireup="false" %>
