@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Data;
 using System.DirectoryServices;
-using Sitecore.Security.Accounts;
 
 namespace Sitecore.Modules.LDAP
 {

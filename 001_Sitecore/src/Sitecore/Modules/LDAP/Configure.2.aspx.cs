@@ -5,8 +5,6 @@ namespace Sitecore.Modules.LDAP
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
     using Sitecore;
-    using Sitecore.Diagnostics;
-    using Sitecore.Text;
     using System.DirectoryServices;
     using System.Collections.Specialized;
 

@@ -2,7 +2,6 @@ namespace Sitecore.Modules.LDAP
 {
   using System;
   using Sitecore;
-  using Sitecore.Diagnostics;
   using Sitecore.Web;
   using Sitecore.Web.UI;
   using Sitecore.Web.UI.HtmlControls;

@@ -1,5 +1,4 @@
 using System;
-using Sitecore.Security;
 using System.Web;
 
 namespace Sitecore.Modules.LDAP
@@ -17,12 +16,20 @@ namespace Sitecore.Modules.LDAP
 		}
 
 		/// <summary>
-		/// Inits the specified http application.
+		/// Inits the specified http application: each request's Windows user is logged in once its session is there.
 		/// </summary>
 		/// <param name="app">The http application.</param>
 		public void Init(HttpApplication app)
 		{
+			app.PostAcquireRequestState += new EventHandler(LoginLogonUser);
+		}
+
+		private void LoginLogonUser(object sender, EventArgs e)
+		{
+			HttpApplication app = (HttpApplication)sender;
 			string logon_user = app.Request.ServerVariables["LOGON_USER"];
+			if (logon_user == null || logon_user == "")
+				return;
 			logon_user = logon_user.Substring(logon_user.LastIndexOf("\\")+1);
 			logon_user = logon_user.Replace("/", "_");
 

@@ -8,8 +8,6 @@ namespace Sitecore.Modules.LDAP
 	using System.Web.SessionState;
 	using System.Web.Services;
 	 
-	using Sitecore.Data.DataProviders;
-	using Sitecore.Diagnostics;
 
 	[WebService(Namespace="http://sitecore.net/ldap/api/")]
 	public class LDAP : System.Web.Services.WebService

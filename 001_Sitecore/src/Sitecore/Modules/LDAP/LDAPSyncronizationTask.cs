@@ -1,7 +1,4 @@
 using System.Collections.Specialized;
-using Sitecore.Globalization;
-using Sitecore.Data.Fields;
-using Sitecore.Security.Accounts;
 
 namespace Sitecore.Modules.LDAP
 {

@@ -1,19 +1,10 @@
 using System.Collections;
 using System.Collections.Specialized;
 using System.IO;
-using Sitecore.Data;
-using Sitecore.Data.Fields;
-using Sitecore.Security.Accounts;
 using System.Web;
 using System.Security.Principal;
-using Sitecore.Web.UI.XmlControls;
-using Sitecore.Xml;
-using Sitecore.Resources.Media;
 using System.Xml;
 using System.Xml.XPath;
-using Sitecore.Diagnostics;
-using Sitecore.Text;
-using Sitecore.Controls.GridViewViewer;
 
 namespace Sitecore.Modules.LDAP
 {

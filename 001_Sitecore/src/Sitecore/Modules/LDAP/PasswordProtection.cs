@@ -1,17 +1,7 @@
 using System;
-using Sitecore.Data;
-using Sitecore.Data.Fields;
-using Sitecore.Security.Accounts;
 using System.Web;
 using System.Security.Principal;
-using Sitecore.Web.UI.XmlControls;
-using Sitecore.Xml;
-using Sitecore.Resources.Media;
 using System.Xml.XPath;
-using Sitecore.Diagnostics;
-using Sitecore.Text;
-using Sitecore.Controls.GridViewViewer;
-using Sitecore.Security.Cryptography;
 using System.Web.Security;
 
 namespace Sitecore.Modules.LDAP

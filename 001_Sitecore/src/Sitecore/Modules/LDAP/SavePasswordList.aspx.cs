@@ -7,11 +7,8 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.IO;
 
-using Sitecore.Resources;
 using Sitecore.Web.UI;
 using Sitecore.Web.UI.HtmlControls;
-using Sitecore.Web.UI.Pages;
-using Sitecore.Security;
 
 namespace Sitecore.Modules.LDAP {
     public class SavePasswordList : System.Web.UI.Page {

@@ -4,24 +4,12 @@ using System.Data;
 using System.DirectoryServices;
 using System.Collections.Specialized;
 using Sitecore;
-using Sitecore.IO;
-using Sitecore.IO.Demographics;
-using Sitecore.Configuration;
-using Sitecore.Data;
-using Sitecore.Text;
 using Sitecore.Web;
-using Sitecore.Web.UI.Pages;
-using Sitecore.Web.UI.Controls;
 using Sitecore.Web.UI.HtmlControls;
-using Sitecore.Web.UI.Sheer;
-using Sitecore.Publishing;
-using Sitecore.Jobs;
-using Sitecore.Diagnostics;
 // Define the right exception class depending on the sitecore_version
 #if SC_PRE_48
 using ApplicationException = System.ApplicationException;
 #else
-using ApplicationException = Sitecore.Exceptions.ApplicationException;
 #endif
 
 namespace Sitecore.Modules.LDAP{
@@ -315,6 +303,8 @@ namespace Sitecore.Modules.LDAP{
       node1 = xmlDoc.CreateElement("CategoriseAfter");node1.InnerText = "Full name";ExtranetSettings.AppendChild(node1);
       node = xmlDoc.CreateElement("SubItems");node.InnerText = "True";ClientSettings.AppendChild(node);
       node1 = xmlDoc.CreateElement("SubItems");node1.InnerText = "True";ExtranetSettings.AppendChild(node1);
+      node = xmlDoc.CreateElement("FullName");ClientSettings.AppendChild(node);
+      node1 = xmlDoc.CreateElement("FullName");ExtranetSettings.AppendChild(node1);
 
       document.AppendChild(ClientSettings);
       document.AppendChild(ExtranetSettings);

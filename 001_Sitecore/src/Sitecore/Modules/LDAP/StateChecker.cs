@@ -1,28 +1,17 @@
 using System;
 using Sitecore;
-using Sitecore.Configuration;
-using Sitecore.Data;
-using Sitecore.Diagnostics;
-using Sitecore.IO;
-using Sitecore.Pipelines.GetContentEditorWarnings;
-using Sitecore.Resources;
-using Sitecore.Text;
 using Sitecore.Web;
 using Sitecore.Web.UI;
-using Sitecore.Web.UI.Pages;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.ComponentModel;
-using Sitecore.Data.Items;
-using Sitecore.Globalization;
 // Define the right localization class depending on the sitecore_version
 #if SC_PRE_50 || SC_41_to_48
 using Localization = Sitecore.Globalization.Translate;
 #elif SC_NEW_LOCALIZATION
 using Localization = Sitecore.GuidelinesForUrlLanguagesApollo.Localization;
 #else
-using Localization = Sitecore.Data.Managers.Localization;
 #endif
 
 /********************************************************************/

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="Sitecore.Modules.LDAP.WindowsAuthorizationLogin, Sitecore.LDAP" AutoEventWireup="false" %>
+<%@ Page Language="C#" Inherits="Sitecore.Modules.LDAP.WindowsAuthorizationLogin, Sitecore.LDAP" AutoEventWireup="false" EnableEventValidation="false" %>
 <%@ Register TagPrefix="sc" Namespace="Sitecore.ClientControls" Assembly="Stubs.Sitecore001" %>
 <%@ Register TagPrefix="ldap" Namespace="Sitecore.Modules.LDAP" Assembly="Sitecore.LDAP" %>
 <html>

@@ -64,7 +64,7 @@ namespace Sitecore.Modules.LDAP
 				if (nd.Name == "LDAPServer") nd.InnerXml = settingsDoc.SelectSingleNode(rootPath+"/LDAPServer").InnerXml;
 				if (nd.Name == "AdminUID") nd.InnerXml = settingsDoc.SelectSingleNode(rootPath+"/AdminUID").InnerXml;
 				if (nd.Name == "AdminPw") nd.InnerXml = settingsDoc.SelectSingleNode(rootPath+"/AdminPw").InnerXml;
-				if (nd.Name == "Mode") if (nd.InnerXml == "Live") nd.InnerXml = "LiveValidation"; else nd.InnerXml = settingsDoc.SelectSingleNode(rootPath+"/Mode").InnerXml; 
+				if (nd.Name == "Mode") if (settingsDoc.SelectSingleNode(rootPath+"/Mode").InnerXml == "Live") nd.InnerXml = "LiveValidation"; else nd.InnerXml = settingsDoc.SelectSingleNode(rootPath+"/Mode").InnerXml; 
 				if (nd.Name == "Fields") 
 				{
 					XmlNode fieldsnode = settingsDoc.SelectSingleNode(rootPath+"/Fields");

@@ -6,32 +6,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.DirectoryServices;
-using Sitecore.Configuration;
-using Sitecore.Data;
-using Sitecore.Data.Archiving;
-using Sitecore.Data.Comparers;
-using Sitecore.Data.DataProviders;
-using Sitecore.Data.Fields;
-using Sitecore.Data.Indexing;
-using Sitecore.Data.Items;
-using Sitecore.Data.Managers;
-using Sitecore.Data.Proxies;
-using Sitecore.Data.Query;
-using Sitecore.Data.Serialization;
-using Sitecore.Data.Templates;
-using Sitecore.Data.Validators;
-using Sitecore.Data.Workflows;
-using Sitecore.Diagnostics;
-using Sitecore.Globalization;
-using Sitecore.Layouts;
-using Sitecore.Links;
-using Sitecore.Security;
-using Sitecore.Security.AccessControl;
-using Sitecore.Security.Accounts;
-using Sitecore.Text;
 using Sitecore.Web;
-using Sitecore.Web.UI.Sheer;
-using Sitecore.Xml;
 
 namespace Sitecore.Modules.LDAP
 {

@@ -5,8 +5,6 @@
   using Sitecore.Web;
   using Sitecore.Web.UI;
   using Sitecore.Web.UI.HtmlControls;
-  using Sitecore.Security;
-  using Sitecore.Resources;
 
   public class LDAPWelcome : System.Web.UI.Page
   {

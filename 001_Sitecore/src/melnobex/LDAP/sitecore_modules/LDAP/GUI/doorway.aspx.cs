@@ -16,7 +16,7 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.GUI
             string seps = "?&=";
             string[] split = Request.Url.ToString().Split(seps.ToCharArray());
 
-            string frameSource = "Configure.aspx?Configure=" + HttpUtility.UrlEncode(split[2]) + "&Mode=" + HttpUtility.UrlEncode(split[5]);
+            string frameSource = "Configure.aspx?Configure=" + HttpUtility.UrlEncode(split[2]) + "&Mode=" + HttpUtility.UrlEncode(split[4]);
             Literal1.Text = "<iframe name='embeddedFrame' width='100%' height='100%' src='" + HttpUtility.HtmlAttributeEncode(frameSource) + "'  />";
         }
 
