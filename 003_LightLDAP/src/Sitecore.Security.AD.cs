@@ -12,8 +12,6 @@ using System.Diagnostics;
 using System.Web.Profile;
 
 using Sitecore.Security.Accounts;
-using Sitecore.Security.AccessControl;
-using Sitecore.Data.Managers;
 
 namespace LightLDAP
 {
@@ -217,7 +215,7 @@ namespace LightLDAP
                         ConditionLog.Debug("SitecoreADProfileProvider.DeleteProfile - trying to \"delete\" a property {0} from the user's {1} profile", propertyName, username);
                                                 
                         // InvokeSet with a single null clears the attribute whatever its type,
-                        // booleans included. No CommitChanges follows here.
+                        // booleans included; the cleared attributes are committed below.
                         adUser.InvokeSet(property.ADName, new object[] { null });
                         profilesCount = 1;
                     }
@@ -227,6 +225,7 @@ namespace LightLDAP
                     }
                 }
 
+                adUser.CommitChanges();
                 adUser.Close();
             }
 
@@ -686,11 +685,13 @@ namespace LightLDAP
 
                             // creating a value of the proper type
                             var value = SettingsPropertyValueFactory.CreateSettingsPropertyValue(property);
+                            // added before reading, so an unset attribute (InvokeGet throws) keeps the
+                            // default value and the property can still be written
+                            values.Add(value);
 
                             // setting the value
                             value.PropertyValue = adUser.InvokeGet(property.ADName);
 
-                            values.Add(value);
                             // removing the property from the collection in case other providers will be used
                             collection.Remove(property.Name);
                         }

@@ -381,15 +381,16 @@ namespace LightLDAP
 
       try
       {
-        // The group is located by sAMAccountName, but the delete call needs its cn, which is read
-        // from the search result.
+        // The group is located by sAMAccountName, but the delete call needs its name relative to the
+        // root (the group may sit in a container below it), which is read from the search result.
         DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(roleName)));
         SearchResult role = searcher.FindOne();
 
         if(role != null)
         {
           ConditionLog.Debug("SitecoreADRoleProvider.DeleteRole - trying to delete a role {0}", roleName);
-          root.Invoke("Delete", "group", string.Format("{0}={1}", "cn", (string)role.Properties["cn"][0]));
+          string groupDN = DNParser.Parse(role.Path).DN;
+          root.Invoke("Delete", "group", groupDN.Substring(0, groupDN.Length - DNParser.Parse(root.Path).DN.Length - 1));
           root.CommitChanges();
           result = true;
           Sitecore.Diagnostics.Log.Info("The role was deleted", this);
@@ -460,7 +461,7 @@ namespace LightLDAP
         }
       }
 
-      if (existingRoles.Count > 0)        
+      if (existingRoles.Count > 0 && existingUsers.Count > 0)        
       {
         DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
         SearchResultCollection roleCollection = searcher.FindAll();
@@ -550,9 +551,9 @@ namespace LightLDAP
         // Every requested role is checked here, including roles already dropped as non-existent.
         foreach (string role in roleNames)
         {
-          if (IsUserInRole(user, role))
+          if (Array.TrueForAll(usernames, name => IsUserInRole(name, role)))
           {
-            // A role is skipped for all users as soon as any one user already belongs to it.
+            // A role is skipped only when every user already belongs to it.
             existingRoles.Remove(role);
           }
         }

@@ -87,7 +87,7 @@ namespace LightLDAP
                     }
 
                     // just in case the property value has really changed since the LDAP operation is pretty expensive
-                    if (this.PropertyValues[propertyName].IsDirty && ((string)this.PropertyValues[propertyName].PropertyValue != value))
+                    if ((string)this.PropertyValues[propertyName].PropertyValue != value)
                     {
                         SetPropertyValueCore(propertyName, value);
                     }
