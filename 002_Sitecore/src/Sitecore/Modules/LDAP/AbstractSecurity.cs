@@ -4,13 +4,11 @@ namespace Sitecore.Modules.LDAP {
 	using System.DirectoryServices;
 	using System.IO;
 	using System.Security;
-	using Sitecore.Common;
 	using Sitecore.Configuration;
 	using Sitecore.Data;
 	using Sitecore.Data.Fields;
 	using Sitecore.Data.Items;
 	using Sitecore.Diagnostics;
-	using Sitecore.Links;
 	using Sitecore.SecurityModel;
 
 	/// <summary>

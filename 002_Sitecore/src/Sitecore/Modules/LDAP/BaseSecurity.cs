@@ -305,12 +305,13 @@ namespace Sitecore.Modules.LDAP
         {
             LdapAuthentication logAuth = new LdapAuthentication(false, "Could not validate this user!");
             SettingsData sd = AbstractSecurity.ldapUtil.ReturnSettings(isClient);
+            sd.User = null;
 
             string temp = "(&" + sd.GetDirectoryUsers + sd.GetDirectoryUser + ")";
             temp = temp.Replace("$user", EscapeLdapFilterValue(userName));
             DataTable res = GetDirectoryData(conn, temp, sd.SizeLimit, sd.DirectoryFields);
 
-            if (res != null)
+            if (res != null && res.Rows.Count > 0)
             {
                 string mem = GetPrimaryGroupName(res.Rows[0]["ldapPrimaryGroup"], res.Rows[0]["ldapObjectSid"].ToString(), sd);
 
@@ -657,7 +658,7 @@ namespace Sitecore.Modules.LDAP
 
                 }
                 // Add the roles to the parents directory
-                m_settings.XmlGroups.AddNestedGroup(nestedRoleItem.Name, drRole["ldapGroupfield"].ToString(), nestedRoleItem.ID.ToString(), newRole.Name);
+                m_settings.XmlGroups.AddNestedGroup(nestedRoleItem.Name, drNested["ldapGroupfield"].ToString(), nestedRoleItem.ID.ToString(), newRole.Name);
 
                 if (addMembers)
                 {

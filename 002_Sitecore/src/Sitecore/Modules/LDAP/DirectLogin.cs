@@ -70,6 +70,8 @@ namespace Sitecore.Modules.LDAP {
 					} else {
 						GotoStartPage();
 					}
+				} else {
+					GotoStartPage();
 				}
 			} catch (Exception ex) {
 				// Only the HTML-encoded message is written, which prevents markup injection into

@@ -2,7 +2,6 @@ using System.DirectoryServices;
 using Sitecore.Configuration;
 using Sitecore.Data.Items;
 using Sitecore.Data;
-using Sitecore.Workflows;
 
 namespace Sitecore.Modules.LDAP
 {

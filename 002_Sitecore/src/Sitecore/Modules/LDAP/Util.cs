@@ -1,6 +1,5 @@
 namespace Sitecore.Modules.LDAP {
 	using System.Security;
-	using Sitecore.Common;
 	using Sitecore.Configuration;
 	using Sitecore.Data;
 	using Sitecore.Data.Items;

@@ -13,7 +13,6 @@ using Sitecore.SecurityModel;
 using Sitecore.Data.Items;
 using Sitecore.Data;
 using Sitecore.Data.Fields;
-using Sitecore.Data.Templates;
 
 namespace Sitecore.Modules.LDAP
 {

@@ -1,0 +1,4 @@
+<%@ Page Language="C#" %>
+<%-- Stand-in for a host layout that places the sublayout layouts/ldap_domainExtranetLogin. --%>
+<%@ Register TagPrefix="ldap" TagName="Login" Src="ldap_domainExtranetLogin.ascx" %>
+<html><body><form runat="server"><ldap:Login ID="login" runat="server" /></form></body></html>
