@@ -318,7 +318,8 @@ namespace System.DirectoryServices
                 return Normalize((string)value) == Normalize(text);
             }
             int number;
-            return value is int ? int.TryParse(text, out number) && number == (int)value : string.Equals(value.ToString(), text, StringComparison.OrdinalIgnoreCase);
+            // string matching ignores case and leading and trailing spaces
+            return value is int ? int.TryParse(text, out number) && number == (int)value : string.Equals(value.ToString().Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>A subtree search.</summary>
