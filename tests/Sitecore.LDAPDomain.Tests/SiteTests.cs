@@ -49,6 +49,8 @@ namespace Sitecore.Modules.LDAP.Tests
                 Assert.Contains("Logged in: " + user, browser.Get(browser.Location).Body);
             }
             Assert.EndsWith("/sitecore/login", new Browser().Get(Ldap + "login/directlogin.aspx", "EXAMPLE\\nobody").Location);
+            // a directory user in no group of the groups XML
+            Assert.EndsWith("/sitecore/login", new Browser().Get(Ldap + "login/directlogin.aspx", "EXAMPLE\\cbrown").Location);
             Assert.EndsWith("/sitecore/login", new Browser().Get(Ldap + "login/directlogin.aspx", string.Empty).Location);
         }
 

@@ -351,6 +351,7 @@ namespace Sitecore.Modules.LDAP
                             {
                                 Item itm = domain.Database.Items[sd.User.ID];
                                 itm.Delete();
+                                sd.User = null;
                             }
                             else
                             {
