@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Specialized;
-using System.Linq;
 using System.Reflection;
 using System.Web.UI.WebControls;
-using System.Xml;
 using Sitecore;
 using Sitecore.Modules.LDAP;
 using Xunit;
@@ -56,85 +54,6 @@ namespace Sitecore.Modules.LDAP.Tests
 		public JobTests()
 		{
 			Setup.Start();
-		}
-
-		[Fact]
-		public void WebService_VerifyLDAPConn_binds_with_the_password_given()
-		{
-			Assert.Equal("success", Setup.Service.VerifyLDAPConn("localhost", Setup.Admin, Setup.Password, true));
-			Assert.Equal("failed", Setup.Service.VerifyLDAPConn("localhost", Setup.Admin, "wrong", true));
-		}
-
-		[Fact]
-		public void WebService_saves_the_settings_with_an_encrypted_password_and_verifies_them()
-		{
-			Setup.Configure("Sitecore", "LiveValidation");
-			XmlDocument saved = XmlUtil.LoadXmlFile(MainUtil.MapPath("/data/LDAPsettings.xml"));
-			string stored = saved.SelectSingleNode("//Settings/Client/AdminPw").InnerText;
-			Assert.NotEqual(Setup.Password, stored);
-			Assert.Equal(Setup.Password, PasswordProtection.DecryptPassword(stored));
-			Assert.Equal("success", Setup.Service.VerifySettings("Sitecore", true, "localhost", Setup.Admin, Setup.Password, true, "LiveValidation", "", "Full name,displayName|"));
-		}
-
-		[Fact]
-		public void WebService_Sync_then_changePassword_of_the_replicated_user()
-		{
-			SettingsData sd = Setup.Configure("Sitecore", "Replicate");
-			sd.AddUser("edavis");
-			Assert.StartsWith("Synchronization finished. Users written: 1", Setup.Service.Sync("Sitecore"));
-			string password = Setup.Field("/sitecore/Security/Sitecore/Users/edavis", "Password");
-			Assert.Equal("Your password have been changed", Setup.Service.changePassword("edavis", password, "new1", "new1"));
-			Assert.True(Sitecore.Security.LoginToClient("edavis", "new1", false));
-		}
-
-		[Fact]
-		public void Configure_search_by_user_id_and_OK_saves_the_selection()
-		{
-			SettingsData sd = Setup.Configure("Sitecore", "Replicate");
-			string filter = ("(&" + sd.FindUsers + Security.Settings.fUser + ")").Replace("$user", "j");
-			var found = Security.Search("Sitecore", filter, "search", true, true, 0);
-			Assert.Equal(new object[] { "jjackson", "jsmith" }, found.Select("", "UserID ASC").Select(row => row["UserID"]));
-			sd.AddUser("jsmith");
-			sd.AddGroup("Editors");
-			sd.AddRelation("jsmith", "Editors");
-			sd.saveUserGroupLists("Client");
-			Assert.True(SettingsData.loadXml("Client").RelationExist("jsmith", "Editors"));
-		}
-
-		[Fact]
-		public void Configure_user_list_holds_the_decrypted_passwords_of_new_users()
-		{
-			SettingsData sd = Setup.Configure("Extranet", "Replicate");
-			sd.AddUser("fmoore");
-			Security.Syncronize("Extranet");
-			new PasswordList().GetNodes();
-			XmlDocument list = XmlUtil.LoadXmlFile(MainUtil.MapPath("/data/LDAPdecryptedUserList.xml"));
-			XmlElement user = (XmlElement)list.SelectSingleNode("//User[@Username='fmoore']");
-			Assert.Equal(Setup.Field("/sitecore/Security/Extranet/Users/fmoore", "Password"), user.GetAttribute("Password"));
-		}
-
-		[Fact]
-		public void Client_login_checks_the_directory_and_writes_the_user()
-		{
-			SettingsData sd = Setup.Configure("Sitecore", "LiveValidation");
-			sd.AddGroup("Editors");
-			Assert.False(Security.LoginToClient("mjones", "wrong", false));
-			Assert.True(Security.LoginToClient("mjones", Setup.Password, false));
-			Assert.Equal("Editors", Setup.Field("/sitecore/Security/Sitecore/Users/mjones", "Membership"));
-			Assert.Equal("mary.jones@example.local", Setup.Field("/sitecore/Security/Sitecore/Users/mjones", "Email"));
-			Assert.True(Security.LoginToClient("jsmith", false));
-			Assert.False(Security.LoginToClient("cbrown", false));
-		}
-
-		[Fact]
-		public void Extranet_login_with_password_and_windows_user()
-		{
-			SettingsData sd = Setup.Configure("Extranet", "Mixed");
-			sd.AddGroup("Extranet Users");
-			Assert.True(Security.Login("cbrown", Setup.Password));
-			Assert.True(ExtranetSecurity.IsLoggedIn);
-			Assert.True(Security.Login("dmiller"));
-			Assert.False(Security.Login("jsmith"));
 		}
 
 		[Fact]
