@@ -547,15 +547,15 @@ namespace LightLDAP
         {
           throw new ProviderException("The username can't be blank");            
         }
+      }
 
-        // Every requested role is checked here, including roles already dropped as non-existent.
-        foreach (string role in roleNames)
+      // Every requested role is checked here, including roles already dropped as non-existent.
+      foreach (string role in roleNames)
+      {
+        if (Array.TrueForAll(usernames, name => IsUserInRole(name, role)))
         {
-          if (Array.TrueForAll(usernames, name => IsUserInRole(name, role)))
-          {
-            // A role is skipped only when every user already belongs to it.
-            existingRoles.Remove(role);
-          }
+          // A role is skipped only when every user already belongs to it.
+          existingRoles.Remove(role);
         }
       }
         
