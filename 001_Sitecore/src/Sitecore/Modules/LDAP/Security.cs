@@ -66,24 +66,17 @@ namespace Sitecore.Modules.LDAP
 				int limit = n > 0 ? n : sd.SizeLimit;
 				searcher.SizeLimit = limit;
 				SearchResultCollection found = searcher.FindAll();
-				DataTable table = new DataTable();
 				if (found.Count >= limit)
 				{
-					table.Columns.Add("Result");
-					table.Rows.Add("overloaded");
-					return table;
+					DataTable overloaded = new DataTable();
+					overloaded.Columns.Add("Result");
+					overloaded.Rows.Add("overloaded");
+					return overloaded;
 				}
-				foreach (string key in sd.Fields.AllKeys)
-					table.Columns.Add(key);
-				if (!table.Columns.Contains("Membership"))
-					table.Columns.Add("Membership");
-				if (!table.Columns.Contains("Members"))
-					table.Columns.Add("Members");
+				DataTable table = Table(sd);
 				foreach (SearchResult result in found)
 				{
-					DataRow row = table.NewRow();
-					foreach (string key in sd.Fields.AllKeys)
-						row[key] = Value(result, sd.Fields[key]);
+					DataRow row = Row(table, sd, result);
 					row["Membership"] = users && subItems ? GroupNames(result, sd) : "";
 					row["Members"] = !users && subItems ? MemberList(root, sd, DistinguishedName(result)) : "";
 					table.Rows.Add(row);
@@ -95,6 +88,28 @@ namespace Sitecore.Modules.LDAP
 				Sitecore.Error.LogError("LDAP search failed: " + ex.Message);
 				return null;
 			}
+		}
+
+		/// <summary>A table with a column per configured field, Membership and Members.</summary>
+		static DataTable Table(SettingsData sd)
+		{
+			DataTable table = new DataTable();
+			foreach (string key in sd.Fields.AllKeys)
+				table.Columns.Add(key);
+			if (!table.Columns.Contains("Membership"))
+				table.Columns.Add("Membership");
+			if (!table.Columns.Contains("Members"))
+				table.Columns.Add("Members");
+			return table;
+		}
+
+		/// <summary>A new row of the table holding the result's value of each configured field.</summary>
+		static DataRow Row(DataTable table, SettingsData sd, SearchResult result)
+		{
+			DataRow row = table.NewRow();
+			foreach (string key in sd.Fields.AllKeys)
+				row[key] = Value(result, sd.Fields[key]);
+			return row;
 		}
 
 		static DataTable MissingFields(SettingsData sd, SearchResult user)
@@ -331,12 +346,7 @@ namespace Sitecore.Modules.LDAP
 				}
 				if (sd.Mode == "Replicate")
 					return MasterFactory.GetItem(Folder(client) + "/Users/" + user) != null;
-				DataTable table = new DataTable();
-				foreach (string key in sd.Fields.AllKeys)
-					table.Columns.Add(key);
-				DataRow row = table.NewRow();
-				foreach (string key in sd.Fields.AllKeys)
-					row[key] = Value(result, sd.Fields[key]);
+				DataRow row = Row(Table(sd), sd, result);
 				row["Membership"] = GroupNames(result, sd);
 				ArrayList groups = SelectedGroups(sd, row);
 				if (groups.Count == 0)
