@@ -69,6 +69,12 @@ namespace Sitecore.Modules.LDAP.Tests
 			Assert.Equal("success", Service("VerifyLDAPConn", connection));
 			connection[7] = "wrong";
 			Assert.Equal("failed", Service("VerifyLDAPConn", connection));
+			string[] eDirectory = Settings("LiveValidation");
+			eDirectory[1] = "false";
+			Service("SaveSitecoreSettings", eDirectory);
+			string[] extranet = new[] { "securityType", "Extranet" }.Concat(Settings("LiveValidation")).ToArray();
+			extranet[7] = "jsmith";
+			Assert.Equal("success", Service("VerifySettings", extranet));
 			Configure("Sitecore", "LiveValidation");
 			string stored = Xml(null, "//Client/AdminPw");
 			Assert.NotEqual("", stored);

@@ -106,7 +106,7 @@ namespace Sitecore.Modules.LDAP
 				}
 			}
 			 
-			string strFilter = "(&" + Security.Settings.SitecoreSettings.FindUsers + Security.Settings.fDefaultUser + ")";
+			string strFilter = "(&" + sd.FindUsers + Security.Settings.fDefaultUser + ")";
 			strFilter = strFilter.Replace("$user", sd.AdminUserId);			
 		 
 			DataTable dt = Security.Search(sd, strFilter, "validate", true, true, 0);
