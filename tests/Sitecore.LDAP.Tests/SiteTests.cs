@@ -100,6 +100,7 @@ namespace Sitecore.Modules.LDAP.Tests
 			Configure("Sitecore", "Replicate", "userFalse|1|0|edavis|Edward Davis");
 			Assert.StartsWith("Synchronization finished. Users written: 1", Service("Sync", "securityType", "Sitecore"));
 			string listed = ListedPassword("Sitecore", "edavis");
+			Assert.Matches("^[A-Za-z0-9]{10}$", listed);
 			foreach (string[] change in new[] { new[] { listed, "new1" }, new[] { "new1", listed } })
 				Assert.Equal("Your password have been changed", Service("changePassword", "strUID", "edavis", "strOldPw", change[0], "strNewPw", change[1], "strConfirmPw", change[1]));
 			Assert.Contains("src='Configure.aspx?Configure=Extranet&amp;Mode=Mixed'", new Browser().Get(Module + "gui/doorway.aspx?Configure=Extranet&Mode=Mixed").Body);

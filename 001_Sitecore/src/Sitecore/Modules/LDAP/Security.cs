@@ -14,6 +14,8 @@ namespace Sitecore.Modules.LDAP
 	public static class Security
 	{
 		public static readonly SecuritySettings Settings = new SecuritySettings();
+		// New replicated users' passwords: letters and digits only, as request validation refuses sequences such as "<M" or "&#" typed in.
+		const string Alphanumeric = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
 		/// <summary>
 		/// The settings of both sides, loaded once from LDAPsettings.xml, and the filter terms built
@@ -220,7 +222,9 @@ namespace Sitecore.Modules.LDAP
 						user.SetFieldValue("Blank password", "1");
 						continue;
 					}
-					string password = System.Web.Security.Membership.GeneratePassword(10, 0);
+					byte[] random = new byte[10];
+					new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(random);
+					string password = new string(Array.ConvertAll(random, b => Alphanumeric[b % Alphanumeric.Length]));
 					user.SetFieldValue("Password", password);
 					if (sd.Authorization == "Xml")
 					{
