@@ -340,7 +340,7 @@ namespace System.DirectoryServices
             object account = attributes.ContainsKey("sAMAccountName") ? attributes["sAMAccountName"].FirstOrDefault() : null;
             if (account != null && FindBy("sAMAccountName", account.ToString()) != null)
             {
-                throw new DirectoryServicesCOMException("The account already exists.", 0x800708B0);
+                throw new DirectoryServicesCOMException("The object already exists.", 0x80071392);
             }
             var created = new DirectoryObject { DN = dn };
             foreach (var attribute in attributes.Where(a => a.Value.Count > 0))

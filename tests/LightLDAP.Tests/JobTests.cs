@@ -106,7 +106,8 @@ namespace LightLDAP.Tests
         {
             string role = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.Equal("exists: True\n", Host("do", "CreateRole", "role", role));
-            Assert.StartsWith("System.Configuration.Provider.ProviderException: ", Host("do", "CreateRole", "role", role));
+            // Sales exists (in the fresh sample directory) in another container than the one new groups go to
+            Assert.StartsWith("System.Configuration.Provider.ProviderException: ", Host("do", "CreateRole", "role", "Sales"));
 
             Host("do", "AddUsersToRoles", "users", "bwilson,cbrown", "roles", role);
             Assert.Equal(role + ": bwilson, cbrown, dmiller\n", Host("do", "AddUsersToRoles", "users", "bwilson,dmiller", "roles", role));
@@ -115,7 +116,7 @@ namespace LightLDAP.Tests
             Assert.Equal("deleted: True\n", Host("do", "DeleteRole", "role", role));
             Assert.Equal("exists: False\n", Host("do", "RoleExists", "role", role));
 
-            // a group in a container below the root (of the fresh sample directory)
+            // a group in a container below the root
             Host("do", "RemoveUsersFromRoles", "users", "mjones,sales8888,office046", "roles", "Sales");
             Assert.Equal("deleted: True\n", Host("do", "DeleteRole", "role", "Sales"));
         }
