@@ -449,15 +449,12 @@ namespace LightLDAP
           throw new ProviderException("The username can't be blank");
         }
 
-        // A user is dropped from the whole list if it is missing from any one of the roles, and so
-        // is removed from none of them.
-        foreach (string role in existingRoles)
+        // A user is dropped only when it is in none of the roles; a role it isn't in is passed over
+        // for that user alone, as the directory refuses that remove below.
+        if (!existingRoles.Exists(role => IsUserInRole(user, role)))
         {
-          if (!IsUserInRole(user, role))
-          {
-            existingUsers.Remove(user);
-            ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - removing the user {0} not in role {1} already", user, role);            
-          }
+          existingUsers.Remove(user);
+          ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - removing the user {0} not in any of the roles already", user);            
         }
       }
 

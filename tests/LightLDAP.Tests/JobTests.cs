@@ -112,7 +112,8 @@ namespace LightLDAP.Tests
             Host("do", "AddUsersToRoles", "users", "bwilson,cbrown", "roles", role);
             Assert.Equal(role + ": bwilson, cbrown, dmiller\n", Host("do", "AddUsersToRoles", "users", "bwilson,dmiller", "roles", role));
             Assert.Equal(role + ": bwilson, cbrown, dmiller\n", Host("do", "RemoveUsersFromRoles", "users", "edavis", "roles", role));
-            Assert.Equal(role + ": \n", Host("do", "RemoveUsersFromRoles", "users", "bwilson,cbrown,dmiller", "roles", role));
+            // none of them is in Sales
+            Assert.StartsWith(role + ": \nSales: ", Host("do", "RemoveUsersFromRoles", "users", "bwilson,cbrown,dmiller", "roles", role + ",Sales"));
             Assert.Equal("deleted: True\n", Host("do", "DeleteRole", "role", role));
             Assert.Equal("exists: False\n", Host("do", "RoleExists", "role", role));
 
