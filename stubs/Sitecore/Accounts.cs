@@ -16,9 +16,10 @@ namespace Sitecore.Security
 {
     /// <summary>
     /// Profile provider that works across the other profile providers of the profile section (its
-    /// wrappers): lists hold every provider's records, deletes go to all.
+    /// wrappers): lists hold every provider's records, deletes go to all. Reading and writing the
+    /// property values is left to the derived provider.
     /// </summary>
-    public class SwitchingProfileProvider : ProfileProvider
+    public abstract class SwitchingProfileProvider : ProfileProvider
     {
         private List<ProfileProviderWrapper> wrappers;
 
@@ -40,31 +41,6 @@ namespace Sitecore.Security
             }
         }
 
-        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection)
-        {
-            var result = new SettingsPropertyValueCollection();
-            foreach (var wrapper in this.Wrappers)
-            {
-                foreach (SettingsPropertyValue value in wrapper.Provider.GetPropertyValues(wrapper.Localize(context), collection))
-                {
-                    if (result[value.Name] == null)
-                    {
-                        result.Add(value);
-                    }
-                }
-            }
-
-            return result;
-        }
-
-        public override void SetPropertyValues(SettingsContext context, SettingsPropertyValueCollection collection)
-        {
-            foreach (var wrapper in this.Wrappers)
-            {
-                wrapper.Provider.SetPropertyValues(wrapper.Localize(context), collection);
-            }
-        }
-
         public override int DeleteProfiles(ProfileInfoCollection profiles)
         {
             return this.Wrappers.Sum(wrapper => wrapper.Provider.DeleteProfiles(profiles));
@@ -78,11 +54,6 @@ namespace Sitecore.Security
         public override int DeleteInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
         {
             return this.Wrappers.Sum(wrapper => wrapper.Provider.DeleteInactiveProfiles(authenticationOption, userInactiveSinceDate));
-        }
-
-        public override int GetNumberOfInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
-        {
-            return this.Wrappers.Sum(wrapper => wrapper.Provider.GetNumberOfInactiveProfiles(authenticationOption, userInactiveSinceDate));
         }
 
         public override ProfileInfoCollection GetAllProfiles(ProfileAuthenticationOption authenticationOption, int pageIndex, int pageSize, out int totalRecords)
