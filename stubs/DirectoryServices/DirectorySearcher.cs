@@ -4,6 +4,7 @@
 // case-insensitively, and SearchResult.Path is LDAP://server/DN.
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 
@@ -113,28 +114,10 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
     {
-        private readonly List<SearchResult> results;
-
-        internal SearchResultCollection(List<SearchResult> results)
+        internal SearchResultCollection(List<SearchResult> results) : base(results)
         {
-            this.results = results;
-        }
-
-        public int Count
-        {
-            get { return results.Count; }
-        }
-
-        public SearchResult this[int index]
-        {
-            get { return results[index]; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return results.GetEnumerator();
         }
     }
 
@@ -163,28 +146,10 @@ namespace System.DirectoryServices
         }
     }
 
-    public class ResultPropertyValueCollection : IEnumerable
+    public class ResultPropertyValueCollection : ReadOnlyCollection<object>
     {
-        private readonly List<object> values;
-
-        internal ResultPropertyValueCollection(List<object> values)
+        internal ResultPropertyValueCollection(List<object> values) : base(values)
         {
-            this.values = values;
-        }
-
-        public int Count
-        {
-            get { return values.Count; }
-        }
-
-        public object this[int index]
-        {
-            get { return values[index]; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return values.GetEnumerator();
         }
     }
 }
