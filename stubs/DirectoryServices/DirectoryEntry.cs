@@ -26,7 +26,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private string path;
         private string username;
@@ -288,6 +288,11 @@ namespace System.DirectoryServices
                     changed.Clear();
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 

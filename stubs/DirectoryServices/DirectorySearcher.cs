@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace System.DirectoryServices
 {
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly StringCollection propertiesToLoad = new StringCollection();
 
@@ -58,6 +58,11 @@ namespace System.DirectoryServices
         public SearchResultCollection FindAll()
         {
             return Find(SizeLimit);
+        }
+
+        /// <summary>Holds nothing unmanaged here.</summary>
+        public void Dispose()
+        {
         }
 
         private SearchResultCollection Find(int limit)
@@ -114,9 +119,14 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(List<SearchResult> results) : base(results)
+        {
+        }
+
+        /// <summary>Holds nothing unmanaged here.</summary>
+        public void Dispose()
         {
         }
     }
