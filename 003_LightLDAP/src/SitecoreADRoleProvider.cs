@@ -339,8 +339,8 @@ namespace LightLDAP
       {
         switch ((uint)ex.ErrorCode)
         {
-          // This COM code is the only failure that reaches the caller as a ProviderException;
-          // every other failure is only logged and the method returns as if it worked.
+          // This COM code has its own message; every failure is logged and reaches the caller as a
+          // ProviderException.
           case 0x80071392: //group already exist
             string message = string.Format("The role with the name {0} already exists", roleName);
             Sitecore.Diagnostics.Log.Error(message, this);
@@ -348,12 +348,13 @@ namespace LightLDAP
 
           default:
             Sitecore.Diagnostics.Log.Error("Unknown COM exception: ", ex, this);
-            return;
+            throw new ProviderException(string.Format("The role with the name {0} can't be created", roleName), ex);
         }
       }
       catch (Exception ex)
       {
         Sitecore.Diagnostics.Log.Fatal("Error during the role creation", ex, this);
+        throw new ProviderException(string.Format("The role with the name {0} can't be created", roleName), ex);
       }
     }
     #endregion

@@ -108,6 +108,8 @@ namespace LightLDAP.Tests
             Assert.Equal("exists: True\n", Host("do", "CreateRole", "role", role));
             // Sales exists (in the fresh sample directory) in another container than the one new groups go to
             Assert.StartsWith("System.Configuration.Provider.ProviderException: ", Host("do", "CreateRole", "role", "Sales"));
+            // a name the directory refuses as the new group's relative name
+            Assert.StartsWith("System.Configuration.Provider.ProviderException: ", Host("do", "CreateRole", "role", "Sales, North"));
 
             Host("do", "AddUsersToRoles", "users", "bwilson,cbrown", "roles", role);
             Assert.Equal(role + ": bwilson, cbrown, dmiller\n", Host("do", "AddUsersToRoles", "users", "bwilson,dmiller", "roles", role));
