@@ -75,10 +75,10 @@ namespace LightLDAP
 
     private string GetsAMAccountNameByDN(string dn)
     {
-      // The DN goes into the filter without escaping, so a DN holding parentheses or backslashes
-      // can change the filter.
+      // The DN is escaped like any filter value, so parentheses or escaped commas in it match
+      // literally.
       DirectorySearcher searcher
-        = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "distinguishedName", dn));
+        = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "distinguishedName", EscapeFilterValue(dn)));
       searcher.PropertiesToLoad.Add(Constants.ENTITY_NAME);
       SearchResult roleEntry = searcher.FindOne();
       if (roleEntry != null)
@@ -103,7 +103,7 @@ namespace LightLDAP
     private bool IsEntityIn(string name, string type, DirectoryEntry root)
     {
       DirectorySearcher searcher
-         = new DirectorySearcher(root, string.Format("(&(objectCategory={0})({1}={2}))", type, Constants.ENTITY_NAME, name));
+         = new DirectorySearcher(root, string.Format("(&(objectCategory={0})({1}={2}))", type, Constants.ENTITY_NAME, EscapeFilterValue(name)));
       SearchResult entity = searcher.FindOne();
       return !(entity == null);
     }
@@ -118,7 +118,7 @@ namespace LightLDAP
       foreach (string role in rolenames)
       {
         DirectorySearcher searcher
-          = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", role));
+          = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(role)));
         searcher.PropertiesToLoad.Add("memberOf");
         SearchResult roleEntry = searcher.FindOne();
         if (roleEntry != null)
@@ -304,7 +304,7 @@ namespace LightLDAP
       // users with a direct memberOf link to it.
       int groupID = (int)roleEntry.Properties["primaryGroupToken"][0];
       string filter = string.Format("(&(objectCategory=person)({0}={1})(|(primaryGroupID={2})(memberOf={3})))",
-        Constants.ENTITY_NAME, EscapeFilterPattern(userPattern), groupID, roleDN.ToString());
+        Constants.ENTITY_NAME, EscapeFilterPattern(userPattern), groupID, EscapeFilterValue(roleDN.ToString()));
       searcher = new DirectorySearcher(this.root, filter);
       SearchResultCollection directEntries = this.SafeFindAll(searcher);
       if (directEntries != null)
@@ -325,7 +325,7 @@ namespace LightLDAP
         {
           ConditionLog.Debug("MembershipResolver.GetRoleMembers - searching for the indirect role members");
 
-          filter = string.Format("(&(objectCategory=group)(memberOf={0}))", roleDN.ToString());
+          filter = string.Format("(&(objectCategory=group)(memberOf={0}))", EscapeFilterValue(roleDN.ToString()));
           searcher = new DirectorySearcher(this.root, filter);
           SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
           if (indirectEntries != null)
@@ -404,7 +404,7 @@ namespace LightLDAP
       int groupId = (int)role.Properties["primaryGroupToken"][0];
       DNParser roleDN = DNParser.Parse(role.Path);
       searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1})(|(primaryGroupID={2})(memberOf={3})))",
-        Constants.ENTITY_NAME, EscapeFilterValue(username), groupId, roleDN.ToString()));
+        Constants.ENTITY_NAME, EscapeFilterValue(username), groupId, EscapeFilterValue(roleDN.ToString())));
       SearchResult userEntry = searcher.FindOne();
       if(userEntry != null)
       {
@@ -417,7 +417,7 @@ namespace LightLDAP
         {
           ConditionLog.Debug("MembershipResolver.IsUserInRole - assuming the indirect membership");
           
-          filter = string.Format("(&(objectCategory=group)(memberOf={0}))", roleDN.ToString());
+          filter = string.Format("(&(objectCategory=group)(memberOf={0}))", EscapeFilterValue(roleDN.ToString()));
           searcher = new DirectorySearcher(this.root, filter);
           SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
           if (indirectEntries != null)

@@ -125,6 +125,18 @@ namespace LightLDAP.Tests
         }
 
         [Fact]
+        public void Job6_RoleWithParenthesesInItsName()
+        {
+            string role = "Staff (" + Guid.NewGuid().ToString("N").Substring(0, 8) + ")";
+            Assert.Equal("exists: True\n", Host("do", "CreateRole", "role", role));
+            Assert.Equal(role + ": bwilson\n", Host("do", "AddUsersToRoles", "users", "bwilson", "roles", role));
+            Assert.Equal("roles: Authors, " + role + ", Domain Users\n", Host("do", "GetRolesForUser", "user", "bwilson"));
+            Assert.Equal("in role: True\n", Host("do", "IsUserInRole", "user", "bwilson", "role", role));
+            Assert.Equal(role + ": \n", Host("do", "RemoveUsersFromRoles", "users", "bwilson", "roles", role));
+            Assert.Equal("deleted: True\n", Host("do", "DeleteRole", "role", role));
+        }
+
+        [Fact]
         public void Job7_ProfilesThroughTheHost()
         {
             string name = "Henry " + Guid.NewGuid().ToString("N").Substring(0, 6);
