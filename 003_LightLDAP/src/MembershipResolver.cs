@@ -61,7 +61,7 @@ namespace LightLDAP
         {
           ConditionLog.Debug("MembershipResolver.GetUserMembership - Adding the indirect membership for the user {0}", username);
           // Adds the parents of these groups, walking up level by level; duplicates are dropped.
-          AddUnique(memberships, GetUserMembership(memberships));
+          AddUnique(memberships, GetUserMembership(memberships, new HashSet<string>(StringComparer.OrdinalIgnoreCase)));
         }
 
         return memberships;
@@ -109,13 +109,13 @@ namespace LightLDAP
     }
 
     /// <summary>
-    /// Recurses on each group's parent groups. A cycle of groups that contain each other never
-    /// ends, because only the current level is deduplicated.
+    /// Recurses on each group's parent groups. Each group is looked at once (visited), so a cycle
+    /// of groups that contain each other ends.
     /// </summary>
-    private List<string> GetUserMembership(List<string> rolenames)
+    private List<string> GetUserMembership(List<string> rolenames, HashSet<string> visited)
     {
       List<string> memberships = new List<string>();
-      foreach (string role in rolenames)
+      foreach (string role in rolenames.Where(visited.Add))
       {
         DirectorySearcher searcher
           = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(role)));
@@ -136,8 +136,9 @@ namespace LightLDAP
             }
           }
           AddUnique(memberships, subLevelmemberships);
-          // Recursion goes one level up at a time and stops at groups that have no parents.
-          AddUnique(memberships, GetUserMembership(subLevelmemberships));
+          // Recursion goes one level up at a time and stops at groups that have no parents or
+          // were visited.
+          AddUnique(memberships, GetUserMembership(subLevelmemberships, visited));
         }
       }
 
@@ -285,9 +286,18 @@ namespace LightLDAP
       return GetRoleMembers(rolename, userPattern, false);
     }
 
-    public List<string> GetRoleMembers(string roleName, string userPattern, bool includeIndirectMembers)
+    /// <summary>
+    /// visited holds the groups already looked at on the way down, so nested groups that contain
+    /// each other end; callers leave it out.
+    /// </summary>
+    public List<string> GetRoleMembers(string roleName, string userPattern, bool includeIndirectMembers, HashSet<string> visited = null)
     {
       List<string> users = new List<string>();
+      visited = visited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      if (!visited.Add(roleName))
+      {
+        return users;
+      }
 
       DirectorySearcher searcher
         = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(roleName)));
@@ -319,8 +329,8 @@ namespace LightLDAP
           }
         }
 
-        // Indirect members come from recursing into each group nested in this role, so a cycle of
-        // nested groups never ends.
+        // Indirect members come from recursing into each group nested in this role; a group
+        // already visited adds nothing, so a cycle of nested groups ends.
         if (includeIndirectMembers)
         {
           ConditionLog.Debug("MembershipResolver.GetRoleMembers - searching for the indirect role members");
@@ -336,7 +346,7 @@ namespace LightLDAP
               string indirectRole = this.GetsAMAccountNameByDN(indirectRoleDN.ToString());
               if (!string.IsNullOrEmpty(indirectRole))
               {
-                users = AddUnique(users, GetRoleMembers(indirectRole, userPattern, true));
+                users = AddUnique(users, GetRoleMembers(indirectRole, userPattern, true, visited));
               }
             }
           }
@@ -388,8 +398,18 @@ namespace LightLDAP
       return IsUserInRole(username, rolename, Settings.IndirectMembership);
     }
 
-    public bool IsUserInRole(string username, string rolename, bool assumeIndirectMembership)
+    /// <summary>
+    /// visited holds the groups already looked at on the way down, so nested groups that contain
+    /// each other end; callers leave it out.
+    /// </summary>
+    public bool IsUserInRole(string username, string rolename, bool assumeIndirectMembership, HashSet<string> visited = null)
     {
+      visited = visited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      if (!visited.Add(rolename))
+      {
+        return false;
+      }
+
       string filter = string.Format("(&(objectCategory=group)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(rolename));
       DirectorySearcher searcher = new DirectorySearcher(this.root, filter);
       searcher.PropertiesToLoad.Add("primaryGroupToken");
@@ -427,7 +447,7 @@ namespace LightLDAP
               DNParser indirectRoleDN = DNParser.Parse(indirectRoleEntry.Path);
               string indirectRole = this.GetsAMAccountNameByDN(indirectRoleDN.ToString());
               // Returns true on the first nested group that holds the user, searching depth first.
-              if (!string.IsNullOrEmpty(indirectRole) && IsUserInRole(username, indirectRole, true))
+              if (!string.IsNullOrEmpty(indirectRole) && IsUserInRole(username, indirectRole, true, visited))
               {
                 return true;
               }

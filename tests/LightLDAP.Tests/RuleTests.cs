@@ -83,6 +83,25 @@ namespace LightLDAP.Tests
                 Resolver().GetUserMembership("agarcia", "Domain Users", indirect).OrderBy(name => name));
         }
 
+        [Fact]
+        public void NestedGroupsInACycleEnd()
+        {
+            // Authors is in Editors; putting Editors in Authors too closes the cycle
+            var authors = new DirectoryEntry("LDAP://localhost/CN=Authors,OU=Groups,DC=example,DC=local", "EXAMPLE\\Administrator", "Passw0rd!");
+            authors.Invoke("Add", "LDAP://localhost/CN=Editors,OU=Groups,DC=example,DC=local");
+            try
+            {
+                Assert.Equal(new[] { "Authors", "Domain Users", "Editors" }, Resolver().GetUserMembership("agarcia", "Domain Users", true).OrderBy(name => name));
+                Assert.Equal(new[] { "agarcia", "bwilson", "jsmith", "mjones", "user8888" }, Resolver().GetRoleMembers("Editors", true).OrderBy(name => name));
+                Assert.True(Resolver().IsUserInRole("agarcia", "Editors", true));
+                Assert.False(Resolver().IsUserInRole("cbrown", "Editors", true));
+            }
+            finally
+            {
+                authors.Invoke("Remove", "LDAP://localhost/CN=Editors,OU=Groups,DC=example,DC=local");
+            }
+        }
+
         [Theory]
         [InlineData("LDAP://localhost/CN=Editors,OU=Groups,DC=example,DC=local", "CN=Editors,OU=Groups,DC=example,DC=local")]
         [InlineData("LDAP://localhost/OU=Groups,DC=example,DC=local", "OU=Groups,DC=example,DC=local")]
