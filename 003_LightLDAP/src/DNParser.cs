@@ -2,6 +2,7 @@ using Sitecore.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace LightLDAP
 {
@@ -22,14 +23,9 @@ namespace LightLDAP
       ou = new List<string>();
       dc = new List<string>();
 
-      // A DN with an escaped comma isn't split at all, so all three lists stay empty and Name will
-      // throw.
-      if (dn.Contains(@"\,"))
-      {
-        return;
-      }
-
-      string[] args = dn.Split(',');
+      // The DN is split only at commas that aren't escaped, so "CN=Smith\, John,OU=Users" gives
+      // the parts "CN=Smith\, John" and "OU=Users".
+      string[] args = Regex.Split(dn, @"(?<!\\),");
       foreach (string arg in args)
       {
         if (arg.StartsWith("cn=", StringComparison.InvariantCultureIgnoreCase))
