@@ -147,9 +147,10 @@ namespace LightLDAP
     {
       ConditionLog.Debug("SitecoreADMembershipProvider.CreateUser - username: {0}", username);
 
-      // When the provider requires a question and answer, fixed placeholder values replace
-      // whatever the caller passed, so creation doesn't fail for lack of them.
-      if (RequiresQuestionAndAnswer)
+      // When the provider requires a question and answer and the caller passed neither, fixed
+      // placeholder values fill them, so creation doesn't fail for lack of them; a caller's own
+      // question and answer are kept.
+      if (RequiresQuestionAndAnswer && string.IsNullOrEmpty(passwordQuestion) && string.IsNullOrEmpty(passwordAnswer))
       {
         passwordQuestion = "undefined";
         passwordAnswer = "undefined";
