@@ -316,6 +316,8 @@ namespace LightLDAP
       string filter = string.Format("(&(objectCategory=person)({0}={1})(|(primaryGroupID={2})(memberOf={3})))",
         Constants.ENTITY_NAME, EscapeFilterPattern(userPattern), groupID, EscapeFilterValue(roleDN.ToString()));
       searcher = new DirectorySearcher(this.root, filter);
+      // Paged, so a role with more members than the server's size limit is listed whole.
+      searcher.PageSize = 1000;
       SearchResultCollection directEntries = this.SafeFindAll(searcher);
       if (directEntries != null)
       {

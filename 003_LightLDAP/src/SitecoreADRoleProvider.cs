@@ -196,10 +196,12 @@ namespace LightLDAP
     /// <returns>Array of the group names</returns>
     public override string[] GetAllRoles()
     {
-      // Finds every group under the root, with no paging limit set here.
-      DirectorySearcher searcher = new DirectorySearcher(root, "(objectCategory=group)");
+      // Finds every group under the root, page by page, so the server's size limit doesn't cut
+      // the list short.
+      using DirectorySearcher searcher = new DirectorySearcher(root, "(objectCategory=group)");
+      searcher.PageSize = 1000;
 
-      SearchResultCollection resultCollection = searcher.FindAll();
+      using SearchResultCollection resultCollection = searcher.FindAll();
 
       ConditionLog.Debug("SitecoreADRoleProvider.GetAllRoles - number of roles found: {0}", resultCollection.Count);
 

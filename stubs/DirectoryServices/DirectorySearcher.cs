@@ -49,6 +49,10 @@ namespace System.DirectoryServices
         /// <summary>At most this many results; 0 means no limit.</summary>
         public int SizeLimit { get; set; }
 
+        /// <summary>Asks for paged results (called by part 003); this directory has no server
+        /// size limit and returns all results in one go.</summary>
+        public int PageSize { get; set; }
+
         public SearchResult FindOne()
         {
             SearchResultCollection results = Find(1);
