@@ -165,7 +165,7 @@ namespace LightLDAP
         // Throws if the user entry has no primaryGroupID.
         int groupId = (int)userEntry.Properties["primaryGroupID"][0];
 
-        DirectoryEntry entryToUse = userEntry.GetDirectoryEntry();
+        using DirectoryEntry entryToUse = userEntry.GetDirectoryEntry();
         // tokenGroups is a computed attribute, so it has to be fetched with RefreshCache before it
         // can be read.
         entryToUse.RefreshCache(new string[] { "tokenGroups" });
@@ -185,9 +185,13 @@ namespace LightLDAP
         searcher.PropertiesToLoad.Add(Constants.ENTITY_NAME);
 
         ConditionLog.Debug("MembershipResolver.GetUserPrimaryGroup - Trying to find the primary group name for user {0}", username);
-        // SafeFindAll returns null on InvalidOperationException or NotSupportedException, and the
-        // loop below then throws.
-        SearchResultCollection systemGroupsEntry = this.SafeFindAll(searcher);
+        // SafeFindAll returns null on InvalidOperationException or NotSupportedException; no
+        // primary group is found then.
+        using SearchResultCollection systemGroupsEntry = this.SafeFindAll(searcher);
+        if (systemGroupsEntry == null)
+        {
+          return groupName;
+        }
 
         foreach (SearchResult group in systemGroupsEntry)
         {
@@ -318,7 +322,7 @@ namespace LightLDAP
       searcher = new DirectorySearcher(this.root, filter);
       // Paged, so a role with more members than the server's size limit is listed whole.
       searcher.PageSize = 1000;
-      SearchResultCollection directEntries = this.SafeFindAll(searcher);
+      using SearchResultCollection directEntries = this.SafeFindAll(searcher);
       if (directEntries != null)
       {
         ConditionLog.Debug("MembershipResolver.GetRoleMembers - the role {0} contains the users of pattern {1}", roleName, userPattern);
@@ -339,7 +343,7 @@ namespace LightLDAP
 
           filter = string.Format("(&(objectCategory=group)(memberOf={0}))", EscapeFilterValue(roleDN.ToString()));
           searcher = new DirectorySearcher(this.root, filter);
-          SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
+          using SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
           if (indirectEntries != null)
           {
             foreach (SearchResult indirectRoleEntry in indirectEntries)
@@ -441,7 +445,7 @@ namespace LightLDAP
           
           filter = string.Format("(&(objectCategory=group)(memberOf={0}))", EscapeFilterValue(roleDN.ToString()));
           searcher = new DirectorySearcher(this.root, filter);
-          SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
+          using SearchResultCollection indirectEntries = this.SafeFindAll(searcher);
           if (indirectEntries != null)
           {
             foreach (SearchResult indirectRoleEntry in indirectEntries)

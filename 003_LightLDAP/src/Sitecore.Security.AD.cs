@@ -543,11 +543,11 @@ namespace LightLDAP
             {
                 var property = new ADSettingsProperty(ProfileBase.Properties[propertyName]);
 
-                var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
+                using var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
                 var iadUser = searcher.FindOne();
                 if (iadUser != null)
                 {
-                    var adUser = iadUser.GetDirectoryEntry();
+                    using var adUser = iadUser.GetDirectoryEntry();
 
                     try
                     {

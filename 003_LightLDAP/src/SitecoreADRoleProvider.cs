@@ -463,17 +463,17 @@ namespace LightLDAP
 
       if (existingRoles.Count > 0 && existingUsers.Count > 0)        
       {
-        DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
-        SearchResultCollection roleCollection = searcher.FindAll();
+        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
+        using SearchResultCollection roleCollection = searcher.FindAll();
         ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - the number of roles to remove the users from: {0}", roleCollection.Count);
 
         foreach (SearchResult entry in roleCollection)
         {
-          DirectoryEntry roleEntry = entry.GetDirectoryEntry();
+          using DirectoryEntry roleEntry = entry.GetDirectoryEntry();
 
           // The same user search runs again for each group found.
-          searcher = new DirectorySearcher(root, GetEntityListFilter("user", existingUsers.ToArray(), "sAMAccountName"));
-          SearchResultCollection usersCollection = searcher.FindAll();
+          using DirectorySearcher usersSearcher = new DirectorySearcher(root, GetEntityListFilter("user", existingUsers.ToArray(), "sAMAccountName"));
+          using SearchResultCollection usersCollection = usersSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - the number of user found in role {0}: {1}", roleEntry.Name, usersCollection.Count);
 
           foreach (SearchResult groupEntry in usersCollection)
@@ -562,17 +562,17 @@ namespace LightLDAP
 
       if (existingRoles.Count > 0)
       { 
-        DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
-        SearchResultCollection roleCollection = searcher.FindAll();
+        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
+        using SearchResultCollection roleCollection = searcher.FindAll();
         ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - the number of roles to add the users to: {0}", roleCollection.Count);
 
         foreach (SearchResult entry in roleCollection)
         {
-          DirectoryEntry roleEntry = entry.GetDirectoryEntry();
+          using DirectoryEntry roleEntry = entry.GetDirectoryEntry();
 
           // Domain prefixes are trimmed so the names can be matched against sAMAccountName.
-          searcher = new DirectorySearcher(root, GetEntityListFilter("user", DNParser.TrimDomain(usernames), "sAMAccountName"));
-          SearchResultCollection userCollection = searcher.FindAll();
+          using DirectorySearcher userSearcher = new DirectorySearcher(root, GetEntityListFilter("user", DNParser.TrimDomain(usernames), "sAMAccountName"));
+          using SearchResultCollection userCollection = userSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - the number of users to add to the roles: {0}", userCollection.Count);
           
           foreach (SearchResult groupEntry in userCollection)
