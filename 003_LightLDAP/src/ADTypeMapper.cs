@@ -9,10 +9,9 @@ namespace LightLDAP
   public class ADTypeMapper
   {
     /// <summary>
-    /// Lazily created singleton. The null check is not locked, so two threads can each create an
-    /// instance on first use.
+    /// The one instance, created with the class, so threads using Mapper at once share it.
     /// </summary>
-    private static ADTypeMapper mapper;
+    private static ADTypeMapper mapper = new ADTypeMapper();
 
     /// <summary>
     /// Gets the mapper.
