@@ -441,11 +441,11 @@ namespace LightLDAP
         }
       }
 
-      // Stores names with the domain part removed, while the Remove calls below use the untrimmed
-      // names.
+      // Stores names with the domain part removed; the checks and Remove calls below use the same
+      // trimmed names.
       List<string> existingUsers = new List<string>(DNParser.TrimDomain(usernames));
 
-      foreach (string user in usernames)
+      foreach (string user in DNParser.TrimDomain(usernames))
       {
         if (string.IsNullOrEmpty(user))
         {
