@@ -72,6 +72,14 @@ namespace Sitecore.Modules.LDAP.Tests
 		}
 
 		[Fact]
+		public void Password_pages_log_no_visitor_in()
+		{
+			foreach (System.Web.UI.Page page in new System.Web.UI.Page[] { new ChangePassword(), new melnobex.LDAP.sitecore_modules.LDAP.Client.ChangeExtranetPassword() })
+				page.GetType().GetMethod("Page_Load", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
+			Assert.False(Sitecore.Security.IsLoggedIn);
+		}
+
+		[Fact]
 		public void Scheduled_task_synchronizes_both_sides()
 		{
 			Setup.Configure("Sitecore", "LiveValidation").AddGroup("Sales");

@@ -14,7 +14,6 @@ namespace Sitecore.Modules.LDAP
 		
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			Sitecore.Security.Login("LDAP.Sync", "SYNC_PASSWORD_PLACEHOLDER", (UserFlags)4, "", "");
 			this.Page.RegisterStartupScript("focus","<script>document.getElementById('txtUID').focus();</script>");
 		}
 

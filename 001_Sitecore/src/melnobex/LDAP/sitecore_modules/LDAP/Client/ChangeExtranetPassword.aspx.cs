@@ -51,7 +51,6 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.Client
 		#region "\\"
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			Sitecore.Security.Login("LDAP.Sync", "SYNC_PASSWORD_PLACEHOLDER", (Sitecore.UserFlags)4, "", "");
 		}
 		#endregion
 
