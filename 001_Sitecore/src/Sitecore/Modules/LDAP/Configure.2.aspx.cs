@@ -105,7 +105,7 @@ namespace Sitecore.Modules.LDAP
 
                     if (Security.Settings.SitecoreSettings.RememberPassword)
                     {
-                        password = Security.Settings.SitecoreSettings.AdminPassword;
+                        password = SettingsData.RememberedPassword;
                         rememberPw.Checked = true;
                     }
                     else
@@ -132,7 +132,7 @@ namespace Sitecore.Modules.LDAP
 
                     if (Security.Settings.ExtranetSettings.RememberPassword)
                     {
-                        password = Security.Settings.ExtranetSettings.AdminPassword;
+                        password = SettingsData.RememberedPassword;
                         rememberPw.Checked = true;
                     }
                     else
@@ -162,7 +162,7 @@ namespace Sitecore.Modules.LDAP
                     LoadFields(false, "/sitecore/Templates/__XUser", tblSitecoreFields, "sc_", "From LDAP|Membership|Password|"); //show fields          
                 }
 
-            string scriptPassword = password == null ? "" : password.Replace("\\", "\\\\").Replace("'", "\\'");
+            string scriptPassword = System.Web.HttpUtility.JavaScriptStringEncode(password);
             this.Page.RegisterStartupScript("Set password", "<script>document.getElementById('" + txtPassword.ClientID + "').value = '" + scriptPassword + "';</script>");
         }
 
@@ -302,7 +302,7 @@ namespace Sitecore.Modules.LDAP
             else
                 oldValue = Security.Settings.ExtranetSettings.Fields[itmName];
             
-            tdFld.InnerHtml = "<input id=\"field_" + rowNr + "\" class=\"sc_input\" type=\"text\" value=\"" + oldValue + "\" name=\"" + fldPrefix + itmName + "\" bgcolor=\"#FFFFFF\">";
+            tdFld.InnerHtml = "<input id=\"field_" + rowNr + "\" class=\"sc_input\" type=\"text\" value=\"" + System.Web.HttpUtility.HtmlAttributeEncode(oldValue) + "\" name=\"" + fldPrefix + itmName + "\" bgcolor=\"#FFFFFF\">";
             tblRow.Cells.Add(tdFld);
 
             tdFldName.InnerHtml = "<input id=\"fieldname_" + rowNr + "\" type=\"hidden\" value=\"" + itmName + "\">";
@@ -330,7 +330,8 @@ namespace Sitecore.Modules.LDAP
 
         private void btnGetUserList_Click(object sender, EventArgs e)
         {
-            DirectoryEntry objDE = Security.makeLDAPConnection(txtLDAPServer.Text, txtUID.Text, txtPassword.Value, AD.Checked);
+            SettingsData sd = Request.QueryString.Get("Configure") == "Sitecore" ? Security.Settings.SitecoreSettings : Security.Settings.ExtranetSettings;
+            DirectoryEntry objDE = Security.makeLDAPConnection(txtLDAPServer.Text, txtUID.Text, txtPassword.Value == SettingsData.RememberedPassword ? sd.AdminPassword : txtPassword.Value, AD.Checked);
             try
             {
                 string oDE = objDE.Name;

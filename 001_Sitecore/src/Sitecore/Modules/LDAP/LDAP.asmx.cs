@@ -64,7 +64,7 @@ namespace Sitecore.Modules.LDAP
 			sd.IsActiveDirectory = bDirectory;
 			sd.LDAPServer = strServer;
 			sd.AdminUserId = strUser;
-			if(strPw != sd.AdminPassword)
+			if(strPw != sd.AdminPassword && strPw != SettingsData.RememberedPassword)
 				sd.AdminPassword = strPw;
 			sd.RememberPassword = bRememberPwd;
 			sd.Mode = sMode;
@@ -152,7 +152,8 @@ namespace Sitecore.Modules.LDAP
 				Security.Settings.SitecoreSettings.IsActiveDirectory = bDirectory;
 				Security.Settings.SitecoreSettings.LDAPServer = strServer;
 				Security.Settings.SitecoreSettings.AdminUserId = strUser;				
-				Security.Settings.SitecoreSettings.AdminPassword = strPw;				
+				if(strPw != SettingsData.RememberedPassword)
+					Security.Settings.SitecoreSettings.AdminPassword = strPw;				
 				Security.Settings.SitecoreSettings.RememberPassword = bRememberPwd;
 				Security.Settings.SitecoreSettings.Mode = sMode;
 				if(sMode == "Replicate")
@@ -211,7 +212,8 @@ namespace Sitecore.Modules.LDAP
 				Security.Settings.ExtranetSettings.IsActiveDirectory = bDirectory;
 				Security.Settings.ExtranetSettings.LDAPServer = strServer;
 				Security.Settings.ExtranetSettings.AdminUserId = strUser;				
-				Security.Settings.ExtranetSettings.AdminPassword = strPw;				
+				if(strPw != SettingsData.RememberedPassword)
+					Security.Settings.ExtranetSettings.AdminPassword = strPw;				
 				Security.Settings.ExtranetSettings.RememberPassword = bRememberPwd;
 				Security.Settings.ExtranetSettings.Mode = sMode;
 				if(sMode == "Replicate")

@@ -16,6 +16,9 @@ namespace Sitecore.Modules.LDAP{
 	// This SettingsData object contains the form settings of both Client and External users
 
 	public class SettingsData {
+		// Stands in the configuration page's password field for a remembered password, which is not written
+		// into the page; saving or verifying it keeps the stored password.
+		public const string RememberedPassword = "********";
 		static string sitecore_Path = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPsettings.xml";
 		static XmlDocument xmlDoc = null;
 		static XmlNode xml_root = null;
