@@ -16,7 +16,6 @@ namespace Sitecore.Modules.LDAP
 		private XmlNode root;
 		private XmlDocument xmlDoc = new XmlDocument();
         public string userList_path = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPuserList.xml";
-		public string LDAPdecryptedUserList = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPdecryptedUserList.xml";
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="PasswordList"/> class.
@@ -93,9 +92,10 @@ namespace Sitecore.Modules.LDAP
 		}
 
 		/// <summary>
-		/// Gets the nodes.
+		/// Gets the nodes: writes the user list, its passwords decrypted, to output instead of a file on disk.
 		/// </summary>
-		public void GetNodes()
+		/// <param name="output">Where the list goes: the download's response.</param>
+		public void GetNodes(TextWriter output)
 		{
 			xmlDoc.Load(Sitecore.MainUtil.MapPath(userList_path));
 			root = xmlDoc.SelectSingleNode("//Users");
@@ -109,7 +109,7 @@ namespace Sitecore.Modules.LDAP
 					nd.Attributes.GetNamedItem("Password").InnerText = pass;
 				}
 			}
-			xmlDoc.Save(Sitecore.MainUtil.MapPath(LDAPdecryptedUserList));
+			xmlDoc.Save(output);
 		}
 
 		/// <summary>

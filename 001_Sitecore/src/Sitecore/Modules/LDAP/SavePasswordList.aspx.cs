@@ -16,17 +16,12 @@ namespace Sitecore.Modules.LDAP {
             PasswordList pl = new PasswordList();
             Response.ClearHeaders();
             Response.Clear();
-            pl.GetNodes();
+            pl.GetNodes(Response.Output);
 
-            string userListFile;
-            userListFile = Sitecore.MainUtil.MapPath(pl.LDAPdecryptedUserList);
-	
             Response.ContentType = "text/xml";
-            Response.WriteFile(userListFile);
             Response.AddHeader("Content-Disposition", "attachment; Filename=userlist.xml");
             Response.Flush();
             Response.Close();
-            File.Delete(userListFile);
         }
 
         override protected void OnInit(EventArgs e) {
