@@ -119,7 +119,7 @@ namespace Sitecore.Modules.LDAP
 					else 
 						lblError.Text = Localization.ls("There are to many users logged on the system. Please contact your administrator.");
 				}
-				if (Sitecore.Security.LoginToClient(UserName, this.txtPw.Text, true))
+				else if (Sitecore.Security.LoginToClient(UserName, this.txtPw.Text, true))
 				{
 					if (SitecoreClient.UserSessions.AllowLogin()) 
 						UserSettings.GotoStartPage();
@@ -134,7 +134,8 @@ namespace Sitecore.Modules.LDAP
 							lblError.Text = Localization.ls("There are to many users logged on the system. Please contact your administrator.");
 					}
 				}
-				lblError.Text = Localization.ls("Could not authorize you.");
+				else
+					lblError.Text = Localization.ls("Could not authorize you.");
 			}
 		}
 		#endregion
