@@ -1,4 +1,6 @@
+using System;
 using System.Data;
+using System.Threading.Tasks;
 using Sitecore;
 using Sitecore.Modules.LDAP;
 using Xunit;
@@ -25,6 +27,25 @@ namespace Sitecore.Modules.LDAP.Tests
 			Assert.Equal(new object[] { "Replicate", "Blank", "displayName", "telephoneNumber", Setup.Password, true, "groups" },
 				new object[] { loaded.Mode, loaded.Authorization, loaded.FullName, loaded.Fields["Phone"], loaded.AdminPassword, loaded.RememberPassword, loaded.Show });
 			Assert.True(loaded.UserExist("o'neil") && loaded.GroupExist("Sales") && loaded.RelationExist("o'neil", "Sales"));
+		}
+
+		[Fact]
+		public void Settings_of_both_sides_load_and_are_built_side_by_side()
+		{
+			Setup.Configure("Sitecore", "LiveValidation");
+			Setup.Configure("Extranet", "Replicate");
+			string[] loaded = new string[400], built = new string[4000];
+			Parallel.For(0, loaded.Length, i => loaded[i] = Try(() => SettingsData.loadXml(i % 2 == 0 ? "Client" : "Extranet").Mode));
+			Parallel.For(0, built.Length, i => built[i] = Try(() => new SettingsData().Users.PrimaryKey[0].ColumnName));
+			for (int i = 0; i < loaded.Length; i++)
+				Assert.Equal(i % 2 == 0 ? "LiveValidation" : "Replicate", loaded[i]);
+			Assert.All(built, key => Assert.Equal("Users", key));
+		}
+
+		static string Try(Func<string> job)
+		{
+			try { return job(); }
+			catch (Exception ex) { return ex.GetType().Name; }
 		}
 
 		[Fact]

@@ -20,14 +20,15 @@ namespace Sitecore.Modules.LDAP{
 		// into the page; saving or verifying it keeps the stored password.
 		public const string RememberedPassword = "********";
 		static string sitecore_Path = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPsettings.xml";
-		static XmlDocument xmlDoc = null;
-		static XmlNode xml_root = null;
+		// Each request's thread loads and saves with its own document and section.
+		[ThreadStatic] static XmlDocument xmlDoc = null;
+		[ThreadStatic] static XmlNode xml_root = null;
 		static DataTable dt = null;
 		static DataRow dr = null;
-		static DataColumn[] pKey = new DataColumn[1];
+		DataColumn[] pKey = new DataColumn[1];
 		static DataColumn groupColumn = null;
-		static string userName = null;
-		static string groupName = null;
+		[ThreadStatic] static string userName = null;
+		[ThreadStatic] static string groupName = null;
 
 		string sMode;
 		string sLDAPServer;
