@@ -103,7 +103,9 @@ namespace Sitecore.Modules.LDAP.Tests
 			Assert.Matches("^[A-Za-z0-9]{10}$", listed);
 			foreach (string[] change in new[] { new[] { listed, "new1" }, new[] { "new1", listed } })
 				Assert.Equal("Your password have been changed", Service("changePassword", "strUID", "edavis", "strOldPw", change[0], "strNewPw", change[1], "strConfirmPw", change[1]));
-			Assert.Contains("src='Configure.aspx?Configure=Extranet&amp;Mode=Mixed'", new Browser().Get(Module + "gui/doorway.aspx?Configure=Extranet&Mode=Mixed").Body);
+			foreach (string query in new[] { "Configure=Extranet&Mode=Mixed", "Mode=Mixed&Configure=Extranet" })
+				Assert.Contains("src='Configure.aspx?Configure=Extranet&amp;Mode=Mixed'", new Browser().Get(Module + "gui/doorway.aspx?" + query).Body);
+			Assert.Contains("src='Configure.aspx?Configure=Sitecore&amp;Mode='", new Browser().Get(Module + "gui/doorway.aspx?Configure=Sitecore").Body);
 		}
 
 		[Fact]

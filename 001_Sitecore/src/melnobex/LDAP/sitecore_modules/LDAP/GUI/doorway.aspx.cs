@@ -12,11 +12,7 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.GUI
         protected System.Web.UI.WebControls.Literal Literal1;
         private void Page_Load(object sender, System.EventArgs e)
         {
-
-            string seps = "?&=";
-            string[] split = Request.Url.ToString().Split(seps.ToCharArray());
-
-            string frameSource = "Configure.aspx?Configure=" + HttpUtility.UrlEncode(split[2]) + "&Mode=" + HttpUtility.UrlEncode(split[4]);
+            string frameSource = "Configure.aspx?Configure=" + HttpUtility.UrlEncode(Request.QueryString["Configure"]) + "&Mode=" + HttpUtility.UrlEncode(Request.QueryString["Mode"]);
             Literal1.Text = "<iframe name='embeddedFrame' width='100%' height='100%' src='" + HttpUtility.HtmlAttributeEncode(frameSource) + "'  />";
         }
 
