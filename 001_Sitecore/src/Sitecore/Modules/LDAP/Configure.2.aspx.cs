@@ -318,13 +318,16 @@ namespace Sitecore.Modules.LDAP
             try
             {
                 string oDE = objDE.Name;
-                objDE.Close();
                 Context.Server.Transfer("/Sitecore modules/ldap/gui/SavePasswordList.aspx");
             }
             catch
             {
                 string message = Localization.ls("You don't have authorization to download this file. Check the LDAP connection.");
                 this.Page.RegisterStartupScript("error", "<script>alert(\"" + message + "\");</script>");
+            }
+            finally
+            {
+                objDE.Close();
             }
         }
 
@@ -335,7 +338,6 @@ namespace Sitecore.Modules.LDAP
             try
             {
                 string oDE = objDE.Name;
-                objDE.Close();
 
                 PasswordList pl = new PasswordList();
 
@@ -352,7 +354,10 @@ namespace Sitecore.Modules.LDAP
                 string message = Localization.ls("You don't have authorization to download this file. Check the LDAP connection.");
                 this.Page.RegisterStartupScript("error", "<script>alert(\"" + message + "\");</script>");
             }
-
+            finally
+            {
+                objDE.Close();
+            }
         }
     }
 }
