@@ -67,7 +67,7 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.Client
 					{
 						extranetitem.GetLatestVersion().SetFieldValue("Password", txtNewPW.Text);
 						Sitecore.MasterFactory.GetPublisher().StartPublish(false, "ExtranetPublish");
-						this.Dispose();
+						this.Page.RegisterStartupScript("close", "<script>alert(\"Din adgangskode er skiftet.\");window.close();</script>");
 					}
 					else
 					{
@@ -90,7 +90,7 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.Client
 
 		private void btnCancel_Click(object sender, System.EventArgs e)
 		{
-			this.Dispose();
+			this.Page.RegisterStartupScript("close", "<script>window.close();</script>");
 		}
 		#endregion
 	}
