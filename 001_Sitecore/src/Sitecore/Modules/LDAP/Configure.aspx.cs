@@ -519,7 +519,8 @@ namespace Sitecore.Modules.LDAP
               bSubItems,
               0);
           Session["foundItems"] = directoryUsersAndGroups;
-          AddTreeList(directoryUsersAndGroups, "search");
+          AddTreeList(directoryUsersAndGroups, directoryUsersAndGroups == null || directoryUsersAndGroups.Rows.Count == 0 ? "none"
+            : directoryUsersAndGroups.Rows[0][0].ToString() == "overloaded" ? "overloaded" : "search");
         }
         else
           searchAll();
