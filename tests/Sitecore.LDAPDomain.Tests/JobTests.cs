@@ -32,6 +32,23 @@ namespace Sitecore.Modules.LDAP.Tests
         }
 
         [Fact]
+        public void Job1_MixedLoginStartsTheUsersXmlAndGoesByTheMappedGroups()
+        {
+            Host.Reset("mixed", "live validation");
+            string users = Path.Combine(AbstractSecurity.DataFolder, "ldapClientUsers.xml");
+            File.Delete(users);
+            Host.AddGroup(true, "Editors", false);
+            Domain domain = Factory.GetDomain("sitecore");
+            Assert.True(domain.Login("jsmith", Host.Password).Success);
+            Assert.Contains("<ldapUseraccount>jsmith<", File.ReadAllText(users));
+            domain.Logout();
+            // Editors is no longer mapped to a role: the stored user is refused
+            File.WriteAllText(Path.Combine(AbstractSecurity.DataFolder, "ldapClientGroups.xml"), "<Groups />");
+            Assert.False(domain.Login("jsmith", Host.Password).Success);
+            Assert.Null(domain.CurrentUser);
+        }
+
+        [Fact]
         public void Job3_LogoutInLiveValidationDeletesTheTemporaryUser()
         {
             Host.Reset("live validation", "live validation");

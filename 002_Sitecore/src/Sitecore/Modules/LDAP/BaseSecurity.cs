@@ -337,6 +337,9 @@ namespace Sitecore.Modules.LDAP
                     if (sd.IsMixed)
                     {
                         DataTable validUsers = GetIncludedUsers(isClient);
+                        // no users XML yet: this user starts it
+                        if (validUsers == null)
+                            validUsers = AbstractSecurity.ldapSettings.Initialize_dtUsers;
                         ID user = GetIncludedUser(userName, isClient, validUsers);
                         if (user != ID.Null)
                             sd.User = domain.GetUser(user);
@@ -401,7 +404,7 @@ namespace Sitecore.Modules.LDAP
                     logAuth.msg = "Could not find the user!";
                 }
 
-                if (sd.User != null)
+                if (sd.User != null && logAuth.result)
                 {
                     SetCurrentUser(sd.User, isClient);
                     logAuth.result = true;
