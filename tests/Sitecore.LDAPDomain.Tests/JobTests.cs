@@ -1,5 +1,6 @@
 // One test per job of part 002, each from the job's start: the host's domain, scheduler or the site's pages.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -46,6 +47,39 @@ namespace Sitecore.Modules.LDAP.Tests
             File.WriteAllText(Path.Combine(AbstractSecurity.DataFolder, "ldapClientGroups.xml"), "<Groups />");
             Assert.False(domain.Login("jsmith", Host.Password).Success);
             Assert.Null(domain.CurrentUser);
+        }
+
+        [Fact]
+        public void Job1_LoginsAtTheSameTimeEachGetTheirOwnUser()
+        {
+            Host.Reset("mixed", "live validation");
+            Host.AddGroup(true, "Editors", false);
+            Domain domain = Factory.GetDomain("sitecore");
+            string[] names = { "jsmith", "mjones", "jsmith", "mjones" };
+            List<string> wrong = new List<string>();
+            Parallel.ForEach(names, new ParallelOptions { MaxDegreeOfParallelism = names.Length }, name =>
+            {
+                for (int i = 0; i < 25; i++)
+                {
+                    string message;
+                    try
+                    {
+                        message = domain.Login(name, Host.Password).Message;
+                    }
+                    catch (Exception ex)
+                    {
+                        message = ex.GetType().Name;
+                    }
+                    if (message != name + " logged in")
+                    {
+                        lock (wrong)
+                        {
+                            wrong.Add(name + ": " + message);
+                        }
+                    }
+                }
+            });
+            Assert.Empty(wrong);
         }
 
         [Fact]

@@ -29,6 +29,10 @@ namespace Sitecore.Modules.LDAP {
 		/// One static settings instance serves both the client and the extranet side.
 		/// </summary>
 		private static Settings m_settings = new Settings();
+		/// <summary>
+		/// Held by a login from the moment it reloads or fills the shared settings until it has read their User.
+		/// </summary>
+		public static readonly object LoginLock = new object();
 
 		//Locations inside sitecore
 		public const string locationClientSettings = "/sitecore/system/modules/ldap/LDAPclient";

@@ -35,40 +35,43 @@ namespace Sitecore.Modules.LDAP {
 					//Setup for sitecore settings
 					LDAPDomain sitecoreDomain = new LDAPDomain("sitecore", "security");
 					BaseSecurity security = new BaseSecurity();
-					//Gets the client settings
-					sd = AbstractSecurity.ldapSettings.ClientSettings;
-					conn = security.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
-					// Redirect ends the response by throwing a ThreadAbortException, which the
-					// catch below also intercepts.
-					if (conn == null)
-						GotoStartPage();
+					// One login at a time: the shared settings' User is filled by LoginUser and read below.
+					lock (AbstractSecurity.LoginLock) {
+						//Gets the client settings
+						sd = AbstractSecurity.ldapSettings.ClientSettings;
+						conn = security.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+						// Redirect ends the response by throwing a ThreadAbortException, which the
+						// catch below also intercepts.
+						if (conn == null)
+							GotoStartPage();
 
-					LdapAuthentication authResult = security.LoginUser(username, conn, true);
-					if (authResult.result) {
-						//HttpCookie in effect to identify user next time around
-						HttpCookie userCookie = new HttpCookie("sitecore_userlogin", username);
-						// The cookie stays valid for three months and is not marked HttpOnly or
-						// Secure.
-						userCookie.Expires = DateTime.Now.AddMonths(3);
-						Response.AppendCookie(userCookie);
-						// The user is looked up by the ID held in the settings' User, not by the
-						// name just authenticated.
-						UserItem user = sitecoreDomain.GetUser(sd.User.ID);
+						LdapAuthentication authResult = security.LoginUser(username, conn, true);
+						if (authResult.result) {
+							//HttpCookie in effect to identify user next time around
+							HttpCookie userCookie = new HttpCookie("sitecore_userlogin", username);
+							// The cookie stays valid for three months and is not marked HttpOnly or
+							// Secure.
+							userCookie.Expires = DateTime.Now.AddMonths(3);
+							Response.AppendCookie(userCookie);
+							// The user is looked up by the ID held in the settings' User, not by the
+							// name just authenticated.
+							UserItem user = sitecoreDomain.GetUser(sd.User.ID);
 
-						// The shell site must be active before Login, so the session belongs to
-						// the editing shell.
-						Sitecore.Context.SetActiveSite("shell");
-						DomainAccessResult result = sitecoreDomain.Login(user);
-						if (result.Success) {
-							string pathToTheShell = "/sitecore/shell/default.aspx";
-							// An empty StartUrl falls back to the default shell page.
-							if (!string.Equals(user.StartUrl, string.Empty)) {
-								pathToTheShell = user.StartUrl;
+							// The shell site must be active before Login, so the session belongs to
+							// the editing shell.
+							Sitecore.Context.SetActiveSite("shell");
+							DomainAccessResult result = sitecoreDomain.Login(user);
+							if (result.Success) {
+								string pathToTheShell = "/sitecore/shell/default.aspx";
+								// An empty StartUrl falls back to the default shell page.
+								if (!string.Equals(user.StartUrl, string.Empty)) {
+									pathToTheShell = user.StartUrl;
+								}
+								user.StartClient(pathToTheShell);
 							}
-							user.StartClient(pathToTheShell);
+						} else {
+							GotoStartPage();
 						}
-					} else {
-						GotoStartPage();
 					}
 				} else {
 					GotoStartPage();

@@ -17,18 +17,22 @@ namespace Sitecore.Modules.LDAP
 			{
 				BaseSecurity oSecurity = new BaseSecurity();
 				
-				// Get creditials 
-				SettingsData sd = AbstractSecurity.ldapSettings.ExtranetSettings;
-                DirectoryEntry objADAM = oSecurity.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
-				
-				// Login to directory
-				LdapAuthentication Authentication = oSecurity.LoginUser(sUser, objADAM, false);
-				
-				if ((Authentication.result))
+				// One login at a time: the shared settings' User is filled by LoginUser and read below.
+				lock (AbstractSecurity.LoginLock)
 				{
-					Domain domain = new LDAPDomain("extranet", "extranet");
-					UserItem user = domain.GetUser(sd.User.ID);
-					result = domain.Login(user);
+					// Get creditials 
+					SettingsData sd = AbstractSecurity.ldapSettings.ExtranetSettings;
+                    DirectoryEntry objADAM = oSecurity.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+				
+					// Login to directory
+					LdapAuthentication Authentication = oSecurity.LoginUser(sUser, objADAM, false);
+				
+					if ((Authentication.result))
+					{
+						Domain domain = new LDAPDomain("extranet", "extranet");
+						UserItem user = domain.GetUser(sd.User.ID);
+						result = domain.Login(user);
+					}
 				}
 			}
 			

@@ -41,34 +41,39 @@ namespace Sitecore.Modules.LDAP
         #region CheckDomain
         public override DomainAccessResult Login(string userName, string password)
         {
-            // Settings are reloaded on every login, so changes to the content tree apply at once.
-            // Logout later depends on this shared object.
-            AbstractSecurity.ldapSettings = new Settings();
-
-            // The "security" database means client security. Every other database uses the
-            // extranet settings.
-            if (Database.Name == "security")
+            // One login at a time: each one replaces the shared settings, fills their User and reads it
+            // back, so a concurrent login would otherwise read the other person's user.
+            lock (AbstractSecurity.LoginLock)
             {
-                Security security = new Security();
-                LdapAuthentication ldapAuth = security.LoginToClient(userName, password);
-                // If directory authentication fails, the same credentials go to the standard
-                // Sitecore login. Local accounts keep working either way.
-                if(ldapAuth.result == false)
-                    return base.Login(userName, password);
+                // Settings are reloaded on every login, so changes to the content tree apply at once.
+                // Logout later depends on this shared object.
+                AbstractSecurity.ldapSettings = new Settings();
 
-                // On success, the login goes by the ID of the user that LoginToClient stored in
-                // the client settings. It does not use the typed name.
-                return base.Login(GetUser(AbstractSecurity.ldapSettings.ClientSettings.User.ID));
-            }
-            else
-            {
+                // The "security" database means client security. Every other database uses the
+                // extranet settings.
+                if (Database.Name == "security")
+                {
+                    Security security = new Security();
+                    LdapAuthentication ldapAuth = security.LoginToClient(userName, password);
+                    // If directory authentication fails, the same credentials go to the standard
+                    // Sitecore login. Local accounts keep working either way.
+                    if(ldapAuth.result == false)
+                        return base.Login(userName, password);
+
+                    // On success, the login goes by the ID of the user that LoginToClient stored in
+                    // the client settings. It does not use the typed name.
+                    return base.Login(GetUser(AbstractSecurity.ldapSettings.ClientSettings.User.ID));
+                }
+                else
+                {
                
-                Security security = new Security();
-                LdapAuthentication ldapAuth = security.LoginToExtranet(userName, password);
-                if (ldapAuth.result == false)
-                    return base.Login(userName, password);
-                return base.Login(GetUser(AbstractSecurity.ldapSettings.ExtranetSettings.User.ID));
+                    Security security = new Security();
+                    LdapAuthentication ldapAuth = security.LoginToExtranet(userName, password);
+                    if (ldapAuth.result == false)
+                        return base.Login(userName, password);
+                    return base.Login(GetUser(AbstractSecurity.ldapSettings.ExtranetSettings.User.ID));
                 
+                }
             }
         }
         #endregion
