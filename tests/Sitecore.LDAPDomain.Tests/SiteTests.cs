@@ -34,7 +34,9 @@ namespace Sitecore.Modules.LDAP.Tests
             Assert.StartsWith("Success", browser.Post(carol).Body);
             Assert.DoesNotContain("Success", browser.Post(Fields(carol, "login$txtPassword", "wrong")).Body);
             Assert.Contains("Logged in", new Browser().Get("/layouts/domainExtranetLogin.aspx", "EXAMPLE\\dmiller").Body);
-            Assert.StartsWith("Success", new Browser().Get("/layouts/domainExtranetLogin.aspx", string.Empty).Post(Fields(carol, "login$txtUsername", "clerk046")).Body);
+            Browser domainLogin = new Browser().Get("/layouts/domainExtranetLogin.aspx", string.Empty);
+            Assert.StartsWith("Success", domainLogin.Post(Fields(carol, "login$txtUsername", "clerk046")).Body);
+            Assert.StartsWith("Unknown user: jones &amp; co\n", domainLogin.Post(Fields(carol, "login$txtUsername", "jones & co")).Body);
         }
 
         [Fact]

@@ -70,7 +70,8 @@ namespace layouts
 			}
 			else
 			{
-				Response.Write(result.Message);
+				// The message is HTML-encoded because it can echo the typed user name.
+				Response.Write(HttpUtility.HtmlEncode(result.Message));
 			}
 
 		}
