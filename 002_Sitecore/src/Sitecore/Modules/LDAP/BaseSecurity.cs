@@ -221,6 +221,11 @@ namespace Sitecore.Modules.LDAP
         {
             try
             {
+                // With an empty password the bind below is an anonymous (unauthenticated) one, which
+                // the directory accepts: an empty password never validates a user.
+                if (string.IsNullOrEmpty(password))
+                    return null;
+
                 SettingsData sd = AbstractSecurity.ldapUtil.ReturnSettings(isClient);
                 #region eDir processors
 
