@@ -53,7 +53,17 @@ namespace Sitecore.Modules.LDAP.Tests
             Assert.Equal(Host.Item(true, "/sitecore/roles/ldap/Authors").ID.ToString(), groups.GetGroupID("Authors"));
             Assert.Equal(2, groups.GetDataTable().Rows.Count);
             Assert.Throws<DuplicateNameException>(() => groups.AddGroup("Editors", string.Empty, editors, false));
+            Assert.True(groups.IsGroupInNestedList("Authors", "Editors"));
+            groups.RemoveGroup("Authors");
+            Assert.Equal(1, groups.GetDataTable().Rows.Count);
+            groups = new XMLGroups(true);
+            groups.ClearNested("Editors");
+            Assert.Equal("Editors", string.Join(",", groups.GetAllGroups().ConvertAll(XMLGroups.GetGroupAccount)));
+            Assert.Equal(1, groups.GetDataTable().Rows.Count);
+            Assert.True(new Settings().Add_drGroup(groups, new Security().GetGroups(true, "(cn=Sales)").Rows[0], System.Guid.NewGuid().ToString("B"), false));
+            Assert.True(groups.IsGroupInMainList("Sales"));
             groups.RemoveGroup("Editors");
+            groups.RemoveGroup("Sales");
             Assert.Empty(groups.GetAllGroups());
         }
 

@@ -221,9 +221,9 @@ namespace Sitecore.Modules.LDAP
         {
             try
             {
-                // This writes through the xmlGroups field. If no getter has created it yet, the
-                // call throws and the method returns false.
-                xmlGroups.AddGroup(drGroup["ldapGroupaccount"].ToString(), drGroup["ldapGroupfield"].ToString(), ID.ToString(), isNested);
+                // This writes to the groups passed in; a group already in them makes AddGroup throw
+                // and the method return false.
+                groups.AddGroup(drGroup["ldapGroupaccount"].ToString(), drGroup["ldapGroupfield"].ToString(), ID.ToString(), isNested);
                 return true;
             }
             catch

@@ -98,14 +98,15 @@ namespace Sitecore.Modules.LDAP {
 				xmlGroups.DocumentElement.RemoveChild(mainNode);
 				BuildPlainDocument();
 			}
-			// Group names are pasted into the XPath inside single quotes, so a name containing an
-			// apostrophe breaks the query.
-			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}='{3}']", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, groupAccount);
+			// Group names are pasted into the XPath inside double quotes, so a name containing a
+			// double quote breaks the query.
+			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, groupAccount);
 			XmlNodeList listOfnestedGroups = xmlGroups.DocumentElement.SelectNodes(xpathQuery);
 			// Removes every nested copy of the group under every parent, not just the first match.
 			foreach (XmlNode n in listOfnestedGroups) {
 				n.ParentNode.RemoveChild(n);
 			}
+			BuildPlainDocument();
 		}
 
 		public bool IsGroupInNestedList(string nestedGroupName, string parentGroupName) {
@@ -114,7 +115,7 @@ namespace Sitecore.Modules.LDAP {
 
 		public bool IsGroupInNestedList(string nestedGroupName) {
 			//Problem: xpath query only returns first match of selectSingleNode
-			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}='{3}']", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, nestedGroupName);
+			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, nestedGroupName);
 			// SelectSingleNode is used only to test existence, so one match anywhere is enough.
 			var result = xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
 			return (result != null);
@@ -238,8 +239,8 @@ namespace Sitecore.Modules.LDAP {
 		}
 
 		public XmlNode GetNestedGroupByName(string name) {
-			// Double quotes delimit the name here, unlike the single quotes in the other nested
-			// queries, so names with a double quote fail.
+			// Double quotes delimit the name here, as in the other queries, so names with a double
+			// quote fail.
 			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, name);
 			XmlNode result = xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
 			return result;
@@ -267,17 +268,17 @@ namespace Sitecore.Modules.LDAP {
 		#endregion
 
 		/// <summary>
-		/// Removes all child nodes, including the account, field and ID elements, and does not
-		/// rebuild the plain document.
+		/// Removes the nested groups of a main group, keeping its account, field and ID elements, and
+		/// rebuilds the plain document.
 		/// </summary>
 		public void ClearNested(string groupName) {
 			XmlNode group = GetMainGroupByName(groupName);
 			if (group != null) {
-				XmlNodeList nested = group.ChildNodes;
-				// Removing while enumerating the live ChildNodes list can skip children.
+				XmlNodeList nested = group.SelectNodes(string.Format("{0}/{1}", nestedFolderName, nestedGroupNodeName));
 				foreach (XmlNode n in nested) {
-					group.RemoveChild(n);
+					n.ParentNode.RemoveChild(n);
 				}
+				BuildPlainDocument();
 			}
 		}
 
@@ -417,9 +418,8 @@ namespace Sitecore.Modules.LDAP {
 		}
 
 		private static XmlNode GetNestedGroupNode(string groupName, XmlNode parentGroupNode) {
-			// Run from a main group node, self::NestedGroups matches nothing, because the context
-			// node is an AddedGroup.
-			string xpathQuery = string.Format("self::{0}/{1}[{2}='{3}']", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, groupName);
+			// Run from a main group node: its NestedGroups folder is a child of the context node.
+			string xpathQuery = string.Format("{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, groupName);
 			XmlNode result = parentGroupNode.SelectSingleNode(xpathQuery);
 			return result;
 		}
