@@ -83,6 +83,30 @@ namespace Sitecore.Modules.LDAP.Tests
         }
 
         [Fact]
+        public void Job1_NovellLoginsByTheUsersEntryWithoutPrimaryGroups()
+        {
+            Host.Reset("mixed", "live validation");
+            Host.AddGroup(true, "Editors", false);
+            // the account name is the last part of the user's entry; the directory has no primary groups
+            Host.Set(true, "ldapDirectory", "Novell eDir");
+            Host.Set(true, "novellEntry", "sAMAccountName");
+            Host.Set(true, "ldapPrimaryGroup", string.Empty);
+            try
+            {
+                BaseSecurity security = new Security();
+                Assert.True(security.LoginToClient("jsmith", Host.Password).result);
+                Assert.False(security.LoginToClient("mjones", "wrong").result);
+                Assert.True(security.LoginToClient("mjones", Host.Password).result);
+            }
+            finally
+            {
+                Host.Set(true, "ldapDirectory", "DC=example,DC=local");
+                Host.Set(true, "novellEntry", string.Empty);
+                Host.Set(true, "ldapPrimaryGroup", "primaryGroupID");
+            }
+        }
+
+        [Fact]
         public void Job3_LogoutInLiveValidationDeletesTheTemporaryUser()
         {
             Host.Reset("live validation", "live validation");

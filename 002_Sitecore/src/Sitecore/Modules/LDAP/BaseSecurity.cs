@@ -233,11 +233,15 @@ namespace Sitecore.Modules.LDAP
                 {
                     DirectoryEntry tempDir = CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 
-                    sd.DirectoryFields.Add("NovellEntry", sd.NovellEntry);
+                    // Set, not Add: the settings outlive this login, and Add would join the next
+                    // login's attribute name to this one.
+                    sd.DirectoryFields.Set("NovellEntry", sd.NovellEntry);
                     string temp = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(userName));
                     string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
 
                     DataTable res = GetDirectoryData(tempDir, filter, sd.SizeLimit, sd.DirectoryFields);
+                    if (tempDir != null)
+                        tempDir.Close();
                     string novellEntry = res.Rows[0]["NovellEntry"].ToString();
                     string[] novellStr = novellEntry.Split('/');
                     userName = novellStr[novellStr.Length - 1];
@@ -1459,7 +1463,7 @@ namespace Sitecore.Modules.LDAP
         /// <param name="primaryGroupID">The primary group ID of the user.</param>
         /// <param name="objectSid">The SID of the user as comma separated bytes.</param>
         /// <param name="sd">Settings used to connect to the directory.</param>
-        /// <returns>Distinguished name of the Group</returns>
+        /// <returns>Distinguished name of the Group, or null when the user has none</returns>
         public string GetPrimaryGroupName(object primaryGroupID, string objectSid, SettingsData sd)
         {
             // split the objectsid
@@ -1474,10 +1478,16 @@ namespace Sitecore.Modules.LDAP
                 }
             }
 
+            // A directory without primary groups (e.g. Novell eDirectory) leaves the ID empty.
+            int groupID;
+            if (!int.TryParse(primaryGroupID.ToString(), out groupID))
+                return null;
+
             DirectoryEntry conn = CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 
-            string toReturn = GetUserPrimaryGroup(int.Parse(primaryGroupID.ToString()), (byte[])arr.ToArray(typeof(byte)), conn);
-
+            string toReturn = GetUserPrimaryGroup(groupID, (byte[])arr.ToArray(typeof(byte)), conn);
+            if (conn != null)
+                conn.Close();
 
             return toReturn;
         }
@@ -1493,7 +1503,7 @@ namespace Sitecore.Modules.LDAP
         /// <param name="primaryGroupID">The primary group ID.</param>
         /// <param name="objectSid">The SID of the user.</param>
         /// <param name="domain">The domain to search.</param>
-        /// <returns>The distinct name of the Primary Group.</returns>
+        /// <returns>The distinct name of the Primary Group, or null when no group has its SID.</returns>
         private static string GetUserPrimaryGroup(int primaryGroupID, byte[] objectSid, DirectoryEntry domain)
         {
             // Convert the objectSid property to ADSI SID encoding.
@@ -1523,7 +1533,9 @@ namespace Sitecore.Modules.LDAP
 
             ds.PropertiesToLoad.Add("distinguishedName");
 
-            return (string)ds.FindOne().Properties["distinguishedName"][0];
+            // No group with that SID: the user has no primary group to add.
+            SearchResult group = ds.FindOne();
+            return group == null ? null : (string)group.Properties["distinguishedName"][0];
         }
 
     }
