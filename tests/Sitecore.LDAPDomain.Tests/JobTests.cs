@@ -152,6 +152,28 @@ namespace Sitecore.Modules.LDAP.Tests
         }
 
         [Fact]
+        public void Job7_CleanupWhoseSearchesFailKeepsTheAddedUsersAndRoles()
+        {
+            Host.Reset("mixed", "mixed");
+            Host.AddGroup(true, "Editors", false);
+            Assert.True(Factory.GetDomain("sitecore").Login("jsmith", Host.Password).Success);
+            // filters the directory refuses: each search of the cleanup fails
+            Host.Set(true, "ldapGetUser", "(sAMAccountName=$user");
+            Host.Set(true, "ldapGetGroup", "(cn=$group");
+            try
+            {
+                new CleanupTask().ldapUpdate(false);
+                Assert.NotNull(Host.Item(true, "/sitecore/users/ldap/jsmith"));
+                Assert.NotNull(Host.Item(true, "/sitecore/roles/ldap/Editors"));
+            }
+            finally
+            {
+                Host.Set(true, "ldapGetUser", "(sAMAccountName=$user)");
+                Host.Set(true, "ldapGetGroup", "(cn=$group)");
+            }
+        }
+
+        [Fact]
         public void Job8_ReplicatedUserLogsInWithThePasswordMailedToIt()
         {
             Host.Reset("replication", "replication");

@@ -751,7 +751,7 @@ namespace Sitecore.Modules.LDAP
                 if (s != "")
                 {
                     string temp = "(cn=$user)";
-                    temp = sd.GetDirectoryFullname.Replace("$user", s);
+                    temp = sd.GetDirectoryFullname.Replace("$user", EscapeLdapFilterValue(s));
 
                     string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
                     DataTable searchResult = GetUsers(isClient, filter);
@@ -1237,16 +1237,17 @@ namespace Sitecore.Modules.LDAP
                         if (delItem != null)
                         {
                             // See if user exists in active directory.
-                            string temp = sd.GetDirectoryUser.Replace("$user", username);
+                            string temp = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(username));
                             string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
 
+                            // null: the search failed, which says nothing about the user, so it stays.
                             DataTable searchResult = GetDirectoryData(conn, filter, sd.SizeLimit, sd.DirectoryFields);
-                            if (searchResult == null || searchResult.Rows.Count < 1)
+                            if (searchResult != null && searchResult.Rows.Count < 1)
                             {
                                 // User not in active directory.
                                 delItem.Delete();
                             }
-                            else
+                            else if (searchResult != null)
                             {
                                 // update user
                                 ID newTemplate = ID.Parse("{AFBFAE37-CAAA-4B67-8900-D70B1DFC800C}");
@@ -1328,16 +1329,17 @@ namespace Sitecore.Modules.LDAP
                         if (delItem != null)
                         {
                             // See if group exists in active directory.
-                            string temp = sd.GetDirectoryGroup.Replace("$group", gname);
+                            string temp = sd.GetDirectoryGroup.Replace("$group", EscapeLdapFilterValue(gname));
                             string filter = "(&" + sd.GetDirectoryGroups + temp + ")";
 
+                            // null: the search failed, which says nothing about the group, so it stays.
                             DataTable searchResult = GetDirectoryData(conn, filter, sd.SizeLimit, sd.DirectoryFields);
-                            if (searchResult == null || searchResult.Rows.Count < 1)
+                            if (searchResult != null && searchResult.Rows.Count < 1)
                             {
                                 // Group not in active directory.
                                 delItem.Delete();
                             }
-                            else
+                            else if (searchResult != null)
                             {
                                 // update group
                                 TemplateItem tmp = domain.Database.Templates[TemplateIDs.Role];
