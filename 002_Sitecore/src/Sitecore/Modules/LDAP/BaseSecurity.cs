@@ -1343,7 +1343,7 @@ namespace Sitecore.Modules.LDAP
                             {
                                 // update group
                                 TemplateItem tmp = domain.Database.Templates[TemplateIDs.Role];
-                                delItem = UpdateFields(delItem, tmp.Fields, "Fields", searchResult.Rows[0], true);
+                                delItem = UpdateFields(delItem, tmp.Fields, "Fields", searchResult.Rows[0], false);
                             }
                         }
                         else
