@@ -77,6 +77,7 @@ namespace Sitecore.Modules.LDAP.Tests
             Assert.Contains("You have to be administrator", new Browser().Get(Edit).Body);
             Browser browser = new Browser().Get("/sitecore/login/default.aspx").Post("UserName", "admin", "Password", "admin", "LoginButton", "Log in").Get(Edit);
             string[] users = { "edit$Find", "RadioButtonUsers", "edit$BasedOn", "RadiobuttonAccount", "edit$txtLocation", "/ldap", "edit$txtSearch", "kw" };
+            Assert.Contains("value=\"k*e\"", browser.Post(Fields(users, "edit$txtSearch", "k*e", "edit$BtnSearch", "Search")).Body);
             Assert.Contains(">Karen White (kwhite)<", browser.Post(Fields(users, "edit$BasedOn", "RadiobuttonFullname", "edit$txtSearch", "Kar", "edit$BtnSearch", "Search")).Body);
             Assert.Contains(">kwhite (Karen White)<", browser.Post(Fields(users, "edit$BtnSearch", "Search")).Body);
             browser.Post(Fields(users, "edit$ListBoxFromDirectory", "kwhite|", "edit$BtnAdd", "Add"));

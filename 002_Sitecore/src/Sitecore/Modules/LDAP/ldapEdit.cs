@@ -260,7 +260,9 @@ namespace Sitecore.Modules.LDAP
 					strFilter = accountField + " LIKE ";
 				else
 					strFilter = "FullName LIKE ";
-				strFilter = strFilter + "'" + txtSearch.Text.Replace("'", "''") + "*'";
+				// Brackets and % are literal here, as in the directory search, and so is a * inside the
+				// text: LIKE takes a wildcard only at the start or the end of its pattern.
+				strFilter = strFilter + "'" + System.Text.RegularExpressions.Regex.Replace(txtSearch.Text.Replace("'", "''"), @"[\[\]%]|(?<=.)\*(?=.)", "[$0]") + "*'";
 			}
 			
 			// Set sort
