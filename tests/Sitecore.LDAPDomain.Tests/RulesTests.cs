@@ -1,6 +1,7 @@
 // The rules the jobs rest on: memberships to roles, nested groups, the groups XML, the settings items.
 using System.Collections.Generic;
 using System.Data;
+using System.DirectoryServices;
 using Sitecore.Configuration;
 using Sitecore.Data;
 using Sitecore.Data.Items;
@@ -27,6 +28,24 @@ namespace Sitecore.Modules.LDAP.Tests
             string memberOf = "CN=Editors,OU=Groups,DC=example,DC=localCN=Other,OU=Groups,DC=example,DC=local,DC=CN=Domain Users";
             new Security().UpdateUserMembership(user, memberOf.Split(','), new XMLGroups(true), db);
             Assert.Equal(local.ID + "|" + editors, user.Fields["roles"].Value);
+        }
+
+        [Fact]
+        public void UserListKeepsAGroupWhoseNameStandsInsideAnother()
+        {
+            DirectoryEntry groups = new DirectoryEntry("LDAP://localhost/OU=Groups,DC=example,DC=local", "EXAMPLE\\Administrator", Host.Password);
+            DirectoryEntry admins = (DirectoryEntry)groups.Invoke("Create", "group", "CN=Admins");
+            admins.Properties["sAMAccountName"].Value = "Admins";
+            admins.CommitChanges();
+            admins.Invoke("Add", "LDAP://localhost/CN=Administrator,OU=Users,DC=example,DC=local");
+            try
+            {
+                Assert.Equal("Domain Admins, Admins", new Security().GetUsers(true, "(sAMAccountName=Administrator)").Rows[0]["ldapMembership"]);
+            }
+            finally
+            {
+                groups.Invoke("Delete", "group", "CN=Admins");
+            }
         }
 
         [Theory]

@@ -939,7 +939,8 @@ namespace Sitecore.Modules.LDAP
                         if (temp2.IndexOf("CN=") > -1)
                         {
                             membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
-                            if (groups.IndexOf(membership) < 0)
+                            // whole names only: a group whose name stands inside another's is no duplicate
+                            if ((groups + ", ").IndexOf(", " + membership + ", ") < 0)
                                 groups += ", " + membership;
                         }
                     }
@@ -996,7 +997,8 @@ namespace Sitecore.Modules.LDAP
                             if (temp2.IndexOf("CN=") > -1)
                             {
                                 membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
-                                if (users.IndexOf(membership) < 0)
+                                // whole names only: a member whose name stands inside another's is no duplicate
+                                if ((users + ", ").IndexOf(", " + membership.Replace(",", "\\,") + ", ") < 0)
                                     users += ", " + membership.Replace(",", "\\,");
                             }
                         }
