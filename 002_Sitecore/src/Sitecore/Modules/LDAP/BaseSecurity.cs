@@ -119,7 +119,11 @@ namespace Sitecore.Modules.LDAP
                         return null;
                     }
                     // return null for not getting enough users.
-                    if (sizeLimit != 0 && sizeLimit < resCol.Count) return null;
+                    if (sizeLimit != 0 && sizeLimit < resCol.Count)
+                    {
+                        resCol.Dispose();
+                        return null;
+                    }
 
                     foreach (SearchResult res in resCol)
                     {
@@ -157,6 +161,7 @@ namespace Sitecore.Modules.LDAP
                         }
                         resultTable.Rows.Add(row);
                     }
+                    resCol.Dispose();
                     return resultTable;
                 }
                 return null;

@@ -46,6 +46,8 @@ namespace Sitecore.Modules.LDAP {
 							GotoStartPage();
 
 						LdapAuthentication authResult = security.LoginUser(username, conn, true);
+						if (conn != null)
+							conn.Close();
 						if (authResult.result) {
 							//HttpCookie in effect to identify user next time around
 							HttpCookie userCookie = new HttpCookie("sitecore_userlogin", username);

@@ -26,6 +26,8 @@ namespace Sitecore.Modules.LDAP
 				
 					// Login to directory
 					LdapAuthentication Authentication = oSecurity.LoginUser(sUser, objADAM, false);
+					if (objADAM != null)
+						objADAM.Close();
 				
 					if ((Authentication.result))
 					{
