@@ -448,9 +448,10 @@ namespace Sitecore.Modules.LDAP
             sd.Username = m_fields["ldapUsername"].Value;
 			sd.Password = m_fields["ldapPassword"].Value;
             sd.Secure = AbstractSecurity.ldapUtil.ConvertToBoolean(m_fields["ldapSecure"].Value);
-            // int.Parse throws on a blank or non-numeric field, which makes the whole settings
-            // load fail.
-            sd.SizeLimit = int.Parse(m_fields["ldapSizeLimit"].Value);
+            // A blank or non-numeric field keeps the default limit.
+            int sizeLimit;
+            if (int.TryParse(m_fields["ldapSizeLimit"].Value, out sizeLimit))
+                sd.SizeLimit = sizeLimit;
             sd.SendMail = AbstractSecurity.ldapUtil.ConvertToBoolean(m_fields["ldapSendmail"].Value);
             sd.NovellEntry = m_fields["novellEntry"].Value;
             sd.AddGroupmembers = AbstractSecurity.ldapUtil.ConvertToBoolean(m_fields["ldapAddGroupmembers"].Value);
