@@ -974,7 +974,8 @@ namespace Sitecore.Modules.LDAP
         {
             try
             {
-
+                // as in GetUsers, each call searches again: the table of another side or filter is never reused
+                m_groups = null;
 
                 if (m_groups == null)
                 {
