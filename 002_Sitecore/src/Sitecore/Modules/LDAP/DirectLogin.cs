@@ -92,9 +92,9 @@ namespace Sitecore.Modules.LDAP {
 		/// </summary>
 		private void GotoStartPage() {
 			string spath = Request.Url.LocalPath.Replace(" ", "%20");
-			string root = Request.Url.AbsoluteUri.ToString().Replace(" ", "%20");
+			string root = Request.Url.GetLeftPart(UriPartial.Path).Replace(" ", "%20");
 
-			// Removing the local path from the absolute URI leaves the scheme, host and port.
+			// Removing the local path from the URI without its query leaves the scheme, host and port.
 			string whatish = root.Replace(spath, "");
 			if (Sitecore.Context.Site.LoginPage == "")
 				whatish += "/sitecore/login";
