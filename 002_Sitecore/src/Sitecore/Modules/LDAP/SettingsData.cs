@@ -34,7 +34,7 @@ namespace Sitecore.Modules.LDAP
 		string m_username = null;
 		string m_password = null;
         /// <summary>
-        /// 1000 applies only until GetSettings assigns the configured value.
+        /// 1000 applies until GetSettings assigns the configured value; a blank or non-numeric field keeps it.
         /// </summary>
         int m_sizeLimit = 1000;
         string m_novellEntry = null;
