@@ -16,6 +16,20 @@ namespace LightLDAP.Tests
     {
         private const string Site = "http://127.0.0.1:8080/";
 
+        /// <summary>
+        /// Requests without timeouts nor idle time: Mono keeps the timer of each, even a disposed one, for its whole
+        /// span, and a test domain full of them can hang the runner when it unloads the domain.
+        /// </summary>
+        private class Client : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
+                request.Timeout = request.ReadWriteTimeout = request.ServicePoint.MaxIdleTime = System.Threading.Timeout.Infinite;
+                return request;
+            }
+        }
+
         private static string Post(string path, params string[] fields)
         {
             var values = new NameValueCollection();
@@ -24,7 +38,7 @@ namespace LightLDAP.Tests
                 values.Add(fields[i], fields[i + 1]);
             }
 
-            using (var client = new WebClient())
+            using (var client = new Client())
             {
                 return Encoding.UTF8.GetString(client.UploadValues(Site + path, values));
             }
@@ -45,7 +59,7 @@ namespace LightLDAP.Tests
         [Fact]
         public void Job1_ADTestButtonListsEachPageOfEachFilter()
         {
-            string form = new WebClient().DownloadString(Site + "sitecore/admin/ADTest.aspx");
+            string form = new Client().DownloadString(Site + "sitecore/admin/ADTest.aspx");
             Func<string, string> hidden = name => Regex.Match(form, "id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value;
             string page = Post("sitecore/admin/ADTest.aspx", "__VIEWSTATE", hidden("__VIEWSTATE"), "__EVENTVALIDATION", hidden("__EVENTVALIDATION"), "Button1", "Run");
 

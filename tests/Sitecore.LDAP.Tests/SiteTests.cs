@@ -176,6 +176,9 @@ namespace Sitecore.Modules.LDAP.Tests
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8080" + path);
 			request.AllowAutoRedirect = false;
 			request.CookieContainer = cookies;
+			// No timeouts nor idle time: Mono keeps the timer of each, even a disposed one, for its whole span, and a
+			// test domain full of them can hang the runner when it unloads the domain.
+			request.Timeout = request.ReadWriteTimeout = request.ServicePoint.MaxIdleTime = System.Threading.Timeout.Infinite;
 			if (logonUser != null)
 				request.Headers["X-Logon-User"] = logonUser;
 			if (form != null)

@@ -142,6 +142,9 @@ namespace Sitecore.Modules.LDAP.Tests
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.AllowAutoRedirect = false;
             request.CookieContainer = this.cookies;
+            // No timeouts nor idle time: Mono keeps the timer of each, even a disposed one, for its whole span, and a
+            // test domain full of them can hang the runner when it unloads the domain.
+            request.Timeout = request.ReadWriteTimeout = request.ServicePoint.MaxIdleTime = System.Threading.Timeout.Infinite;
             if (logonUser != null)
             {
                 request.Headers["X-Logon-User"] = logonUser;
