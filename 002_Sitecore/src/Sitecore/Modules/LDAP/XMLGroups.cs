@@ -96,7 +96,6 @@ namespace Sitecore.Modules.LDAP {
 			XmlNode mainNode = GetMainGroupByName(groupAccount);
 			if (mainNode != null) {
 				xmlGroups.DocumentElement.RemoveChild(mainNode);
-				BuildPlainDocument();
 			}
 			// Group names are pasted into the XPath inside double quotes, so a name containing a
 			// double quote breaks the query.
