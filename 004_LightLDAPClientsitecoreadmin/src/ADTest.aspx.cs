@@ -74,9 +74,9 @@ namespace LightLDAPClient.sitecore.admin
             // additions are serialized; the order of result blocks still follows job completion.
             lock (lockObject)
             {
-                Literal test = new Literal();
-                test.Text = "<p>Filter: {0}, Method: {1}</p>".FormatWith(filter, name);
-                Results.Controls.Add(test);
+                Literal heading = new Literal();
+                heading.Text = "<p>Filter: {0}, Method: {1}</p>".FormatWith(filter, name);
+                Results.Controls.Add(heading);
 
                 Literal counts = new Literal();
                 counts.Text = "<p style='padding-left:50px'>Total Recors: {0}</p>".FormatWith(totalRecords);
