@@ -195,7 +195,6 @@ namespace Sitecore.Modules.LDAP
                 conn = ValidateUser(userName, password, isClient);
                 if (conn != null)
                 {
-                    SettingsData sd = settingsData;
                     return LoginUser(userName, conn, isClient);
                 }
                 else
@@ -653,7 +652,6 @@ namespace Sitecore.Modules.LDAP
         private void AddRolesForNestedGroups(DataRow drRole, bool isClient, Item roleFolder, RoleItem newRole, SettingsData sd, bool addMembers, Item userFolder)
         {
             List<string> nestedGroups = new List<string>();
-            string temp = "(&" + sd.GetDirectoryGroups + ")";
             DataTable groups = GetGroups(isClient, string.Empty);
 
             BuildNestedGroupList(newRole.Name, groups, nestedGroups);
@@ -755,8 +753,7 @@ namespace Sitecore.Modules.LDAP
             {
                 if (s != "")
                 {
-                    string temp = "(cn=$user)";
-                    temp = sd.GetDirectoryFullname.Replace("$user", EscapeLdapFilterValue(s));
+                    string temp = sd.GetDirectoryFullname.Replace("$user", EscapeLdapFilterValue(s));
 
                     string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
                     DataTable searchResult = GetUsers(isClient, filter);
@@ -799,7 +796,7 @@ namespace Sitecore.Modules.LDAP
 			TemplateItem itm = tmpFolder.Template;
             for (int i = 0; i < location.Length; i++)
 			{
-				string iLoc = location[i].ToString();
+				string iLoc = location[i];
 				if (iLoc != "")
 				{
 					if (!ValidName(iLoc))
@@ -940,7 +937,7 @@ namespace Sitecore.Modules.LDAP
                     string[] temp = row["ldapMembership"].ToString().Split(',');
                     for (int i = 0; i < temp.Length; i++)
                     {
-                        string temp2 = temp[i].ToString();
+                        string temp2 = temp[i];
                         if (temp2.IndexOf("CN=") > -1)
                         {
                             membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
@@ -999,7 +996,7 @@ namespace Sitecore.Modules.LDAP
                         string[] temp = SplitUsersString(row["ldapMembers"].ToString());
                         for (int i = 0; i < temp.Length; i++)
                         {
-                            string temp2 = temp[i].ToString();
+                            string temp2 = temp[i];
                             if (temp2.IndexOf("CN=") > -1)
                             {
                                 membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
@@ -1117,7 +1114,6 @@ namespace Sitecore.Modules.LDAP
                     memberName = memberName.TrimStart();
                     memberName = memberName.TrimEnd();
 
-                    XmlNode groupNode = null;
                     string sitecoreRole = groups.GetGroupID(memberName);
                     if (!string.IsNullOrEmpty(sitecoreRole))
                     {
@@ -1328,8 +1324,7 @@ namespace Sitecore.Modules.LDAP
                     foreach (XmlNode group in groups.GetAllGroups())
                     {
                         string gname = XMLGroups.GetGroupAccount(group);
-                        string ginfo = XMLGroups.GetID(group);
-                        ID groupId = ID.Parse(ginfo);
+                        ID groupId = ID.Parse(XMLGroups.GetID(group));
 
                         // Get Sitecore group item
                         Item delItem = domain.Database.Items[groupId];
@@ -1414,8 +1409,7 @@ namespace Sitecore.Modules.LDAP
 
                 if (row.Length > 0)
                 {
-                    ID userid = ID.Parse(row[0]["ID"].ToString());
-                    return userid;
+                    return ID.Parse(row[0]["ID"].ToString());
                 }
             }
             return ID.Null;
