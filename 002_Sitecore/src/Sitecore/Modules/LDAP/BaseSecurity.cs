@@ -240,8 +240,8 @@ namespace Sitecore.Modules.LDAP
                     // Set, not Add: the settings outlive this login, and Add would join the next
                     // login's attribute name to this one.
                     sd.DirectoryFields.Set("NovellEntry", sd.NovellEntry);
-                    string temp = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(userName));
-                    string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
+                    string userFilter = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(userName));
+                    string filter = "(&" + sd.GetDirectoryUsers + userFilter + ")";
 
                     DataTable res = GetDirectoryData(tempDir, filter, sd.SizeLimit, sd.DirectoryFields);
                     if (tempDir != null)
@@ -320,18 +320,18 @@ namespace Sitecore.Modules.LDAP
             SettingsData sd = AbstractSecurity.ldapUtil.ReturnSettings(isClient);
             sd.User = null;
 
-            string temp = "(&" + sd.GetDirectoryUsers + sd.GetDirectoryUser + ")";
-            temp = temp.Replace("$user", EscapeLdapFilterValue(userName));
-            DataTable res = GetDirectoryData(conn, temp, sd.SizeLimit, sd.DirectoryFields);
+            string filter = "(&" + sd.GetDirectoryUsers + sd.GetDirectoryUser + ")";
+            filter = filter.Replace("$user", EscapeLdapFilterValue(userName));
+            DataTable res = GetDirectoryData(conn, filter, sd.SizeLimit, sd.DirectoryFields);
 
             if (res != null && res.Rows.Count > 0)
             {
-                string mem = GetPrimaryGroupName(res.Rows[0]["ldapPrimaryGroup"], res.Rows[0]["ldapObjectSid"].ToString(), sd);
+                string primaryGroup = GetPrimaryGroupName(res.Rows[0]["ldapPrimaryGroup"], res.Rows[0]["ldapObjectSid"].ToString(), sd);
 
                 string memberOf = res.Rows[0]["ldapMembership"].ToString();
-                if (!string.IsNullOrEmpty(mem) && !string.IsNullOrEmpty(memberOf))
+                if (!string.IsNullOrEmpty(primaryGroup) && !string.IsNullOrEmpty(memberOf))
                 {
-                    memberOf = memberOf + ",DC=" + mem;
+                    memberOf = memberOf + ",DC=" + primaryGroup;
                 }
                 memberOf = memberOf.Replace("'", "''");
                 if (res.Rows.Count == 1)
@@ -456,21 +456,21 @@ namespace Sitecore.Modules.LDAP
             else
             {
                 Database db = AbstractSecurity.ldapUtil.ReturnDatabase(isClient);
-                Item s = db.Items[sd.User.ID];
+                Item userItem = db.Items[sd.User.ID];
 
-                string[] arr = memberof.Split(',');
+                string[] memberships = memberof.Split(',');
 
                 XMLGroups groups = new XMLGroups(isClient);
-                s = UpdateUserMembership(s, arr, groups, db);
+                userItem = UpdateUserMembership(userItem, memberships, groups, db);
                 // check if this user can login by the sitecore groups XML
 
-                if (s.Fields["roles"].Value == string.Empty)
+                if (userItem.Fields["roles"].Value == string.Empty)
                 {
                     return false;
                 }
                 else
                 {
-                    sd.User = domain.GetUser(s.ID);
+                    sd.User = domain.GetUser(userItem.ID);
                     return true;
                 }
             }
@@ -753,9 +753,9 @@ namespace Sitecore.Modules.LDAP
             {
                 if (s != "")
                 {
-                    string temp = sd.GetDirectoryFullname.Replace("$user", EscapeLdapFilterValue(s));
+                    string userFilter = sd.GetDirectoryFullname.Replace("$user", EscapeLdapFilterValue(s));
 
-                    string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
+                    string filter = "(&" + sd.GetDirectoryUsers + userFilter + ")";
                     DataTable searchResult = GetUsers(isClient, filter);
                     if (searchResult.Rows.Count == 1)
                     {
@@ -793,7 +793,7 @@ namespace Sitecore.Modules.LDAP
                 tmpFolder = db.Items[tmpPath];
 			}
 
-			TemplateItem itm = tmpFolder.Template;
+			TemplateItem folderTemplate = tmpFolder.Template;
             for (int i = 0; i < location.Length; i++)
 			{
 				string iLoc = location[i];
@@ -803,11 +803,11 @@ namespace Sitecore.Modules.LDAP
 						return null;
 
 					tmpPath += "/" + iLoc;
-                    Item t = db.Items[tmpPath];
-					if (t == null)
-						tmpFolder = tmpFolder.Add(iLoc, itm);
+                    Item existingFolder = db.Items[tmpPath];
+					if (existingFolder == null)
+						tmpFolder = tmpFolder.Add(iLoc, folderTemplate);
 					else
-						tmpFolder = t;
+						tmpFolder = existingFolder;
 				}
 			}
 			return tmpFolder;
@@ -834,8 +834,8 @@ namespace Sitecore.Modules.LDAP
             try
             {
                 Database db = AbstractSecurity.ldapUtil.ReturnDatabase(isClient);
-                ID uid = ID.Parse(id);
-                Item roleItm = db.Items[uid];
+                ID roleId = ID.Parse(id);
+                Item roleItm = db.Items[roleId];
                 roleItm.Delete();
                 return true;
             }
@@ -888,21 +888,21 @@ namespace Sitecore.Modules.LDAP
         }
         public void BuildNestedGroupList(string groupName, DataTable groups, List<string> nestedGroups)
         {
-            List<string> g1 = GetGroupMembers(groups, groupName);
-            if (g1 != null)
+            List<string> memberGroups = GetGroupMembers(groups, groupName);
+            if (memberGroups != null)
             {
-                List<string> gl = new List<string>();
-                foreach (string g in g1)
+                List<string> newGroups = new List<string>();
+                foreach (string g in memberGroups)
                 {
                     if (!string.IsNullOrEmpty(g) && !nestedGroups.Contains(g))
                     {
-                        gl.Add(g);
+                        newGroups.Add(g);
                     }
                 }
-                nestedGroups.AddRange(gl);
-                foreach (string g2 in gl)
+                nestedGroups.AddRange(newGroups);
+                foreach (string newGroup in newGroups)
                 {
-                    BuildNestedGroupList(g2, groups, nestedGroups);
+                    BuildNestedGroupList(newGroup, groups, nestedGroups);
                 }
             }
         }
@@ -934,13 +934,13 @@ namespace Sitecore.Modules.LDAP
                     string groups = "";
 
                     string membership = "";
-                    string[] temp = row["ldapMembership"].ToString().Split(',');
-                    for (int i = 0; i < temp.Length; i++)
+                    string[] memberOf = row["ldapMembership"].ToString().Split(',');
+                    for (int i = 0; i < memberOf.Length; i++)
                     {
-                        string temp2 = temp[i];
-                        if (temp2.IndexOf("CN=") > -1)
+                        string rdn = memberOf[i];
+                        if (rdn.IndexOf("CN=") > -1)
                         {
-                            membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
+                            membership = rdn.Substring(rdn.LastIndexOf("=") + 1);
                             // whole names only: a group whose name stands inside another's is no duplicate
                             if ((groups + ", ").IndexOf(", " + membership + ", ") < 0)
                                 groups += ", " + membership;
@@ -993,13 +993,13 @@ namespace Sitecore.Modules.LDAP
                         string users = "";
 
                         string membership = "";
-                        string[] temp = SplitUsersString(row["ldapMembers"].ToString());
-                        for (int i = 0; i < temp.Length; i++)
+                        string[] members = SplitUsersString(row["ldapMembers"].ToString());
+                        for (int i = 0; i < members.Length; i++)
                         {
-                            string temp2 = temp[i];
-                            if (temp2.IndexOf("CN=") > -1)
+                            string member = members[i];
+                            if (member.IndexOf("CN=") > -1)
                             {
-                                membership = temp2.Substring(temp2.LastIndexOf("=") + 1);
+                                membership = member.Substring(member.LastIndexOf("=") + 1);
                                 // whole names only: a member whose name stands inside another's is no duplicate
                                 if ((users + ", ").IndexOf(", " + membership.Replace(",", "\\,") + ", ") < 0)
                                     users += ", " + membership.Replace(",", "\\,");
@@ -1091,7 +1091,7 @@ namespace Sitecore.Modules.LDAP
         {
             try
             {
-                string sitecoreRolesToAdd = "";
+                string nonLdapRoles = "";
                 string sitecoreRolesToKeep = "";
 
                 // Get the existing sitecore roles that were NOT added from the ldap engine.
@@ -1099,7 +1099,7 @@ namespace Sitecore.Modules.LDAP
                 {
                     Item roleItm = db.Items[r];
                     if (roleItm != null && roleItm.Fields["Fromldap"].Value != "1")
-                        sitecoreRolesToAdd = sitecoreRolesToAdd + "|" + r;
+                        nonLdapRoles = nonLdapRoles + "|" + r;
                 }
 
                 // Loop ldap role add to user
@@ -1124,12 +1124,12 @@ namespace Sitecore.Modules.LDAP
                 }
 
 
-                if (sitecoreRolesToAdd != "" || sitecoreRoles != "")
+                if (nonLdapRoles != "" || sitecoreRoles != "")
                 {
-                    if (sitecoreRolesToAdd != "")
+                    if (nonLdapRoles != "")
                     {
-                        sitecoreRolesToAdd = sitecoreRolesToAdd.Remove(0, 1);
-                        sitecoreRolesToKeep = sitecoreRolesToAdd + sitecoreRoles;
+                        nonLdapRoles = nonLdapRoles.Remove(0, 1);
+                        sitecoreRolesToKeep = nonLdapRoles + sitecoreRoles;
                     }
                     else
                         sitecoreRolesToKeep = sitecoreRoles.Remove(0, 1);
@@ -1236,20 +1236,20 @@ namespace Sitecore.Modules.LDAP
                         ID item = ID.Parse(id);
 
                         // Get Sitecore user item
-                        Item delItem = domain.Database.Items[item];
+                        Item userItem = domain.Database.Items[item];
 
-                        if (delItem != null)
+                        if (userItem != null)
                         {
                             // See if user exists in active directory.
-                            string temp = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(username));
-                            string filter = "(&" + sd.GetDirectoryUsers + temp + ")";
+                            string userFilter = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(username));
+                            string filter = "(&" + sd.GetDirectoryUsers + userFilter + ")";
 
                             // null: the search failed, which says nothing about the user, so it stays.
                             DataTable searchResult = GetDirectoryData(conn, filter, sd.SizeLimit, sd.DirectoryFields);
                             if (searchResult != null && searchResult.Rows.Count < 1)
                             {
                                 // User not in active directory.
-                                delItem.Delete();
+                                userItem.Delete();
                             }
                             else if (searchResult != null)
                             {
@@ -1257,12 +1257,12 @@ namespace Sitecore.Modules.LDAP
                                 ID newTemplate = ID.Parse("{AFBFAE37-CAAA-4B67-8900-D70B1DFC800C}");
                                 TemplateItem tmp = Sitecore.Configuration.Factory.GetDatabase("master").Templates[newTemplate];
 
-                                delItem = UpdateFields(delItem, tmp.Fields, "Fields", searchResult.Rows[0], true);
+                                userItem = UpdateFields(userItem, tmp.Fields, "Fields", searchResult.Rows[0], true);
                                 if (updateMembership)
                                 {
                                     XMLGroups groups = new XMLGroups(isClient);
                                     string[] memberOf = searchResult.Rows[0]["ldapMembership"].ToString().Split(',');
-                                    delItem = UpdateUserMembership(delItem, memberOf, groups, domain.Database);
+                                    userItem = UpdateUserMembership(userItem, memberOf, groups, domain.Database);
 
                                 }
                             }
@@ -1327,26 +1327,26 @@ namespace Sitecore.Modules.LDAP
                         ID groupId = ID.Parse(XMLGroups.GetID(group));
 
                         // Get Sitecore group item
-                        Item delItem = domain.Database.Items[groupId];
+                        Item roleItem = domain.Database.Items[groupId];
 
-                        if (delItem != null)
+                        if (roleItem != null)
                         {
                             // See if group exists in active directory.
-                            string temp = sd.GetDirectoryGroup.Replace("$group", EscapeLdapFilterValue(gname));
-                            string filter = "(&" + sd.GetDirectoryGroups + temp + ")";
+                            string groupFilter = sd.GetDirectoryGroup.Replace("$group", EscapeLdapFilterValue(gname));
+                            string filter = "(&" + sd.GetDirectoryGroups + groupFilter + ")";
 
                             // null: the search failed, which says nothing about the group, so it stays.
                             DataTable searchResult = GetDirectoryData(conn, filter, sd.SizeLimit, sd.DirectoryFields);
                             if (searchResult != null && searchResult.Rows.Count < 1)
                             {
                                 // Group not in active directory.
-                                delItem.Delete();
+                                roleItem.Delete();
                             }
                             else if (searchResult != null)
                             {
                                 // update group
                                 TemplateItem tmp = domain.Database.Templates[TemplateIDs.Role];
-                                delItem = UpdateFields(delItem, tmp.Fields, "Fields", searchResult.Rows[0], false);
+                                roleItem = UpdateFields(roleItem, tmp.Fields, "Fields", searchResult.Rows[0], false);
                             }
                         }
                         else
@@ -1400,12 +1400,12 @@ namespace Sitecore.Modules.LDAP
         /// <summary>
         /// Get the idependency users
         /// </summary>
-        public virtual ID GetIncludedUser(string userName, bool isClient, DataTable m_users)
+        public virtual ID GetIncludedUser(string userName, bool isClient, DataTable users)
         {
-            if (m_users != null)
+            if (users != null)
             {
                 string usr = "ldapUseraccount = '" + userName.Replace("'", "''") + "'";
-                DataRow[] row = m_users.Select(usr);
+                DataRow[] row = users.Select(usr);
 
                 if (row.Length > 0)
                 {
@@ -1471,14 +1471,14 @@ namespace Sitecore.Modules.LDAP
         public string GetPrimaryGroupName(object primaryGroupID, string objectSid, SettingsData sd)
         {
             // split the objectsid
-            ArrayList arr = new ArrayList();
-            string[] ar = objectSid.Split(',');
-            foreach (string a in ar)
+            ArrayList sidBytes = new ArrayList();
+            string[] sidParts = objectSid.Split(',');
+            foreach (string part in sidParts)
             {
                 byte b;
-                if (byte.TryParse(a, out b))
+                if (byte.TryParse(part, out b))
                 {
-                    arr.Add(b);
+                    sidBytes.Add(b);
                 }
             }
 
@@ -1489,11 +1489,11 @@ namespace Sitecore.Modules.LDAP
 
             DirectoryEntry conn = CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 
-            string toReturn = GetUserPrimaryGroup(groupID, (byte[])arr.ToArray(typeof(byte)), conn);
+            string primaryGroup = GetUserPrimaryGroup(groupID, (byte[])sidBytes.ToArray(typeof(byte)), conn);
             if (conn != null)
                 conn.Close();
 
-            return toReturn;
+            return primaryGroup;
         }
 
         /// <summary>
