@@ -401,9 +401,8 @@ namespace Sitecore.Modules.LDAP
 			try
 			{
 				string groupAccount = XMLGroups.GetGroupAccount(xmlNode);
-				string groupText2 = groupAccount;
 				
-				TreeNode mainNode = new TreeNode(groupText2, groupAccount);
+				TreeNode mainNode = new TreeNode(groupAccount, groupAccount);
 				mainNode.Checked = false;
 				mainNode.Selected = false;
 				
@@ -429,13 +428,12 @@ namespace Sitecore.Modules.LDAP
 			try
 			{
 				string groupText = dr[columns[2]].ToString();
-				if (columns[2].ToString() == "ldapUseraccount")
+				if (columns[2] == "ldapUseraccount")
 					groupText = dr[columns[0]].ToString() + " (" + dr[columns[1]].ToString() + ")";
 				
 				string acc = dr[columns[2]].ToString() + "|" + dr[columns[3]].ToString();
 				
-				ListItem li = new ListItem(groupText, acc);
-				return li;
+				return new ListItem(groupText, acc);
 			}
 			catch (Exception e)
 			{
@@ -457,10 +455,8 @@ namespace Sitecore.Modules.LDAP
 				{
 					try
 					{
-						int pos = ListBoxFromDirectory.SelectedIndex;
 						DataRow[] row = null;
 						DataRow mainRow = null;
-						DataRow mainRow2 = null;
 						string strFilter2 = GetFilter(li.Value, RadioButtonUsers.Checked);
 						
 						if (RadioButtonUsers.Checked)
@@ -561,8 +557,6 @@ namespace Sitecore.Modules.LDAP
 		{
 			try
 			{
-				string msg = "";
-				
 				// Try to add user
 				UserItem user = security.AddUser(drUser, isClient, userFolder, false);
 				
@@ -577,7 +571,7 @@ namespace Sitecore.Modules.LDAP
 					// Display information
 					return "Could not add the user. Properly because the user already exists or it contains an illegal character!!";
 				}
-				return msg;
+				return "";
 			}
 			catch (Exception e)
 			{
@@ -613,9 +607,6 @@ namespace Sitecore.Modules.LDAP
 			{
 				if (treeNode.Checked)
 				{
-					DataRow[] row = null;
-					DataRow mainRow = null;
-					
 					// Remove role
 					security.RemoveRole(settings.XmlGroups.GetMainGroupID(treeNode.Value), isClient);
 					
@@ -647,7 +638,6 @@ namespace Sitecore.Modules.LDAP
 				{
 					try
 					{
-						int pos = ListboxAdded.SelectedIndex;
 						DataRow[] row = null;
 						DataRow mainRow = null;
 						string strFilter2 = GetFilter(li.Value, RadioButtonUsers.Checked);
