@@ -95,7 +95,7 @@ namespace Sitecore.Modules.LDAP
 		{
 			settings = AbstractSecurity.ldapSettings;
 			
-			DirectoryEntry objADAM;
+			DirectoryEntry connection;
 			
 			// Check if client or extranet setting
 			if (Request.QueryString["security"] == "client")
@@ -135,9 +135,9 @@ namespace Sitecore.Modules.LDAP
 				}
 				else
 				{
-					objADAM = security.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+					connection = security.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 					
-					if ((objADAM == null))
+					if ((connection == null))
 					{
 						panelContent.Visible = false;
 						panelError.Visible = true;
@@ -145,7 +145,7 @@ namespace Sitecore.Modules.LDAP
 					else
 					{
 						// close connection - A connection will be opened later when needed
-						objADAM.Close();
+						connection.Close();
 						
 						// Setup the layouts ---------
 						if (!isClient)
@@ -285,8 +285,8 @@ namespace Sitecore.Modules.LDAP
 		
 		private void SetListboxes(string filter, string sort, string[] columns)
 		{
-			DataRow[] drResult;
-			DataTable DT;
+			DataRow[] rows;
+			DataTable directoryTable;
 			string filterString;
 			string strSearch = txtSearch.Text;
 			
@@ -315,9 +315,9 @@ namespace Sitecore.Modules.LDAP
 					filterString = "(&" + sd.GetDirectoryUsers + strFind + ")";
 				}
 				
-				DT = security.GetUsers(isClient, filterString);
-				settings.RemainingUsers = DT;
-				drResult = DT.Select(filter, sort);
+				directoryTable = security.GetUsers(isClient, filterString);
+				settings.RemainingUsers = directoryTable;
+				rows = directoryTable.Select(filter, sort);
 			}
 			else
 			{
@@ -340,9 +340,9 @@ namespace Sitecore.Modules.LDAP
 					filterString = "(&" + sd.GetDirectoryGroups + strFind + ")";
 				}
 				
-				DT = security.GetGroups(isClient, filterString);
-				settings.RemainingGroups = DT;
-				drResult = DT.Select(filter, sort);
+				directoryTable = security.GetGroups(isClient, filterString);
+				settings.RemainingGroups = directoryTable;
+				rows = directoryTable.Select(filter, sort);
 			}
 			
 			// empty list
@@ -350,18 +350,18 @@ namespace Sitecore.Modules.LDAP
 			ListBoxFromDirectory.Items.Clear();
 			TreeViewAdded.Nodes.Clear();
 			
-			string strFind2 = "";
+			string includedFilter = "";
 			// add data to listbox
 			if (RadioButtonUsers.Checked)
 			{
-				foreach (DataRow dr in drResult)
+				foreach (DataRow dr in rows)
 				{
 					// add users
-					string tmp = ((string)(dr["ldapUseraccount"])).Replace("'", "''");
-					strFind2 = "ldapUseraccount = '" + tmp + "'";
-					DataRow[] m_row = settings.IncludedUsers.Select(strFind2);
+					string account = ((string)(dr["ldapUseraccount"])).Replace("'", "''");
+					includedFilter = "ldapUseraccount = '" + account + "'";
+					DataRow[] includedRows = settings.IncludedUsers.Select(includedFilter);
 					
-					if ((m_row.Length == 0))
+					if ((includedRows.Length == 0))
 					{
 						ListBoxFromDirectory.Items.Add(GetListItem(dr, columns));
 					}
@@ -373,7 +373,7 @@ namespace Sitecore.Modules.LDAP
 			}
 			else
 			{
-				FillRoleBox(drResult, columns);
+				FillRoleBox(rows, columns);
 			}
 		}
 		
@@ -382,14 +382,14 @@ namespace Sitecore.Modules.LDAP
 		{
 			foreach (DataRow dr in rows)
 			{
-				string acc2 = ((string)(dr["ldapGroupaccount"]));
-				if ((!settings.XmlGroups.IsGroupInMainList(acc2)))
+				string groupAccount = ((string)(dr["ldapGroupaccount"]));
+				if ((!settings.XmlGroups.IsGroupInMainList(groupAccount)))
 				{
 					ListBoxFromDirectory.Items.Add(GetListItem(dr, columns));
 				}
 				else
 				{
-					XmlNode xNode = settings.XmlGroups.GetMainGroupByName(acc2);
+					XmlNode xNode = settings.XmlGroups.GetMainGroupByName(groupAccount);
 					TreeViewAdded.Nodes.Add(GetTreeNode(xNode));
 				}
 			}
@@ -457,18 +457,18 @@ namespace Sitecore.Modules.LDAP
 					{
 						DataRow[] row = null;
 						DataRow mainRow = null;
-						string strFilter2 = GetFilter(li.Value, RadioButtonUsers.Checked);
+						string filter = GetFilter(li.Value, RadioButtonUsers.Checked);
 						
 						if (RadioButtonUsers.Checked)
 						{
-							row = settings.RemainingUsers.Select(strFilter2);
+							row = settings.RemainingUsers.Select(filter);
 							mainRow = row[0];
 							
 							msg = AddUser(mainRow, false);
 						}
 						else
 						{
-							msg = AddNewRole(strFilter2, msg);
+							msg = AddNewRole(filter, msg);
 						}
 					}
 					catch (Exception ex)
@@ -640,11 +640,11 @@ namespace Sitecore.Modules.LDAP
 					{
 						DataRow[] row = null;
 						DataRow mainRow = null;
-						string strFilter2 = GetFilter(li.Value, RadioButtonUsers.Checked);
+						string filter = GetFilter(li.Value, RadioButtonUsers.Checked);
 						
 						if (RadioButtonUsers.Checked)
 						{
-							row = settings.IncludedUsers.Select(strFilter2);
+							row = settings.IncludedUsers.Select(filter);
 							mainRow = row[0];
 							security.RemoveUser(mainRow["ID"].ToString(), isClient);
 							settings.IncludedUsers.Rows.Remove(mainRow);
