@@ -46,7 +46,7 @@ namespace Sitecore.Modules.LDAP
 		string m_fullname = null;
 		string m_mail = null;
 
-		NameValueCollection m_directoryFields1 = new NameValueCollection();
+		NameValueCollection m_directoryFields = new NameValueCollection();
 		FieldCollection m_fields = null;
 
         string m_smtpServer = null;
@@ -166,8 +166,8 @@ namespace Sitecore.Modules.LDAP
         /// </summary>
         public NameValueCollection DirectoryFields
 		{
-			get { return m_directoryFields1; }
-			set { m_directoryFields1 = value; }
+			get { return m_directoryFields; }
+			set { m_directoryFields = value; }
 		}
  
 		/// <summary>
@@ -463,10 +463,10 @@ namespace Sitecore.Modules.LDAP
 
 			// Any value other than "mixed" or "replication", including blank, selects live
 			// validation.
-			string radioValue = m_fields["ldapMode"].Value.ToString().ToLower();
-			if(radioValue == "mixed")
+			string mode = m_fields["ldapMode"].Value.ToString().ToLower();
+			if(mode == "mixed")
 				sd.IsMixed = true;
-			else if(radioValue == "replication")
+			else if(mode == "replication")
 				sd.IsReplication = true;
 			else
 				sd.IsLiveValidation = true;
@@ -502,9 +502,9 @@ namespace Sitecore.Modules.LDAP
 
 			// A blank value selects hourly (-1). Any other value must parse as an integer or the
 			// load throws.
-			string radioValue2 = m_fields["ldapRunTaskAt"].Value;
-			if(radioValue2 != null  && radioValue2 != "")
-				sd.m_runTaskAt = int.Parse(radioValue2);
+			string runTaskAt = m_fields["ldapRunTaskAt"].Value;
+			if(runTaskAt != null  && runTaskAt != "")
+				sd.m_runTaskAt = int.Parse(runTaskAt);
 			else
 				sd.m_runTaskAt = -1;
 
