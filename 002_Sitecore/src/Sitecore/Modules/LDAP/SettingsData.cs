@@ -463,7 +463,7 @@ namespace Sitecore.Modules.LDAP
 
 			// Any value other than "mixed" or "replication", including blank, selects live
 			// validation.
-			string mode = m_fields["ldapMode"].Value.ToString().ToLower();
+			string mode = m_fields["ldapMode"].Value.ToLower();
 			if(mode == "mixed")
 				sd.IsMixed = true;
 			else if(mode == "replication")

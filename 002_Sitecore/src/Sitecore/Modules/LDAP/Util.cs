@@ -102,7 +102,7 @@ namespace Sitecore.Modules.LDAP {
 				// The database argument is ignored and the settings are always read from master.
 				Database db = Factory.GetDatabase("master");
 				Item settings = db.Items[location];
-				return settings.Fields[setting].Value.ToString();
+				return settings.Fields[setting].Value;
 			} catch (System.Exception) {
 				return null;
 			}
