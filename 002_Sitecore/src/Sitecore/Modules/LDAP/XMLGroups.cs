@@ -241,14 +241,12 @@ namespace Sitecore.Modules.LDAP {
 			// Double quotes delimit the name here, as in the other queries, so names with a double
 			// quote fail.
 			string xpathQuery = string.Format("self::Groups/AddedGroup/{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, name);
-			XmlNode result = xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
-			return result;
+			return xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
 		}
 
 		public XmlNode GetMainGroupByName(string groupName) {
 			string xpathQuery = string.Format("self::Groups/AddedGroup[{0}=\"{1}\"]", ldapGroupAccountName, groupName);
-			var result = xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
-			return result;
+			return xmlGroups.DocumentElement.SelectSingleNode(xpathQuery);
 		}
  
 		/// <summary>
@@ -419,8 +417,7 @@ namespace Sitecore.Modules.LDAP {
 		private static XmlNode GetNestedGroupNode(string groupName, XmlNode parentGroupNode) {
 			// Run from a main group node: its NestedGroups folder is a child of the context node.
 			string xpathQuery = string.Format("{0}/{1}[{2}=\"{3}\"]", nestedFolderName, nestedGroupNodeName, ldapGroupAccountName, groupName);
-			XmlNode result = parentGroupNode.SelectSingleNode(xpathQuery);
-			return result;
+			return parentGroupNode.SelectSingleNode(xpathQuery);
 		}
 		#endregion
 
@@ -441,7 +438,7 @@ namespace Sitecore.Modules.LDAP {
 				string group = GetGroupAccount(n);
 				string profile = GetGroupProfile(n);
 				string id = GetID(n);
-				var baseGroupNode = CreateGroupNode("AddedGroups", group, profile, id, baseNode);
+				CreateGroupNode("AddedGroups", group, profile, id, baseNode);
 				groupAccounts.Add(group);
 			}
 			foreach (XmlNode n in nestedList) {
@@ -449,7 +446,7 @@ namespace Sitecore.Modules.LDAP {
 				if (!groupAccounts.Contains(group)) {
 					string profile = GetGroupProfile(n);
 					string id = GetID(n);
-					var baseGroupNode = CreateGroupNode("AddedGroups", group, profile, id, baseNode);
+					CreateGroupNode("AddedGroups", group, profile, id, baseNode);
 					groupAccounts.Add(group);
 				}
 			}
