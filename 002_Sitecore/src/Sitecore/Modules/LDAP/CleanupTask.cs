@@ -18,7 +18,7 @@ namespace Sitecore.Modules.LDAP
 
 		public void ldapUpdate(bool isSceduleTask)
 		{
-			Database dbC = null;
+			Database db = null;
             BaseSecurity security = new Security();
 			AbstractSecurity.ldapSettings.RefreshSettings();
 			
@@ -36,8 +36,8 @@ namespace Sitecore.Modules.LDAP
 					// Check if temporary users should be removed
 					if (clientSettings.DeleteTemporary && isSceduleTask)
 					{
-                        dbC = AbstractSecurity.ldapUtil.ReturnDatabase(true);
-                        Item item = dbC.Items["/sitecore/users/temporary"];
+                        db = AbstractSecurity.ldapUtil.ReturnDatabase(true);
+                        Item item = db.Items["/sitecore/users/temporary"];
                         if (item != null)
                             item.Delete();
 					}
@@ -58,8 +58,8 @@ namespace Sitecore.Modules.LDAP
 					// Check if temporary users should be removed
 					if (extranetSettings.DeleteTemporary && isSceduleTask)
 					{
-                        dbC = AbstractSecurity.ldapUtil.ReturnDatabase(false);
-                        Item item = dbC.Items["/sitecore/users/temporary"];
+                        db = AbstractSecurity.ldapUtil.ReturnDatabase(false);
+                        Item item = db.Items["/sitecore/users/temporary"];
                         if (item != null)
                             item.Delete();
 					}

@@ -91,17 +91,17 @@ namespace Sitecore.Modules.LDAP {
 		/// Redirects the user to the start page.
 		/// </summary>
 		private void GotoStartPage() {
-			string spath = Request.Url.LocalPath.Replace(" ", "%20");
+			string localPath = Request.Url.LocalPath.Replace(" ", "%20");
 			string root = Request.Url.GetLeftPart(UriPartial.Path).Replace(" ", "%20");
 
 			// Removing the local path from the URI without its query leaves the scheme, host and port.
-			string whatish = root.Replace(spath, "");
+			string loginUrl = root.Replace(localPath, "");
 			if (Sitecore.Context.Site.LoginPage == "")
-				whatish += "/sitecore/login";
+				loginUrl += "/sitecore/login";
 			else
-				whatish += Sitecore.Context.Site.LoginPage;
+				loginUrl += Sitecore.Context.Site.LoginPage;
 
-			Response.Redirect(whatish);
+			Response.Redirect(loginUrl);
 		}
 	#endregion
 

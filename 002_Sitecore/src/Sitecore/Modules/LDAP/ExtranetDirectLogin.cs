@@ -22,14 +22,14 @@ namespace Sitecore.Modules.LDAP
 				{
 					// Get creditials 
 					SettingsData sd = AbstractSecurity.ldapSettings.ExtranetSettings;
-                    DirectoryEntry objADAM = oSecurity.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+                    DirectoryEntry connection = oSecurity.CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 				
 					// Login to directory
-					LdapAuthentication Authentication = oSecurity.LoginUser(sUser, objADAM, false);
-					if (objADAM != null)
-						objADAM.Close();
+					LdapAuthentication authResult = oSecurity.LoginUser(sUser, connection, false);
+					if (connection != null)
+						connection.Close();
 				
-					if ((Authentication.result))
+					if ((authResult.result))
 					{
 						Domain domain = new LDAPDomain("extranet", "extranet");
 						UserItem user = domain.GetUser(sd.User.ID);
