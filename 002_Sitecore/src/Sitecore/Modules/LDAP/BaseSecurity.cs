@@ -132,28 +132,28 @@ namespace Sitecore.Modules.LDAP
                         // directory data
                         foreach (string s in directoryFields)
                         {
-                            ResultPropertyValueCollection ResultPropColl = res.Properties[directoryFields[s]];
+                            ResultPropertyValueCollection values = res.Properties[directoryFields[s]];
 
                             row[s] = string.Empty;
-                            if (ResultPropColl != null)
+                            if (values != null)
                             {
-                                System.Collections.IEnumerator COL = ResultPropColl.GetEnumerator();
-                                if (COL != null)
+                                System.Collections.IEnumerator enumerator = values.GetEnumerator();
+                                if (enumerator != null)
                                 {
-                                    while (COL.MoveNext())
+                                    while (enumerator.MoveNext())
                                     {
-                                        if (COL.Current is byte[])
+                                        if (enumerator.Current is byte[])
                                         {
-                                            byte[] b = ((byte[])COL.Current);
+                                            byte[] bytes = ((byte[])enumerator.Current);
 
-                                            foreach (byte B in b)
+                                            foreach (byte octet in bytes)
                                             {
-                                                row[s] += "," + B.ToString();
+                                                row[s] += "," + octet.ToString();
                                             }
                                         }
                                         else
                                         {
-                                            row[s] += COL.Current.ToString();
+                                            row[s] += enumerator.Current.ToString();
                                         }
                                     }
                                 }
@@ -491,21 +491,21 @@ namespace Sitecore.Modules.LDAP
 
             try
             {
-                TemplateItem tmp = db.Templates[TemplateIDs.User];
+                TemplateItem template = db.Templates[TemplateIDs.User];
                 Item delItem = db.Items["/sitecore/users" + location + "/" + userName];
                 if (delItem != null)
                     delItem.Delete();
 
-                Item child = itm.Add(userName, tmp);
+                Item child = itm.Add(userName, template);
 
 
                 if (dr != null)
                 {
-                    child = UpdateFields(child, tmp.Fields, "Data", dr, true);
+                    child = UpdateFields(child, template.Fields, "Data", dr, true);
                 }
                 else
                 {
-                    child = UpdateFields(child, tmp.Fields, "Data", null, true);
+                    child = UpdateFields(child, template.Fields, "Data", null, true);
                 }
 
                 UserItem sitecoreUser = domain.GetUser(child.ID);
@@ -547,9 +547,9 @@ namespace Sitecore.Modules.LDAP
                 UserItem user = domain.GetUser(username);
                 if (user == null)
                 {
-                    TemplateItem tmp = db.Templates[TemplateIDs.User];
-                    Item userItm = userFolder.Add(drUser["ldapUseraccount"].ToString(), tmp);
-                    userItm = UpdateFields(userItm, tmp.Fields, "Data", drUser, true);
+                    TemplateItem template = db.Templates[TemplateIDs.User];
+                    Item userItm = userFolder.Add(drUser["ldapUseraccount"].ToString(), template);
+                    userItm = UpdateFields(userItm, template.Fields, "Data", drUser, true);
 
                     XMLGroups groups = new XMLGroups(isClient);
                     string[] memberOf = drUser["ldapMembership"].ToString().Split(',');
@@ -715,18 +715,18 @@ namespace Sitecore.Modules.LDAP
                     return null;
                 }
 
-                TemplateItem tmp = db.Templates[TemplateIDs.Role];
+                TemplateItem template = db.Templates[TemplateIDs.Role];
 
                 if (existingRole == null)
                 {
-                    newRoleItem = roleFolder.Add(rolename, tmp);
+                    newRoleItem = roleFolder.Add(rolename, template);
                 }
                 else
                 {
                     newRoleItem = existingRole.InnerItem;
                 }
 
-                newRoleItem = UpdateFields(newRoleItem, tmp.Fields, "Data", drRole, false);
+                newRoleItem = UpdateFields(newRoleItem, template.Fields, "Data", drRole, false);
 
                 existingRole = domain.GetRole(newRoleItem.Name);
 
@@ -1233,10 +1233,10 @@ namespace Sitecore.Modules.LDAP
                         // Get username from the userstable
                         string username = dr["ldapUseraccount"].ToString();
                         string id = dr["ID"].ToString();
-                        ID item = ID.Parse(id);
+                        ID userId = ID.Parse(id);
 
                         // Get Sitecore user item
-                        Item userItem = domain.Database.Items[item];
+                        Item userItem = domain.Database.Items[userId];
 
                         if (userItem != null)
                         {
@@ -1254,10 +1254,10 @@ namespace Sitecore.Modules.LDAP
                             else if (searchResult != null)
                             {
                                 // update user
-                                ID newTemplate = ID.Parse("{AFBFAE37-CAAA-4B67-8900-D70B1DFC800C}");
-                                TemplateItem tmp = Sitecore.Configuration.Factory.GetDatabase("master").Templates[newTemplate];
+                                ID fieldsTemplateId = ID.Parse("{AFBFAE37-CAAA-4B67-8900-D70B1DFC800C}");
+                                TemplateItem template = Sitecore.Configuration.Factory.GetDatabase("master").Templates[fieldsTemplateId];
 
-                                userItem = UpdateFields(userItem, tmp.Fields, "Fields", searchResult.Rows[0], true);
+                                userItem = UpdateFields(userItem, template.Fields, "Fields", searchResult.Rows[0], true);
                                 if (updateMembership)
                                 {
                                     XMLGroups groups = new XMLGroups(isClient);
@@ -1345,8 +1345,8 @@ namespace Sitecore.Modules.LDAP
                             else if (searchResult != null)
                             {
                                 // update group
-                                TemplateItem tmp = domain.Database.Templates[TemplateIDs.Role];
-                                roleItem = UpdateFields(roleItem, tmp.Fields, "Fields", searchResult.Rows[0], false);
+                                TemplateItem template = domain.Database.Templates[TemplateIDs.Role];
+                                roleItem = UpdateFields(roleItem, template.Fields, "Fields", searchResult.Rows[0], false);
                             }
                         }
                         else
