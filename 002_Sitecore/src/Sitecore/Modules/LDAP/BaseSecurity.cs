@@ -382,9 +382,9 @@ namespace Sitecore.Modules.LDAP
                                 AbstractSecurity.ldapSettings.Add_drUser(validUsers, res.Rows[0], sd.User.ID.ToString());
 
                                 validUsers.TableName = "AddedUser";
-                                DataSet n_ds = new DataSet("Users");
-                                n_ds.Tables.Add(validUsers.Copy());
-                                n_ds.WriteXml(xmlPath);
+                                DataSet usersSet = new DataSet("Users");
+                                usersSet.Tables.Add(validUsers.Copy());
+                                usersSet.WriteXml(xmlPath);
 
                                 if (IsUserCanLoginByGroups(memberOf, isClient))
                                     logAuth.result = true;
@@ -481,12 +481,12 @@ namespace Sitecore.Modules.LDAP
             domain = AbstractSecurity.ldapUtil.ReturnDomain(isClient);
             Database db = domain.Database;
 
-            Item itm = db.Items["/sitecore/users" + location];
+            Item folder = db.Items["/sitecore/users" + location];
 
-            if (itm == null)
-                itm = AddFolder(true, location.Split('/'), isClient, domain.Database);
+            if (folder == null)
+                folder = AddFolder(true, location.Split('/'), isClient, domain.Database);
 
-            if (itm == null || !ValidName(userName))
+            if (folder == null || !ValidName(userName))
                 return null;
 
             try
@@ -496,7 +496,7 @@ namespace Sitecore.Modules.LDAP
                 if (delItem != null)
                     delItem.Delete();
 
-                Item child = itm.Add(userName, template);
+                Item child = folder.Add(userName, template);
 
 
                 if (dr != null)
@@ -1284,7 +1284,7 @@ namespace Sitecore.Modules.LDAP
                         xmlPath = xmlPath + "/ldapExtranetUsers.xml";
 
                     // Overwrite users xml
-                    DataSet n_ds = new DataSet("Users");
+                    DataSet usersSet = new DataSet("Users");
                     users.TableName = "AddedUser";
                     DataTable usersToWrite = users.Copy();
 
@@ -1295,8 +1295,8 @@ namespace Sitecore.Modules.LDAP
                         if (dcn != "ID" && dcn != "ldapUseraccount" && dcn != "ldapUserfield")
                             usersToWrite.Columns.Remove(dcn);
                     }
-                    n_ds.Tables.Add(usersToWrite);
-                    n_ds.WriteXml(xmlPath);
+                    usersSet.Tables.Add(usersToWrite);
+                    usersSet.WriteXml(xmlPath);
                     conn.Close();
                     return users;
                 }
@@ -1388,10 +1388,10 @@ namespace Sitecore.Modules.LDAP
 
             if (m_users != null)
             {
-                string usr = "ldapUseraccount = '" + (userName == null ? userName : userName.Replace("'", "''")) + "'";
-                DataRow[] row = m_users.Select(usr);
+                string filter = "ldapUseraccount = '" + (userName == null ? userName : userName.Replace("'", "''")) + "'";
+                DataRow[] rows = m_users.Select(filter);
 
-                if (row.Length > 0)
+                if (rows.Length > 0)
                     return true;
             }
             return false;
@@ -1404,12 +1404,12 @@ namespace Sitecore.Modules.LDAP
         {
             if (users != null)
             {
-                string usr = "ldapUseraccount = '" + userName.Replace("'", "''") + "'";
-                DataRow[] row = users.Select(usr);
+                string filter = "ldapUseraccount = '" + userName.Replace("'", "''") + "'";
+                DataRow[] rows = users.Select(filter);
 
-                if (row.Length > 0)
+                if (rows.Length > 0)
                 {
-                    return ID.Parse(row[0]["ID"].ToString());
+                    return ID.Parse(rows[0]["ID"].ToString());
                 }
             }
             return ID.Null;
