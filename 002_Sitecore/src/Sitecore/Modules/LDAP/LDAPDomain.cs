@@ -92,12 +92,12 @@ namespace Sitecore.Modules.LDAP
         {
             // This reads the static settings from the most recent Login or welcome-page load. If
             // neither has run, this throws.
-            SettingsData _settingsClient = AbstractSecurity.ldapSettings.ClientSettings;
-            SettingsData _settingsExtranet = AbstractSecurity.ldapSettings.ExtranetSettings;
+            SettingsData clientSettings = AbstractSecurity.ldapSettings.ClientSettings;
+            SettingsData extranetSettings = AbstractSecurity.ldapSettings.ExtranetSettings;
 
             // Users are removed only in live validation mode, only when someone is logged in, and
             // only for items marked Fromldap = "1". Local accounts are never deleted here.
-            if (_settingsClient.IsLiveValidation && CurrentUser != null)
+            if (clientSettings.IsLiveValidation && CurrentUser != null)
             {
                 // The client settings apply only to the "sitecore" domain. The extranet settings
                 // below apply only to "extranet".
@@ -118,7 +118,7 @@ namespace Sitecore.Modules.LDAP
                 }
             }
 
-            if (_settingsExtranet.IsLiveValidation && CurrentUser != null)
+            if (extranetSettings.IsLiveValidation && CurrentUser != null)
             {
                 if (Name == "extranet")
                 {
