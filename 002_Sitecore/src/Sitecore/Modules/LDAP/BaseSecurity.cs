@@ -235,7 +235,7 @@ namespace Sitecore.Modules.LDAP
 
                 if (sd.Directory == "Novell eDir" && sd.NovellEntry != "")
                 {
-                    DirectoryEntry tempDir = CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
+                    DirectoryEntry searchConnection = CreateConnection(sd.Username, sd.Password, sd.Server, sd.Secure);
 
                     // Set, not Add: the settings outlive this login, and Add would join the next
                     // login's attribute name to this one.
@@ -243,9 +243,9 @@ namespace Sitecore.Modules.LDAP
                     string userFilter = sd.GetDirectoryUser.Replace("$user", EscapeLdapFilterValue(userName));
                     string filter = "(&" + sd.GetDirectoryUsers + userFilter + ")";
 
-                    DataTable res = GetDirectoryData(tempDir, filter, sd.SizeLimit, sd.DirectoryFields);
-                    if (tempDir != null)
-                        tempDir.Close();
+                    DataTable res = GetDirectoryData(searchConnection, filter, sd.SizeLimit, sd.DirectoryFields);
+                    if (searchConnection != null)
+                        searchConnection.Close();
                     string novellEntry = res.Rows[0]["NovellEntry"].ToString();
                     string[] novellStr = novellEntry.Split('/');
                     userName = novellStr[novellStr.Length - 1];
@@ -779,38 +779,38 @@ namespace Sitecore.Modules.LDAP
         /// <param name="isClient">Client or extranet </param>
         public virtual Item AddFolder(bool isUser, string[] location, bool isClient, Database db)
 		{
-			Item tmpFolder;
-			string tmpPath="";
+			Item folder;
+			string path="";
 
 			if (isUser)
             {
-                tmpPath = "/sitecore/users";
-                tmpFolder = db.Items[tmpPath];
+                path = "/sitecore/users";
+                folder = db.Items[path];
 			}
 			else
 			{
-                tmpPath = "/sitecore/roles";
-                tmpFolder = db.Items[tmpPath];
+                path = "/sitecore/roles";
+                folder = db.Items[path];
 			}
 
-			TemplateItem folderTemplate = tmpFolder.Template;
+			TemplateItem folderTemplate = folder.Template;
             for (int i = 0; i < location.Length; i++)
 			{
-				string iLoc = location[i];
-				if (iLoc != "")
+				string name = location[i];
+				if (name != "")
 				{
-					if (!ValidName(iLoc))
+					if (!ValidName(name))
 						return null;
 
-					tmpPath += "/" + iLoc;
-                    Item existingFolder = db.Items[tmpPath];
+					path += "/" + name;
+                    Item existingFolder = db.Items[path];
 					if (existingFolder == null)
-						tmpFolder = tmpFolder.Add(iLoc, folderTemplate);
+						folder = folder.Add(name, folderTemplate);
 					else
-						tmpFolder = existingFolder;
+						folder = existingFolder;
 				}
 			}
-			return tmpFolder;
+			return folder;
 		}
 
         public virtual bool RemoveUser(string id, bool isClient)
