@@ -308,7 +308,7 @@ namespace Sitecore.Modules.LDAP
             tdFldName.InnerHtml = "<input id=\"fieldname_" + rowNr + "\" type=\"hidden\" value=\"" + itmName + "\">";
             tblRow.Cells.Add(tdFldName);
 
-            ((HtmlTable)addTo).Rows.Add(tblRow);
+            addTo.Rows.Add(tblRow);
         }
 
         private void lnkDownloadUserList_Click(object sender, EventArgs e)

@@ -294,7 +294,7 @@ namespace Sitecore.Modules.LDAP
 		{
 			String strResult;
 		 
-			IMasterItem item = MasterFactory.GetItem(("/sitecore/Security/Sitecore/Users/" + strUID));
+			IMasterItem item = MasterFactory.GetItem("/sitecore/Security/Sitecore/Users/" + strUID);
 			if(item != null)
 				if(item.GetFieldValue("Blank Password") != "1")
 					if(Sitecore.Security.VerifyPassword(ref strUID,strOldPw))

@@ -392,7 +392,7 @@ namespace Sitecore.Modules.LDAP{
       XmlNode fieldNode = xml_root.SelectSingleNode("Fields");
       fieldNode.RemoveAll();
       for(int i=0;i< Fields.Count;i++) {
-        XmlElement child_node = (XmlElement)xmlDoc.CreateElement("Field");
+        XmlElement child_node = xmlDoc.CreateElement("Field");
         child_node.SetAttribute("sc_Name", Fields.Keys[i].ToString());
         child_node.SetAttribute("ldap_Value", Fields[i].ToString());
         fieldNode.AppendChild(child_node);

@@ -71,7 +71,7 @@ namespace Sitecore.Modules.LDAP
 			try
 			{
 				if (Request.QueryString["error"] == null) return;
-				if (Request.QueryString["error"] != "") lblError.Text = Server.HtmlEncode(Request.QueryString["error"].ToString());
+				if (Request.QueryString["error"] != "") lblError.Text = Server.HtmlEncode(Request.QueryString["error"]);
 			}
 			catch (Exception ex)
 			{

@@ -108,12 +108,12 @@ namespace Sitecore.Modules.LDAP
 						ArrayList groups = new ArrayList();
 						while (group != null)
 						{
-							if (!(groups.Contains(group.Attributes.GetNamedItem("group_name").Value.ToString())))
+							if (!groups.Contains(group.Attributes.GetNamedItem("group_name").Value))
 							{
 								XmlElement groupelement = LDAPsettingsDoc.CreateElement("Group");
-								groupelement.SetAttribute("group_name",group.Attributes.GetNamedItem("group_name").Value.ToString());
+								groupelement.SetAttribute("group_name",group.Attributes.GetNamedItem("group_name").Value);
 								nd.AppendChild(groupelement);
-								groups.Add(group.Attributes.GetNamedItem("group_name").Value.ToString());
+								groups.Add(group.Attributes.GetNamedItem("group_name").Value);
 							}
 							group = group.NextSibling;
 						}
