@@ -124,18 +124,14 @@ namespace Sitecore.Modules.LDAP
       if (!Page.IsPostBack)
       {
 
-        DataTable theUsers = sd.Users;
         // Copies are stored so Cancel can roll sd back. They are taken only on the first request;
         // later postbacks keep the original snapshot even though Save has already changed sd.
-        Session.Add("Users", theUsers.Copy());
-        theUsers = sd.Groups;
-        Session.Add("Groups", theUsers.Copy());
-        theUsers = sd.Memberships;
-        Session.Add("Memberships", theUsers.Copy());
-        theUsers = directoryUsersAndGroups;
+        Session.Add("Users", sd.Users.Copy());
+        Session.Add("Groups", sd.Groups.Copy());
+        Session.Add("Memberships", sd.Memberships.Copy());
         // directoryUsersAndGroups is still empty here, so foundItems starts as an empty table
         // until a search or show-all replaces it.
-        Session.Add("foundItems", theUsers.Copy());
+        Session.Add("foundItems", directoryUsersAndGroups.Copy());
         if (Request.QueryString.Get("Configure") == "Sitecore")
         {
           if (Security.Settings.SitecoreSettings.Fields["Full name"] == null)

@@ -268,24 +268,21 @@ namespace Sitecore.Modules.LDAP
 		public String Sync(string securityType)
 		{
 			Sitecore.Security.Login("LDAP.Sync", "LDAP.Sync", UserFlags.Authenticated, "", "");
-			string result = Security.Syncronize(securityType);
-			return result;
+			return Security.Syncronize(securityType);
 		}
 
 		[WebMethod(EnableSession=true)]
 		public string LiveSync(string securityType)
 		{
 			Sitecore.Security.Login("LDAP.Sync", "LDAP.Sync", UserFlags.Authenticated, "", "");
-			string result = Security.Syncronize(securityType);
-			return result;
+			return Security.Syncronize(securityType);
 		}
 
 		[WebMethod(EnableSession=true)]
 		public string MixedSync(string securityType)
 		{
 			Sitecore.Security.Login("LDAP.Sync", "LDAP.Sync", UserFlags.Authenticated, "", "");
-			string result = Security.Syncronize(securityType);
-			return result;
+			return Security.Syncronize(securityType);
 		}
 		#endregion
 

@@ -142,14 +142,12 @@ namespace Sitecore.Modules.LDAP{
     public DataRow[] GetUserRelations(string user)
     {
       string selectString = "Users='" + EscapeFilterValue(user) + "'";    
-      DataRow[] selectedRows = colMemberships.Select(selectString);
-      return selectedRows;
+      return colMemberships.Select(selectString);
     }     
     public DataRow[] GetGroupRelations(string group)
     {
       string selectString = "Groups='" + EscapeFilterValue(group) + "'";    
-      DataRow[] selectedRows = colMemberships.Select(selectString);
-      return selectedRows;
+      return colMemberships.Select(selectString);
     }     
     
     static string EscapeFilterValue(string value)
