@@ -41,11 +41,11 @@ namespace Sitecore.Modules.LDAP
 		[WebMethod]
 		public String VerifyLDAPConn(string strServer, string strUser, string strPw, bool bIsActiveDirectory)
 		{
-			System.DirectoryServices.DirectoryEntry Entry = Security.makeLDAPConnection(strServer, strUser, strPw, bIsActiveDirectory);
+			System.DirectoryServices.DirectoryEntry entry = Security.makeLDAPConnection(strServer, strUser, strPw, bIsActiveDirectory);
 			try
 			{
-				String check = Entry.Name;
-				Entry.Close();
+				String check = entry.Name;
+				entry.Close();
 				return "success";
 			}
 			catch
@@ -99,10 +99,10 @@ namespace Sitecore.Modules.LDAP
 			{
 				if(strField != "")
 				{
-					string []Fields = strField.Split(',');
-					sd.Fields.Add(Fields[0], Fields[1]);
-					if(Fields[0] == "Email")
-						sEmail = Fields[1];
+					string []pair = strField.Split(',');
+					sd.Fields.Add(pair[0], pair[1]);
+					if(pair[0] == "Email")
+						sEmail = pair[1];
 				}
 			}
 			 
@@ -166,8 +166,8 @@ namespace Sitecore.Modules.LDAP
 				{
 					if(strField != "")
 					{
-						string []Fields = strField.Split(',');
-						Security.Settings.SitecoreSettings.Fields.Add(Fields[0], Fields[1]);
+						string []pair = strField.Split(',');
+						Security.Settings.SitecoreSettings.Fields.Add(pair[0], pair[1]);
 					}
 				}
 				Security.Settings.SitecoreSettings.saveXml("Client");
@@ -226,8 +226,8 @@ namespace Sitecore.Modules.LDAP
 				{
 					if(strField != "")
 					{
-						string []Fields = strField.Split(',');
-						Security.Settings.ExtranetSettings.Fields.Add(Fields[0], Fields[1]);
+						string []pair = strField.Split(',');
+						Security.Settings.ExtranetSettings.Fields.Add(pair[0], pair[1]);
 					}
 				}
 				Security.Settings.ExtranetSettings.saveXml("Extranet");
