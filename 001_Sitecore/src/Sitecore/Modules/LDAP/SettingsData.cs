@@ -34,12 +34,12 @@ namespace Sitecore.Modules.LDAP{
 		string sLDAPServer;
 		string sAdminUID;
 		string sAdminPWD;
-		bool sRememberPwd;
+		bool bRememberPwd;
 		string encryptedAdminPassword;
 		int intSizeLimit;
-		bool sLDAPDirectory;
-		string sUsers;
-		string sGroups;
+		bool bActiveDirectory;
+		string sFindUsers;
+		string sFindGroups;
 		string sSecurityType;
 		string sCategoriseAfter;
 		string sFullName;
@@ -159,13 +159,13 @@ namespace Sitecore.Modules.LDAP{
     }
     
     public string SecurityType { get {return sSecurityType;} set { sSecurityType = value; } }    
-    public bool IsActiveDirectory { get {return sLDAPDirectory;} set { sLDAPDirectory = value; } }
-    public string FindUsers { get { return sUsers;} set { sUsers = value; } }    
-    public string FindGroups { get { return sGroups;} set { sGroups = value; } }    
+    public bool IsActiveDirectory { get {return bActiveDirectory;} set { bActiveDirectory = value; } }
+    public string FindUsers { get { return sFindUsers;} set { sFindUsers = value; } }    
+    public string FindGroups { get { return sFindGroups;} set { sFindGroups = value; } }    
     public string LDAPServer { get {return sLDAPServer; } set {sLDAPServer = value; } }
     public string AdminUserId { get {return sAdminUID;} set { sAdminUID = value; } }
     public string AdminPassword { get {return sAdminPWD;} set { sAdminPWD = value; } }
-    public bool RememberPassword { get {return sRememberPwd;} set { sRememberPwd = value; } }
+    public bool RememberPassword { get {return bRememberPwd;} set { bRememberPwd = value; } }
     public string Mode { get {return sMode;} set { sMode = value; } }	
     public string Authorization { get {return sAuthorization; } set { sAuthorization = value; } }
     public NameValueCollection Fields { get { return colFields; } set { colFields = value; } }
