@@ -224,12 +224,12 @@ namespace Sitecore.Modules.LDAP
 
         private NameValueCollection setFieldValues(NameValueCollection fields)
         {            
-            foreach (string e in Request.Form.Keys)
+            foreach (string key in Request.Form.Keys)
             {
-                if (e.StartsWith("sc_"))
-                    fields[e.Remove(0, 3)] = Request.Form[e];
+                if (key.StartsWith("sc_"))
+                    fields[key.Remove(0, 3)] = Request.Form[key];
 
-                if (e.ToString() == "txtPassword")
+                if (key == "txtPassword")
                 {
                     password = Request.Form["txtPassword"];
                 }
@@ -317,7 +317,7 @@ namespace Sitecore.Modules.LDAP
 
             try
             {
-                string oDE = objDE.Name;
+                string name = objDE.Name;
                 Context.Server.Transfer("/Sitecore modules/ldap/gui/SavePasswordList.aspx");
             }
             catch
@@ -337,7 +337,7 @@ namespace Sitecore.Modules.LDAP
             DirectoryEntry objDE = Security.makeLDAPConnection(txtLDAPServer.Text, txtUID.Text, txtPassword.Value == SettingsData.RememberedPassword ? sd.AdminPassword : txtPassword.Value, AD.Checked);
             try
             {
-                string oDE = objDE.Name;
+                string name = objDE.Name;
 
                 PasswordList pl = new PasswordList();
 
