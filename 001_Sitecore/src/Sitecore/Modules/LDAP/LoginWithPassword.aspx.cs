@@ -109,9 +109,9 @@ namespace Sitecore.Modules.LDAP
 			{
 				if (Security.LoginToClient(UserName, this.txtPw.Text, false))
 				{
-					HttpCookie cookies = new HttpCookie("sitecore_userlogin", this.txtUser.Text);
-					cookies.Expires = System.DateTime.Now.AddMonths(3);
-					Response.AppendCookie(cookies);
+					HttpCookie cookie = new HttpCookie("sitecore_userlogin", this.txtUser.Text);
+					cookie.Expires = System.DateTime.Now.AddMonths(3);
+					Response.AppendCookie(cookie);
 					if (SitecoreClient.UserSessions.AllowLogin()) 
 						UserSettings.GotoStartPage();
 					else if (Security.LoginToClient(UserName, this.txtPw.Text, true)) 
