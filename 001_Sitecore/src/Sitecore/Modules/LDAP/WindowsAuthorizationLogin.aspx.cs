@@ -62,9 +62,9 @@ namespace Sitecore.Modules.LDAP
 		{
 			if (!Page.IsPostBack)	//First pass
 			{
-				string ld = Request.ServerVariables["LOGON_USER"];
-				ld = ld.Substring(ld.LastIndexOf("\\")+1);
-				txtUser.Text = ld;
+				string logonUser = Request.ServerVariables["LOGON_USER"];
+				logonUser = logonUser.Substring(logonUser.LastIndexOf("\\")+1);
+				txtUser.Text = logonUser;
 				txtUser.Enabled = false;
 			}		
 			
