@@ -87,10 +87,10 @@ namespace melnobex.LDAP.sitecore_modules.LDAP.Client
 		private void lnkChangePassword_Click(object sender, System.EventArgs e)
 		{
 			string url = "/sitecore modules/ldap/client/ChangeExtranetPassword.aspx";
-			string sb = "<script language =javascript> ";
-			sb = sb+"window.open('"+ url +"',null,'toolbar=0,scrollbars=0,location=0,statusbar=0,menubar=0,resizable=0,width=450,height=200,left=100,top=100');";
-			sb+= "</script> ";
-			Response.Write(sb);
+			string script = "<script language =javascript> ";
+			script = script+"window.open('"+ url +"',null,'toolbar=0,scrollbars=0,location=0,statusbar=0,menubar=0,resizable=0,width=450,height=200,left=100,top=100');";
+			script+= "</script> ";
+			Response.Write(script);
 		}
 		
 		#endregion
