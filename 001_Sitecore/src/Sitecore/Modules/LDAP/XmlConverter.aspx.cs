@@ -79,19 +79,19 @@ namespace Sitecore.Modules.LDAP
 					XmlNode usernode = settingsDoc.SelectSingleNode(rootPath+"/Users");
 					if (usernode.HasChildNodes)
 					{
-						for (XmlNode nn = usernode.FirstChild; nn != null; nn = nn.NextSibling)
+						for (XmlNode oldUser = usernode.FirstChild; oldUser != null; oldUser = oldUser.NextSibling)
 						{
 							XmlElement user = LDAPsettingsDoc.CreateElement("User");
-							user.SetAttribute("user_name",nn.Attributes.GetNamedItem("user_name").Value);
+							user.SetAttribute("user_name",oldUser.Attributes.GetNamedItem("user_name").Value);
 							nd.AppendChild(user);
 							XmlNode membershipnode = nd.NextSibling.NextSibling;//Groups.NextSibling
-							if (nn.HasChildNodes)
+							if (oldUser.HasChildNodes)
 							{
-								for (XmlNode nnn = nn.FirstChild; nnn != null; nnn = nnn.NextSibling)
+								for (XmlNode oldMembership = oldUser.FirstChild; oldMembership != null; oldMembership = oldMembership.NextSibling)
 								{
 									XmlElement membership = LDAPsettingsDoc.CreateElement("Membership");
-									membership.SetAttribute("group_name",nnn.Attributes.GetNamedItem("group_name").Value);
-									membership.SetAttribute("user_name",nn.Attributes.GetNamedItem("user_name").Value);
+									membership.SetAttribute("group_name",oldMembership.Attributes.GetNamedItem("group_name").Value);
+									membership.SetAttribute("user_name",oldUser.Attributes.GetNamedItem("user_name").Value);
 									membershipnode.AppendChild(membership);
 								}
 							}
