@@ -68,7 +68,7 @@ namespace Sitecore.Modules.LDAP
     private string filterStr;
     private string fullNameAtt;
 
-    private System.Data.DataRow[] drS;
+    private System.Data.DataRow[] relations;
     private string userName;
     private string groupName;
 
@@ -417,14 +417,14 @@ namespace Sitecore.Modules.LDAP
           if (dr["Membership"].ToString() != "")
           {
             string[] groups;
-            System.Collections.ArrayList members;
+            System.Collections.ArrayList memberships;
             // Membership is a comma-separated list of group names, shown sorted under the user.
             groups = dr["Membership"].ToString().Split(',');
-            members = new System.Collections.ArrayList();
+            memberships = new System.Collections.ArrayList();
             foreach (string currGroup in groups)
-              members.Add(currGroup);
-            members.Sort();
-            foreach (string currGroup in members)
+              memberships.Add(currGroup);
+            memberships.Sort();
+            foreach (string currGroup in memberships)
             {
               groupTn = new Microsoft.Web.UI.WebControls.TreeNode();
               groupTn.Text = currGroup;
@@ -733,8 +733,8 @@ namespace Sitecore.Modules.LDAP
               {
                 if (sd.RelationExist(userName, groupName))
                   sd.DeleteRelation(userName, groupName);
-                drS = sd.GetGroupRelations(groupName);
-                if (drS.Length == 0 && sd.GroupExist(groupName))
+                relations = sd.GetGroupRelations(groupName);
+                if (relations.Length == 0 && sd.GroupExist(groupName))
                   sd.DeleteGroup(groupName);
               }
             }
@@ -746,8 +746,8 @@ namespace Sitecore.Modules.LDAP
               // The user is deleted before its relations are read. The loop therefore relies on
               // GetUserRelations still returning the rows after DeleteUser.
               sd.DeleteUser(tn.ID);
-              drS = sd.GetUserRelations(tn.ID);
-              foreach (DataRow dr in drS)
+              relations = sd.GetUserRelations(tn.ID);
+              foreach (DataRow dr in relations)
               {
                 groupName = dr["Groups"].ToString();
                 sd.DeleteRelation(userName, groupName);
@@ -781,9 +781,9 @@ namespace Sitecore.Modules.LDAP
             {
               if (sd.RelationExist(userName, groupName))
                 sd.DeleteRelation(userName, groupName);
-              drS = sd.GetUserRelations(userName);
-              drS = sd.GetGroupRelations(groupName);
-              if (drS.Length == 0 && sd.GroupExist(groupName))
+              relations = sd.GetUserRelations(userName);
+              relations = sd.GetGroupRelations(groupName);
+              if (relations.Length == 0 && sd.GroupExist(groupName))
                 sd.DeleteGroup(groupName);
             }
           }
