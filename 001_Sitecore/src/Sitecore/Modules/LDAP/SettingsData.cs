@@ -19,7 +19,7 @@ namespace Sitecore.Modules.LDAP{
 		// Stands in the configuration page's password field for a remembered password, which is not written
 		// into the page; saving or verifying it keeps the stored password.
 		public const string RememberedPassword = "********";
-		static string sitecore_Path = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPsettings.xml";
+		static string settingsPath = Sitecore.Settings.GetSetting("DataFolder") + "/LDAPsettings.xml";
 		// Each request's thread loads and saves with its own document and section.
 		[ThreadStatic] static XmlDocument xmlDoc = null;
 		[ThreadStatic] static XmlNode xml_root = null;
@@ -179,10 +179,10 @@ namespace Sitecore.Modules.LDAP{
     {
       SettingsData objData = new SettingsData();
       //Generate a new settings file if none exist
-      if(!System.IO.File.Exists(MainUtil.MapPath(sitecore_Path)))
+      if(!System.IO.File.Exists(MainUtil.MapPath(settingsPath)))
         GenerateLDAPsettings();
       //Get the xmlfile
-      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));    
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(settingsPath));    
       //Get the node to be loaded depending on type thus client/external user
       if(type == "Client")
       {
@@ -313,12 +313,12 @@ namespace Sitecore.Modules.LDAP{
       
       xmlDoc.AppendChild(document);
       
-      xmlDoc.Save(MainUtil.MapPath(sitecore_Path));
+      xmlDoc.Save(MainUtil.MapPath(settingsPath));
     }
     public void saveUserGroupLists(string type)
     {
       //Load the xmlfile
-      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));  
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(settingsPath));  
       
       //Get the node to be save data to depending on type thus client/external user
       if(type == "Client")
@@ -362,13 +362,13 @@ namespace Sitecore.Modules.LDAP{
       XmlUtil.SetValue(Show,  xml_root.SelectSingleNode("Show"));          
       XmlUtil.SetValue(SubItems.ToString(), xml_root.SelectSingleNode("SubItems"));                  
       //Save the file    
-      xmlDoc.Save(MainUtil.MapPath(sitecore_Path));     
+      xmlDoc.Save(MainUtil.MapPath(settingsPath));     
     }
     
     public void saveXml(string type)
     {
       //Load the xmlfile
-      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(sitecore_Path));    
+      xmlDoc = XmlUtil.LoadXmlFile(MainUtil.MapPath(settingsPath));    
       //Get the node to be save data to depending on type thus client/external user
       if(type == "Client")
         xml_root = xmlDoc.SelectSingleNode("//Settings/Client");
@@ -401,7 +401,7 @@ namespace Sitecore.Modules.LDAP{
         }
       }
       //Save the file    
-      xmlDoc.Save(MainUtil.MapPath(sitecore_Path)); 
+      xmlDoc.Save(MainUtil.MapPath(settingsPath)); 
     }
   }
 }
