@@ -56,14 +56,14 @@ namespace Sitecore.Modules.LDAP{
     void Initialize()
     {
       //Create a tables for users and groups with 1 text column and a primary key
-      DataColumn column = new DataColumn("Users");
-      colUsers.Columns.Add(column);
-      pKey[0] = column;
+      DataColumn usersColumn = new DataColumn("Users");
+      colUsers.Columns.Add(usersColumn);
+      pKey[0] = usersColumn;
       colUsers.PrimaryKey = pKey;
       //Do the same for groups
-      DataColumn column2 = new DataColumn("Groups");
-      colGroups.Columns.Add(column2);
-      pKey[0] = column2;
+      DataColumn groupsColumn = new DataColumn("Groups");
+      colGroups.Columns.Add(groupsColumn);
+      pKey[0] = groupsColumn;
       colGroups.PrimaryKey = pKey;
       //Create a table for relations between users and groups (User can have several groups and vice versa)
       //no primary key just 2 text columns
@@ -241,8 +241,8 @@ namespace Sitecore.Modules.LDAP{
         objData.SubItems = true;
       else
         objData.SubItems = false;
-      XmlNode nList = xml_root.SelectSingleNode("Fields");
-      for (XmlNode itemNode = nList.FirstChild; itemNode != null; itemNode = itemNode.NextSibling)
+      XmlNode fieldList = xml_root.SelectSingleNode("Fields");
+      for (XmlNode itemNode = fieldList.FirstChild; itemNode != null; itemNode = itemNode.NextSibling)
       {
         objData.Fields.Add(itemNode.Attributes.GetNamedItem("sc_Name").Value, itemNode.Attributes.GetNamedItem("ldap_Value").Value);
       }
