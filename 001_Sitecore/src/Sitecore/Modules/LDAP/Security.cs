@@ -45,9 +45,9 @@ namespace Sitecore.Modules.LDAP
 			return new DirectoryEntry("LDAP://" + server, user, pw, isActiveDirectory ? AuthenticationTypes.Secure : AuthenticationTypes.None);
 		}
 
-		public static DataTable Search(string securityType, string filter, string action, bool users, bool subItems, int n)
+		public static DataTable Search(string securityType, string filter, string action, bool users, bool subItems, int sizeLimit)
 		{
-			return Search(securityType == "Sitecore" ? Settings.SitecoreSettings : Settings.ExtranetSettings, filter, action, users, subItems, n);
+			return Search(securityType == "Sitecore" ? Settings.SitecoreSettings : Settings.ExtranetSettings, filter, action, users, subItems, sizeLimit);
 		}
 
 		/// <summary>
@@ -55,9 +55,9 @@ namespace Sitecore.Modules.LDAP
 		/// "validate" returns one row per field the one user found lacks. Otherwise a row per user
 		/// (a column per field, Membership = its group names) or per group (Members = "id|full name"
 		/// of each member), sub-items filled only when asked; a single "overloaded" row when the size
-		/// limit (n, or sd's when n is 0) is reached. Null when the directory can't be reached.
+		/// limit (sizeLimit, or sd's when it is 0) is reached. Null when the directory can't be reached.
 		/// </summary>
-		public static DataTable Search(SettingsData sd, string filter, string action, bool users, bool subItems, int n)
+		public static DataTable Search(SettingsData sd, string filter, string action, bool users, bool subItems, int sizeLimit)
 		{
 			try
 			{
@@ -65,7 +65,7 @@ namespace Sitecore.Modules.LDAP
 				DirectorySearcher searcher = new DirectorySearcher(root, filter != "" ? filter : "(&" + (users ? sd.FindUsers : sd.FindGroups) + ")");
 				if (action == "validate")
 					return MissingFields(sd, searcher.FindOne());
-				int limit = n > 0 ? n : sd.SizeLimit;
+				int limit = sizeLimit > 0 ? sizeLimit : sd.SizeLimit;
 				searcher.SizeLimit = limit;
 				SearchResultCollection found = searcher.FindAll();
 				if (found.Count >= limit)
