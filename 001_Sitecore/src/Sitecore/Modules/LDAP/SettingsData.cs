@@ -273,7 +273,7 @@ namespace Sitecore.Modules.LDAP{
     {
       //there is no settings file matching the settings store in the config so generate a new blank file
       xmlDoc = new XmlDocument();
-      XmlElement document = xmlDoc.CreateElement("Settings");
+      XmlElement settings = xmlDoc.CreateElement("Settings");
       //Create Child elements
       XmlElement ClientSettings = xmlDoc.CreateElement("Client");
       XmlElement ExtranetSettings = xmlDoc.CreateElement("Extranet");
@@ -308,10 +308,10 @@ namespace Sitecore.Modules.LDAP{
       clientNode = xmlDoc.CreateElement("FullName");ClientSettings.AppendChild(clientNode);
       extranetNode = xmlDoc.CreateElement("FullName");ExtranetSettings.AppendChild(extranetNode);
 
-      document.AppendChild(ClientSettings);
-      document.AppendChild(ExtranetSettings);
+      settings.AppendChild(ClientSettings);
+      settings.AppendChild(ExtranetSettings);
       
-      xmlDoc.AppendChild(document);
+      xmlDoc.AppendChild(settings);
       
       xmlDoc.Save(MainUtil.MapPath(settingsPath));
     }
