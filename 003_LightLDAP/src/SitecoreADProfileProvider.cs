@@ -101,9 +101,9 @@ namespace LightLDAP
             this.propertyNames = new List<string>();
             // Reads the profile schema from the "/aspnet" configuration path, not from the current
             // request path.
-            var mapper = WebConfigurationManager.OpenWebConfiguration("/aspnet");
-            var userProfile = (ProfileSection)mapper.GetSection("system.web/profile");
-            foreach (ProfilePropertySettings property in userProfile.PropertySettings)
+            var configuration = WebConfigurationManager.OpenWebConfiguration("/aspnet");
+            var profileSection = (ProfileSection)configuration.GetSection("system.web/profile");
+            foreach (ProfilePropertySettings property in profileSection.PropertySettings)
             {
                 if (String.IsNullOrEmpty(property.CustomProviderData) || !property.CustomProviderData.StartsWith("ad|"))
                 {
@@ -196,13 +196,13 @@ namespace LightLDAP
                 // The account name is escaped so that characters such as '*' or '(' in a username
                 // cannot widen or break the LDAP filter.
                 var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
-                var iadUser = searcher.FindOne();
+                var userResult = searcher.FindOne();
 
                 // A user known to membership but missing from the directory fails this assertion
                 // and throws rather than returning 0.
-                Sitecore.Diagnostics.Assert.IsNotNull(iadUser, "The user is no longer present in a storage");
+                Sitecore.Diagnostics.Assert.IsNotNull(userResult, "The user is no longer present in a storage");
                                
-                var adUser = iadUser.GetDirectoryEntry();
+                var adUser = userResult.GetDirectoryEntry();
 
                 // iterating properties of the user's profile
                 foreach (var propertyName in this.propertyNames)
@@ -422,12 +422,12 @@ namespace LightLDAP
 
             // The collection is copied into an array because ProfileInfoCollection is keyed by
             // username and has no positional indexer.
-            var profilesToReturn = new ProfileInfo[profiles.Count];
+            var profileArray = new ProfileInfo[profiles.Count];
 
             int j = 0;
             foreach (ProfileInfo profile in profiles)
             {
-                profilesToReturn[j] = profile;
+                profileArray[j] = profile;
                 j++;
             }
 
@@ -435,8 +435,8 @@ namespace LightLDAP
 
             for (int i = startIndex; i < afterLastIndex; i++)
             {
-                ConditionLog.Debug("SitecoreADProfileProvider.GetRequestedPage - adding profile to a page; index: {0}  username: {1}", i, profilesToReturn[i].UserName);
-                result.Add(profilesToReturn[i]);
+                ConditionLog.Debug("SitecoreADProfileProvider.GetRequestedPage - adding profile to a page; index: {0}  username: {1}", i, profileArray[i].UserName);
+                result.Add(profileArray[i]);
             }
 
             return result;
@@ -544,10 +544,10 @@ namespace LightLDAP
                 var property = new ADSettingsProperty(ProfileBase.Properties[propertyName]);
 
                 using var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
-                var iadUser = searcher.FindOne();
-                if (iadUser != null)
+                var userResult = searcher.FindOne();
+                if (userResult != null)
                 {
-                    using var adUser = iadUser.GetDirectoryEntry();
+                    using var adUser = userResult.GetDirectoryEntry();
 
                     try
                     {
@@ -669,11 +669,11 @@ namespace LightLDAP
 
                     // searching for a user in AD by his name
                     var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
-                    var iadUser = searcher.FindOne();
+                    var userResult = searcher.FindOne();
 
-                    Sitecore.Diagnostics.Assert.IsNotNull(iadUser, "The user is no longer present in a storage");
+                    Sitecore.Diagnostics.Assert.IsNotNull(userResult, "The user is no longer present in a storage");
 
-                    var adUser = iadUser.GetDirectoryEntry();
+                    var adUser = userResult.GetDirectoryEntry();
 
                     // for each AD-based property of the user we want to get a value from AD
                     foreach (ADSettingsProperty property in this.GetRelevantProperties(collection))
@@ -728,11 +728,11 @@ namespace LightLDAP
 
                     // searching for a user in AD by his name
                     var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
-                    var iadUser = searcher.FindOne();
+                    var userResult = searcher.FindOne();
 
-                    Sitecore.Diagnostics.Assert.IsNotNull(iadUser, "The user is no longer present in a storage");
+                    Sitecore.Diagnostics.Assert.IsNotNull(userResult, "The user is no longer present in a storage");
 
-                    var adUser = iadUser.GetDirectoryEntry();
+                    var adUser = userResult.GetDirectoryEntry();
 
                     // for each AD-based property value we want to set a value to AD
                     foreach (ADSettingsPropertyValue value in this.GetRelevantPropertyValues(collection))
