@@ -476,13 +476,13 @@ namespace LightLDAP
           using SearchResultCollection usersCollection = usersSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - the number of user found in role {0}: {1}", roleEntry.Name, usersCollection.Count);
 
-          foreach (SearchResult groupEntry in usersCollection)
+          foreach (SearchResult userEntry in usersCollection)
           {
             ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - trying to delete a user from a role {0}", roleEntry.Name);                  
             try
             {
               // Remove and Add take the ADsPath of the member, not its account name.
-              roleEntry.Invoke("Remove", new object[] { groupEntry.Path });
+              roleEntry.Invoke("Remove", new object[] { userEntry.Path });
               roleEntry.CommitChanges();
             }
             catch (TargetInvocationException ex)
@@ -575,14 +575,14 @@ namespace LightLDAP
           using SearchResultCollection userCollection = userSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - the number of users to add to the roles: {0}", userCollection.Count);
           
-          foreach (SearchResult groupEntry in userCollection)
+          foreach (SearchResult userEntry in userCollection)
           {
             ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - trying to add the user to the role {0}", roleEntry.Name);
             try
             {
               // Each add is committed on its own, so a failure for one user does not undo earlier
               // adds.
-              roleEntry.Invoke("Add", new object[] { groupEntry.Path });
+              roleEntry.Invoke("Add", new object[] { userEntry.Path });
               roleEntry.CommitChanges();
             }
             catch (TargetInvocationException ex)
