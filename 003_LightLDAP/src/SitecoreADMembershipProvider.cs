@@ -33,17 +33,17 @@ namespace LightLDAP
     /// </summary>
     private MembershipUserCollection GetFormattedUsers(MembershipUserCollection users)
     {
-      MembershipUserCollection fusers = new MembershipUserCollection();
+      MembershipUserCollection formattedUsers = new MembershipUserCollection();
 
       foreach (MembershipUser user in users)
       {
         // Last login and last activity are passed as DateTime.MinValue, so listed users never
         // carry those dates from the base result.
-        fusers.Add(new SitecoreADMembershipUser(user.ProviderName, user.UserName, user.ProviderUserKey, user.Email, user.PasswordQuestion,
+        formattedUsers.Add(new SitecoreADMembershipUser(user.ProviderName, user.UserName, user.ProviderUserKey, user.Email, user.PasswordQuestion,
           user.Comment, user.IsApproved, user.IsLockedOut, user.CreationDate, DateTime.MinValue, DateTime.MinValue, user.LastPasswordChangedDate, user.LastLockoutDate));
       }
 
-      return fusers;
+      return formattedUsers;
     }
 
     #region overrides
