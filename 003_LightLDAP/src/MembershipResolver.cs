@@ -165,14 +165,14 @@ namespace LightLDAP
         // Throws if the user entry has no primaryGroupID.
         int groupId = (int)userEntry.Properties["primaryGroupID"][0];
 
-        using DirectoryEntry entryToUse = userEntry.GetDirectoryEntry();
+        using DirectoryEntry userDirectoryEntry = userEntry.GetDirectoryEntry();
         // tokenGroups is a computed attribute, so it has to be fetched with RefreshCache before it
         // can be read.
-        entryToUse.RefreshCache(new string[] { "tokenGroups" });
+        userDirectoryEntry.RefreshCache(new string[] { "tokenGroups" });
 
         StringBuilder filter = new StringBuilder();
         filter.Append("(|");
-        foreach (byte[] bytes in entryToUse.Properties["tokenGroups"])
+        foreach (byte[] bytes in userDirectoryEntry.Properties["tokenGroups"])
         {
           // Each SID is written as escaped hex bytes so it can be matched in a filter, e.g. bytes
           // 01 05 become "\01\05".
@@ -187,13 +187,13 @@ namespace LightLDAP
         ConditionLog.Debug("MembershipResolver.GetUserPrimaryGroup - Trying to find the primary group name for user {0}", username);
         // SafeFindAll returns null on InvalidOperationException or NotSupportedException; no
         // primary group is found then.
-        using SearchResultCollection systemGroupsEntry = this.SafeFindAll(searcher);
-        if (systemGroupsEntry == null)
+        using SearchResultCollection tokenGroupEntries = this.SafeFindAll(searcher);
+        if (tokenGroupEntries == null)
         {
           return groupName;
         }
 
-        foreach (SearchResult group in systemGroupsEntry)
+        foreach (SearchResult group in tokenGroupEntries)
         {
           int primaryGroupToken = (int)group.Properties["primaryGroupToken"][0];
 
@@ -381,10 +381,10 @@ namespace LightLDAP
     /// </summary>
     private SearchResultCollection SafeFindAll(DirectorySearcher searcher)
     {
-      SearchResultCollection users = null;
+      SearchResultCollection results = null;
       try
       {
-        users = searcher.FindAll();
+        results = searcher.FindAll();
       }
       catch (System.InvalidOperationException ioe)
       {
@@ -395,7 +395,7 @@ namespace LightLDAP
         Log.Error("Can't search the specified directory", nse, this);
       }
 
-      return users;
+      return results;
     }
 
     public bool IsUserInRole(string username, string rolename)
