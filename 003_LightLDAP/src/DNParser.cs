@@ -25,22 +25,22 @@ namespace LightLDAP
 
       // The DN is split only at commas that aren't escaped, so "CN=Smith\, John,OU=Users" gives
       // the parts "CN=Smith\, John" and "OU=Users".
-      string[] args = Regex.Split(dn, @"(?<!\\),");
-      foreach (string arg in args)
+      string[] parts = Regex.Split(dn, @"(?<!\\),");
+      foreach (string part in parts)
       {
-        if (arg.StartsWith("cn=", StringComparison.InvariantCultureIgnoreCase))
+        if (part.StartsWith("cn=", StringComparison.InvariantCultureIgnoreCase))
         {
           // The three-character prefix is dropped, e.g. "CN=Admins" gives "Admins". Parts of any
           // other type are skipped.
-          cn.Add(arg.Substring(3));
+          cn.Add(part.Substring(3));
         }
-        else if (arg.StartsWith("ou=", StringComparison.InvariantCultureIgnoreCase))
+        else if (part.StartsWith("ou=", StringComparison.InvariantCultureIgnoreCase))
         {
-          ou.Add(arg.Substring(3));
+          ou.Add(part.Substring(3));
         }
-        else if (arg.StartsWith("dc=", StringComparison.InvariantCultureIgnoreCase))
+        else if (part.StartsWith("dc=", StringComparison.InvariantCultureIgnoreCase))
         {
-          dc.Add(arg.Substring(3));
+          dc.Add(part.Substring(3));
         }
       }
     }
