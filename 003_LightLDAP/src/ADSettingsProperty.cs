@@ -45,14 +45,14 @@ namespace LightLDAP
 
     public static bool IsADProperty(SettingsProperty property)
     {
-      string customProvider = property.Attributes["CustomProviderData"] as string;
-      if (string.IsNullOrEmpty(customProvider))
+      string customProviderData = property.Attributes["CustomProviderData"] as string;
+      if (string.IsNullOrEmpty(customProviderData))
       {
         ConditionLog.Debug("ADSettingsProperty.IsADProperty - {0} is not AD property", property.Name);
         return false;
       }
 
-      string[] customData = customProvider.Split('|');
+      string[] customData = customProviderData.Split('|');
       // Only the exact lowercase "ad" marks a property as belonging to the directory.
       if (customData.Length > 0 && customData[0] == "ad")
       {
