@@ -78,7 +78,7 @@ namespace LightLDAP
       // The DN is escaped like any filter value, so parentheses or escaped commas in it match
       // literally.
       DirectorySearcher searcher
-        = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "distinguishedName", EscapeFilterValue(dn)));
+        = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", Constants.DN, EscapeFilterValue(dn)));
       searcher.PropertiesToLoad.Add(Constants.ENTITY_NAME);
       SearchResult roleEntry = searcher.FindOne();
       if (roleEntry != null)
@@ -118,7 +118,7 @@ namespace LightLDAP
       foreach (string role in rolenames.Where(visited.Add))
       {
         DirectorySearcher searcher
-          = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(role)));
+          = new DirectorySearcher(this.root, string.Format("(&(objectCategory=group)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(role)));
         searcher.PropertiesToLoad.Add("memberOf");
         SearchResult roleEntry = searcher.FindOne();
         if (roleEntry != null)

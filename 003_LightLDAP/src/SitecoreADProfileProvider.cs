@@ -195,7 +195,7 @@ namespace LightLDAP
 
                 // The account name is escaped so that characters such as '*' or '(' in a username
                 // cannot widen or break the LDAP filter.
-                var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
+                var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(user.UserName)));
                 var userResult = searcher.FindOne();
 
                 // A user known to membership but missing from the directory fails this assertion
@@ -543,7 +543,7 @@ namespace LightLDAP
             {
                 var property = new ADSettingsProperty(ProfileBase.Properties[propertyName]);
 
-                using var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
+                using var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(user.UserName)));
                 var userResult = searcher.FindOne();
                 if (userResult != null)
                 {
@@ -668,7 +668,7 @@ namespace LightLDAP
                     ConditionLog.Debug("SitecoreADProfileProvider.GetPropertyValues - the user {0} is AD user", user.UserName);
 
                     // searching for a user in AD by his name
-                    var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
+                    var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(user.UserName)));
                     var userResult = searcher.FindOne();
 
                     Sitecore.Diagnostics.Assert.IsNotNull(userResult, "The user is no longer present in a storage");
@@ -727,7 +727,7 @@ namespace LightLDAP
                     ConditionLog.Debug("SitecoreADProfileProvider.SetPropertyValues - the user {0} is AD user", user.UserName);
 
                     // searching for a user in AD by his name
-                    var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", "sAMAccountName", EscapeFilterValue(user.UserName)));
+                    var searcher = new DirectorySearcher(this.root, string.Format("(&(objectCategory=person)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(user.UserName)));
                     var userResult = searcher.FindOne();
 
                     Sitecore.Diagnostics.Assert.IsNotNull(userResult, "The user is no longer present in a storage");

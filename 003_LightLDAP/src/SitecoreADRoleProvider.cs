@@ -210,7 +210,7 @@ namespace LightLDAP
       for (int i = 0; i < result.Length; i++)
       {
         // Each group is expected to carry a sAMAccountName; indexing [0] throws if one has none.
-        result[i] = (string) resultCollection[i].Properties["sAMAccountName"][0];
+        result[i] = (string) resultCollection[i].Properties[Constants.ENTITY_NAME][0];
         ConditionLog.Debug("SitecoreADRoleProvider.GetAllRoles - role {0} found", result[i]);
       }
 
@@ -297,7 +297,7 @@ namespace LightLDAP
     {
       // The role name is escaped before it goes into the filter, so a name holding *, ( or ) is
       // matched literally.
-      DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(roleName)));
+      DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(&(objectCategory=group)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(roleName)));
 
       SearchResult result = searcher.FindOne();
 
@@ -330,8 +330,8 @@ namespace LightLDAP
 
         // The new group is created under the root with cn set to the role name, and sAMAccountName
         // is then set to the same value.
-        DirectoryEntry entry = (DirectoryEntry) root.Invoke("Create", "group", string.Format("{0}={1}", "cn", roleName));
-        entry.InvokeSet("sAMAccountName", roleName);
+        DirectoryEntry entry = (DirectoryEntry) root.Invoke("Create", "group", string.Format("{0}={1}", Constants.CN, roleName));
+        entry.InvokeSet(Constants.ENTITY_NAME, roleName);
         // The group entry is committed first so that it exists before the parent commit.
         entry.CommitChanges();
         root.CommitChanges();
@@ -386,7 +386,7 @@ namespace LightLDAP
       {
         // The group is located by sAMAccountName, but the delete call needs its name relative to the
         // root (the group may sit in a container below it), which is read from the search result.
-        DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(&(objectCategory=group)({0}={1}))", "sAMAccountName", EscapeFilterValue(roleName)));
+        DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(&(objectCategory=group)({0}={1}))", Constants.ENTITY_NAME, EscapeFilterValue(roleName)));
         SearchResult role = searcher.FindOne();
 
         if(role != null)
@@ -463,7 +463,7 @@ namespace LightLDAP
 
       if (existingRoles.Count > 0 && existingUsers.Count > 0)        
       {
-        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
+        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), Constants.ENTITY_NAME));
         using SearchResultCollection roleCollection = searcher.FindAll();
         ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - the number of roles to remove the users from: {0}", roleCollection.Count);
 
@@ -472,7 +472,7 @@ namespace LightLDAP
           using DirectoryEntry roleEntry = entry.GetDirectoryEntry();
 
           // The same user search runs again for each group found.
-          using DirectorySearcher usersSearcher = new DirectorySearcher(root, GetEntityListFilter("user", existingUsers.ToArray(), "sAMAccountName"));
+          using DirectorySearcher usersSearcher = new DirectorySearcher(root, GetEntityListFilter("user", existingUsers.ToArray(), Constants.ENTITY_NAME));
           using SearchResultCollection usersCollection = usersSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.RemoveUsersFromRoles - the number of user found in role {0}: {1}", roleEntry.Name, usersCollection.Count);
 
@@ -562,7 +562,7 @@ namespace LightLDAP
 
       if (existingRoles.Count > 0)
       { 
-        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), "sAMAccountName"));
+        using DirectorySearcher searcher = new DirectorySearcher(root, GetEntityListFilter("group", existingRoles.ToArray(), Constants.ENTITY_NAME));
         using SearchResultCollection roleCollection = searcher.FindAll();
         ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - the number of roles to add the users to: {0}", roleCollection.Count);
 
@@ -571,7 +571,7 @@ namespace LightLDAP
           using DirectoryEntry roleEntry = entry.GetDirectoryEntry();
 
           // Domain prefixes are trimmed so the names can be matched against sAMAccountName.
-          using DirectorySearcher userSearcher = new DirectorySearcher(root, GetEntityListFilter("user", DNParser.TrimDomain(usernames), "sAMAccountName"));
+          using DirectorySearcher userSearcher = new DirectorySearcher(root, GetEntityListFilter("user", DNParser.TrimDomain(usernames), Constants.ENTITY_NAME));
           using SearchResultCollection userCollection = userSearcher.FindAll();
           ConditionLog.Debug("SitecoreADRoleProvider.AddUsersToRoles - the number of users to add to the roles: {0}", userCollection.Count);
           
