@@ -744,7 +744,7 @@ namespace LightLDAP
                             // collection.
                             ConditionLog.Debug("SitecoreADProfileProvider.SetPropertyValues - trying to set a value to a property {0} ({1})", value.Property.Name, (value.Property as ADSettingsProperty).ADName);
                             // setting the property value
-                            adUser.Properties[((ADSettingsProperty)value.Property).ADName].Value = (value).ToParamArray();
+                            adUser.Properties[((ADSettingsProperty)value.Property).ADName].Value = value.ToParamArray();
 
                             // commit changes to AD
                             adUser.CommitChanges();
